@@ -83,7 +83,7 @@ namespace NorveDex.HostAbstraction
             try
             {
                 object sel  = ComReflect.Default.GetProp(appObj, "Selection");
-                object cell = ComReflect.Default.GetProp(sel, "Cells", 1, 1);
+                object cell = ComReflect.Default.GetProp(sel, "Cells", new object[] { 1, 1 });
                 // 防公式被写成常量：含公式时跳过写，避免破坏原始公式
                 object hasF = ComReflect.Default.GetProp(cell, "HasFormula");
                 // Writing Value2 back to a formula cell would replace the formula with its

@@ -9,7 +9,7 @@ namespace NorveDex.HostAbstraction.Commands
     /// <summary>
     /// Path properties return empty strings when the plugin context is null.
     /// </summary>
-    public sealed class DefaultToolCommandHost : IToolCommandHost
+    public sealed class DefaultToolCommandHost : IToolCommandHost, NorveDex.Platform.Contracts.Commands.ICommandContext
     {
         private readonly IPluginContext _context;
         private readonly Action<string> _log;

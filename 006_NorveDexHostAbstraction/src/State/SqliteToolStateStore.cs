@@ -97,8 +97,21 @@ namespace NorveDex.HostAbstraction.State
         {
             var conn = new SQLiteConnection("Data Source=" + _dbPath + ";Version=3;");
             conn.Open();
+            if (!_schemaReady)
+            {
+                Exec(conn, Schema);
+                _schemaReady = true;
+            }
             return conn;
         }
+
+        private bool _schemaReady;
+
+        /// <summary>The three tables the store reads and writes, created on first use.</summary>
+        private const string Schema =
+            "CREATE TABLE IF NOT EXISTS AppConfig ([Key] TEXT PRIMARY KEY, [Value] TEXT);" +
+            "CREATE TABLE IF NOT EXISTS ToolRunLog (Id INTEGER PRIMARY KEY AUTOINCREMENT, CommandId TEXT, StartedAt TEXT, Status TEXT, Message TEXT);" +
+            "CREATE TABLE IF NOT EXISTS ToolParam (CommandId TEXT NOT NULL, [Key] TEXT NOT NULL, [Value] TEXT, PRIMARY KEY (CommandId, [Key]));";
 
         private static T Get<T>(SQLiteConnection conn, string sql, Func<SQLiteDataReader, T> map, params KeyValuePair<string, object>[] args)
         {
