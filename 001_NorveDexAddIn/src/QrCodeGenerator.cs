@@ -64,10 +64,11 @@ namespace NorveDex.AddIn
             PlaceFinderPatterns();
             PlaceAlignmentPatterns();
             PlaceTimingPatterns();
+            // Format information is placed (and reserved) before the data, so data skips its
+            // cells and the mask does not flip them.
+            PlaceFormatInfo(0);
             PlaceData(data);
             ApplyBestMask();
-            // Format information is written after masking so its cells are not flipped.
-            PlaceFormatInfo(0);
 
             return RenderBitmap();
         }
@@ -162,9 +163,9 @@ namespace NorveDex.AddIn
         {
             // The ECC level bits are 01 (L), followed by mask index 000.
             int formatBits = 0b01000;
-            int bch = formatBits;
-            for (int i = 9; i >= 0; i--)
-                if ((bch & (1 << i)) != 0)
+            int bch = formatBits << 10;
+            for (int i = 4; i >= 0; i--)
+                if ((bch & (1 << (i + 10))) != 0)
                     bch ^= (0b10100110111 << i);
             // The fixed XOR pattern from the QR standard is applied to the 15-bit format word.
             int fmtInfo = ((formatBits << 10) | bch) ^ 0b101010000010010;
@@ -174,15 +175,21 @@ namespace NorveDex.AddIn
                 // Each format bit is written twice: once around the top-left finder, stepping over
                 // row and column 6, and once split between the bottom-left column and the
                 // top-right row.
-                if (i < 6) _modules[8, i] = bit;
-                else if (i < 8) _modules[8, i + 1] = bit;
-                else if (i < 9) _modules[7, 8] = bit;
-                else _modules[14 - i, 8] = bit;
-                if (i < 8) _modules[_size - 1 - i, 8] = bit;
-                else _modules[8, _size - 15 + i] = bit;
+                if (i < 6) SetFunction(i, 8, bit);
+                else if (i < 8) SetFunction(i + 1, 8, bit);
+                else if (i < 9) SetFunction(8, 7, bit);
+                else SetFunction(8, 14 - i, bit);
+                if (i < 8) SetFunction(8, _size - 1 - i, bit);
+                else SetFunction(_size - 15 + i, 8, bit);
             }
             // This module is always dark, whatever the data.
-            _modules[_size - 8, 8] = true;
+            SetFunction(_size - 8, 8, true);
+        }
+
+        private void SetFunction(int row, int col, bool dark)
+        {
+            _modules[row, col] = dark;
+            _reserved[row, col] = true;
         }
 
         // ---------------------------------------------------------------
@@ -296,13 +303,15 @@ namespace NorveDex.AddIn
 
         private void PlaceFinder(int r, int c)
         {
-            for (int i = 0; i < 7; i++)
+            // The ring from -1 to 7 is the light separator around the finder; it is reserved too.
+            for (int i = -1; i <= 7; i++)
             {
-                for (int j = 0; j < 7; j++)
+                for (int j = -1; j <= 7; j++)
                 {
+                    if (r + i < 0 || r + i >= _size || c + j < 0 || c + j >= _size) continue;
                     bool outer = i == 0 || i == 6 || j == 0 || j == 6;
                     bool inner = i >= 2 && i <= 4 && j >= 2 && j <= 4;
-                    _modules[r + i, c + j] = outer || inner;
+                    _modules[r + i, c + j] = i >= 0 && i <= 6 && j >= 0 && j <= 6 && (outer || inner);
                     _reserved[r + i, c + j] = true;
                 }
             }
@@ -364,8 +373,7 @@ namespace NorveDex.AddIn
         private int GetTotalDataCodewords(int version)
         {
             int[] total = { 19, 34, 55, 80, 108, 136, 156, 194, 232, 274 };
-            int[] ec = { 7, 10, 15, 20, 26, 36, 40, 48, 60, 72 };
-            return total[version - 1] - ec[version - 1];
+            return total[version - 1];
         }
 
         private int GetEcCodewords(int version)
