@@ -260,7 +260,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
         /// The first matching type wins and returns, so text-entry controls are handled before the
         /// container rule at the end.
         /// </summary>
-        private static void ApplyBackColor(Control c, ThemeSettings s, bool force)
+        internal static void ApplyBackColor(Control c, ThemeSettings s, bool force)
         {
             if (c is TextBox) { c.BackColor = System.Drawing.Color.FromArgb(s.ControlBack); return; }
             if (c is RichTextBox) { c.BackColor = System.Drawing.Color.FromArgb(s.ControlBack); return; }
@@ -350,7 +350,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
         /// <summary>
         /// DataGridView 专属涂色。
         /// </summary>
-        private static void ApplyDataGridView(DataGridView dgv, ThemeSettings s)
+        internal static void ApplyDataGridView(DataGridView dgv, ThemeSettings s)
         {
             dgv.BackgroundColor = System.Drawing.Color.FromArgb(s.WindowBack);
             // While header visual styles are on, the column header cell style colors below are
@@ -373,7 +373,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
         /// Button 专属涂色。
         /// 仅在 force=true（强制应用）时调用，防止破坏普通按钮的原生外观。
         /// </summary>
-        private static void ApplyButton(Button btn, ThemeSettings s)
+        internal static void ApplyButton(Button btn, ThemeSettings s)
         {
             // Flat style is required for the FlatAppearance colors below to show.
             btn.FlatStyle = FlatStyle.Flat;
@@ -384,7 +384,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             btn.ForeColor = System.Drawing.Color.FromArgb(s.ButtonText);
         }
 
-        private static void ApplyPropertyGrid(PropertyGrid pg, ThemeSettings s)
+        internal static void ApplyPropertyGrid(PropertyGrid pg, ThemeSettings s)
         {
             pg.HelpBackColor = System.Drawing.Color.FromArgb(s.WindowBack);
             pg.HelpForeColor = System.Drawing.Color.FromArgb(s.TextNormal);
@@ -395,13 +395,13 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             pg.LineColor = System.Drawing.Color.FromArgb(s.BorderLine);
         }
 
-        private static void ApplyListView(ListView lv, ThemeSettings s)
+        internal static void ApplyListView(ListView lv, ThemeSettings s)
         {
             lv.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             lv.ForeColor = System.Drawing.Color.FromArgb(s.TextPrimary);
         }
 
-        private static void ApplyToolStrip(ToolStrip ts, ThemeSettings s)
+        internal static void ApplyToolStrip(ToolStrip ts, ThemeSettings s)
         {
             ts.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             ts.ForeColor = System.Drawing.Color.FromArgb(s.TextNormal);
@@ -412,7 +412,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             }
         }
 
-        private static void ApplyMonthCalendar(MonthCalendar mc, ThemeSettings s)
+        internal static void ApplyMonthCalendar(MonthCalendar mc, ThemeSettings s)
         {
             // The calendar title reuses the button palette: brand background with button text.
             System.Drawing.Color buttonFore = System.Drawing.Color.FromArgb(s.ButtonText);
@@ -422,7 +422,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             mc.TrailingForeColor = System.Drawing.Color.FromArgb(s.TextWeak);
         }
 
-        private static void ApplyContextMenuStrip(ContextMenuStrip cms, ThemeSettings s)
+        internal static void ApplyContextMenuStrip(ContextMenuStrip cms, ThemeSettings s)
         {
             cms.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             cms.ForeColor = System.Drawing.Color.FromArgb(s.TextPrimary);
@@ -433,26 +433,26 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             }
         }
 
-        private static void ApplyCheckedListBox(CheckedListBox clb, ThemeSettings s)
+        internal static void ApplyCheckedListBox(CheckedListBox clb, ThemeSettings s)
         {
             clb.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             clb.ForeColor = System.Drawing.Color.FromArgb(s.TextPrimary);
         }
 
-        private static void ApplyDomainUpDown(DomainUpDown dud, ThemeSettings s)
+        internal static void ApplyDomainUpDown(DomainUpDown dud, ThemeSettings s)
         {
             dud.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             dud.ForeColor = System.Drawing.Color.FromArgb(s.TextPrimary);
         }
 
-        private static void ApplyTabPage(TabPage tpg, ThemeSettings s)
+        internal static void ApplyTabPage(TabPage tpg, ThemeSettings s)
         {
             // Tab pages take SelectedBack, not ControlBack like the other containers.
             tpg.BackColor = System.Drawing.Color.FromArgb(s.SelectedBack);
             tpg.ForeColor = System.Drawing.Color.FromArgb(s.TextPrimary);
         }
 
-        private static void ApplyProgressBar(ProgressBar pb, ThemeSettings s)
+        internal static void ApplyProgressBar(ProgressBar pb, ThemeSettings s)
         {
             pb.BackColor = System.Drawing.Color.FromArgb(s.ControlBack);
             // The bar color is sent as a COLORREF. ToWin32 packs 0x00BBGGRR and drops alpha, so
