@@ -132,19 +132,23 @@ namespace NorveDex.Ui.Tests
         public void WindowChannelOpensARegisteredFormOnce()
         {
             ThemeBootstrap.Install();
+            var owner = new Form();
+            owner.Show();
             try
             {
                 UiWindowChannel.Register("ndx-test-window", () => new Form { Text = "ndx-test-window" });
-                UiWindowChannel.Show("ndx-test-window", IntPtr.Zero);
-                UiWindowChannel.Show("ndx-test-window", IntPtr.Zero);
+                UiWindowChannel.Show("ndx-test-window", owner.Handle);
+                UiWindowChannel.Show("ndx-test-window", owner.Handle);
                 TestUi.Pump();
 
                 var open = Application.OpenForms.Cast<Form>().Where(f => f.Text == "ndx-test-window").ToList();
                 Assert.Single(open);
+                Assert.Same(owner, open[0].Owner);
                 open[0].Close();
             }
             finally
             {
+                owner.Close();
                 ThemeBootstrap.Uninstall();
             }
         }

@@ -57,6 +57,7 @@ namespace NorveDex.Ui.Tests
                 Assert.Equal(new[] { "[命令中心] merge → 完成 merge" }, log);
                 f.Close();
             }
+            Directory.Delete(dir, true);
         }
 
         [Fact]
