@@ -384,7 +384,7 @@ namespace NorveDex.Platform.Management.Services
                 {
                     // Logging is wrapped separately so a logging failure cannot turn a completed
                     // rebuild into false.
-                    _host?.Log(LogLevel.Info, "[Management] Ribbon 编排已重建：" + pluginId
+                    _host?.Log(LogLevel.Information, "[Management] Ribbon 编排已重建：" + pluginId
                         + "，groups=" + rebuilt.Length + "，即时刷新="
                         + (refreshed ? "是" : "否（需重启宿主生效）"));
                 }

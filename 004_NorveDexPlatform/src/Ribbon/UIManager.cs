@@ -187,14 +187,15 @@ namespace NorveDex.Platform.Ribbon
         }
 
         /// <summary>
-        /// Uses the first embedded resource whose name ends in CustomUI14.xml. Returns an empty
-        /// string if none is found or reading fails.
+        /// Uses the first embedded resource whose name ends in CustomUI14.xml, looking in this
+        /// assembly first and then in the other loaded ones (the add-in embeds it). Returns an
+        /// empty string if none is found or reading fails.
         /// </summary>
         private string GetHostXml()
         {
             try
             {
-                var assembly = typeof(UIManager).Assembly;
+                foreach (var assembly in new[] { typeof(UIManager).Assembly }.Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)))
                 foreach (var r in assembly.GetManifestResourceNames())
                 {
                     if (r.EndsWith("CustomUI14.xml", StringComparison.OrdinalIgnoreCase))
@@ -435,13 +436,6 @@ namespace NorveDex.Platform.Ribbon
                     if (string.IsNullOrEmpty(tabLabel))
                         tabLabel = pluginId;
 
-                    // The tabLabel attribute only feeds the tab's label and is removed before the
-                    // group is copied into the tab. This removes it from the caller's element
-                    // itself. BuildRibbon saves the cache after merging, so the cached copy of
-                    // this group no longer carries it.
-                    var groupAttr = group.Attribute("tabLabel");
-                    if (groupAttr != null) groupAttr.Remove();
-
                     pluginTab = new XElement(ns + "tab",
                         new XAttribute("id", "PluginTab_" + SanitizeId(pluginId)),
                         new XAttribute("label", tabLabel),
@@ -450,6 +444,12 @@ namespace NorveDex.Platform.Ribbon
                         new XAttribute("tag", pluginId));
                     tabsContainer.Add(pluginTab);
                 }
+                // The tabLabel attribute only feeds the tab's label and is not customUI, so it is
+                // removed from every group before the copy. This removes it from the caller's
+                // element itself. BuildRibbon saves the cache after merging, so the cached copies
+                // no longer carry it.
+                var groupAttr = group.Attribute("tabLabel");
+                if (groupAttr != null) groupAttr.Remove();
                 pluginTab.Add(new XElement(group));
             }
             return hostDoc.ToString();
@@ -463,6 +463,7 @@ namespace NorveDex.Platform.Ribbon
         private static XElement StaticizeGroupElement(XElement group)
         {
             var el = new XElement(group);
+            el.Attribute("tabLabel")?.Remove();
             el.Attribute("getLabel")?.Remove();
             el.Attribute("getVisible")?.Remove();
             if (el.Attribute("label") == null)

@@ -8,8 +8,9 @@ using System.Security.Principal;
 namespace NorveDex.Platform.State
 {
     /// <summary>
-    /// Copies whitelisted top-level files into backup/&lt;timestamp&gt; under the data root. All
-    /// scans are top-level only, so earlier backups never end up in later backups or exports.
+    /// Copies the whitelisted data files (DataPackPathUtil.GetDataFiles) into
+    /// backup/&lt;timestamp&gt; under the data root. Earlier backups never end up in later backups
+    /// or exports.
     /// </summary>
     internal sealed class DataPackBackup
     {
@@ -36,7 +37,7 @@ namespace NorveDex.Platform.State
                 return null;
             }
 
-            string[] files = Directory.GetFiles(_dataRoot, "*", SearchOption.TopDirectoryOnly);
+            string[] files = DataPackPathUtil.GetDataFiles(_dataRoot);
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
             var whiteFiles = new List<string>();
             for (int i = 0; i < files.Length; i++)
@@ -65,7 +66,8 @@ namespace NorveDex.Platform.State
                 CopySharedRead(whiteFiles[i], dest);
             }
 
-            ApplyRestrictedAcl(backupDir);
+            try { ApplyRestrictedAcl(backupDir); }
+            catch (PlatformNotSupportedException) { } // Mono has no ACLs; the backup itself stays.
             return backupDir;
         }
 
@@ -90,7 +92,8 @@ namespace NorveDex.Platform.State
             Directory.CreateDirectory(_dataRoot);
             for (int i = 0; i < backupFiles.Length; i++)
             {
-                string dest = Path.Combine(_dataRoot, Path.GetFileName(backupFiles[i]));
+                string dest = DataPackPathUtil.ResolveDataFilePath(_dataRoot, Path.GetFileName(backupFiles[i]));
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 File.Copy(backupFiles[i], dest, true);
             }
         }

@@ -126,7 +126,7 @@ namespace NorveDex.Platform.State
         private List<string> CollectWhitelist(string databaseName)
         {
             var result = new List<string>();
-            string[] files = Directory.GetFiles(_dataRoot, "*", SearchOption.TopDirectoryOnly);
+            string[] files = DataPackPathUtil.GetDataFiles(_dataRoot);
             // Sorting fixes the entry order, and with it the overall hash, regardless of the order
             // the file system lists files in.
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);

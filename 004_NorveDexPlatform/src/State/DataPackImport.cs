@@ -67,6 +67,7 @@ namespace NorveDex.Platform.State
                 for (int i = 0; i < restoreItems.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
+                    Directory.CreateDirectory(Path.GetDirectoryName(restoreItems[i].TargetPath));
                     WriteAtomic(restoreItems[i].TargetPath, restoreItems[i].Bytes);
                     written.Add(restoreItems[i].TargetPath);
                 }
@@ -157,7 +158,7 @@ namespace NorveDex.Platform.State
             // exactly equal, so both older and newer packs are rejected, with ArgumentException.
             foreach (KeyValuePair<string, int> pkg in manifest.Manifest.SchemaVersions)
             {
-                string localPath = Path.Combine(_dataRoot, pkg.Key + ".db");
+                string localPath = DataPackPathUtil.ResolveDataFilePath(_dataRoot, pkg.Key + ".db");
                 if (!File.Exists(localPath))
                 {
                     continue;
@@ -261,7 +262,7 @@ namespace NorveDex.Platform.State
                 DataPackZip.ZipEntryRaw entry = FindEntry(entries, entryName);
                 items.Add(new RestoreItem
                 {
-                    TargetPath = Path.Combine(_dataRoot, fileName),
+                    TargetPath = DataPackPathUtil.ResolveDataFilePath(_dataRoot, fileName),
                     Bytes = entry.Bytes
                 });
             }
@@ -396,7 +397,7 @@ namespace NorveDex.Platform.State
                     continue;
                 }
 
-                string path = Path.Combine(_dataRoot, fileName);
+                string path = DataPackPathUtil.ResolveDataFilePath(_dataRoot, fileName);
                 if (File.Exists(path))
                 {
                     return path;

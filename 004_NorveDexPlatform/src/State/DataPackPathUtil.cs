@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
@@ -40,6 +41,37 @@ namespace NorveDex.Platform.State
             }
 
             return !ContainsSensitiveToken(fileName);
+        }
+
+        /// <summary>
+        /// The files a pack covers, where the program keeps them: each plugin database at
+        /// {dataRoot}\{pluginId}\{pluginId}.db (PluginContext.DataDir) and ui-theme.json beside
+        /// the data root (ThemeSettingsManager). Only existing files are listed.
+        /// </summary>
+        internal static string[] GetDataFiles(string dataRoot)
+        {
+            var files = new List<string>();
+            foreach (string dir in Directory.GetDirectories(dataRoot))
+            {
+                files.Add(ResolveDataFilePath(dataRoot, Path.GetFileName(dir) + DbExtension));
+            }
+
+            files.Add(ResolveDataFilePath(dataRoot, ThemeFileName));
+            return files.FindAll(File.Exists).ToArray();
+        }
+
+        /// <summary>
+        /// Maps a pack file name ("files/" stripped) to its path on disk, see GetDataFiles.
+        /// </summary>
+        internal static string ResolveDataFilePath(string dataRoot, string fileName)
+        {
+            if (string.Equals(fileName, ThemeFileName, StringComparison.OrdinalIgnoreCase))
+            {
+                string appDir = Path.GetDirectoryName(dataRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                return Path.Combine(appDir ?? string.Empty, ThemeFileName);
+            }
+
+            return Path.Combine(dataRoot, Path.GetFileNameWithoutExtension(fileName), fileName);
         }
 
         private static bool ContainsSensitiveToken(string fileName)

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using NorveDex.Platform.Contracts.Data;
 using NorveDex.Platform.Database;
-using NorveDex.Platform.Paths;
 using Serilog;
 
 namespace NorveDex.Platform.State
@@ -106,9 +105,8 @@ namespace NorveDex.Platform.State
         {
             var list = new List<string>();
 
-            // Only the top level of dataRoot is scanned; files in subfolders never reach the
-            // preview.
-            var allFiles = Directory.GetFiles(dataRoot, "*", SearchOption.TopDirectoryOnly);
+            // The same files an export takes: plugin databases in their folders and the theme file.
+            var allFiles = DataPackPathUtil.GetDataFiles(dataRoot);
             // Sorting fixes the output order, since Directory.GetFiles does not guarantee one.
             Array.Sort(allFiles, StringComparer.OrdinalIgnoreCase);
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Serilog;
 using NorveDex.Platform.Contracts;
+using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.Platform.Theme
 {
