@@ -72,5 +72,17 @@ namespace NorveDex.Platform.Tests
             Assert.Equal("{\"name\":\"light\"}", File.ReadAllText(Path.Combine(app, "ui-theme.json")));
             Assert.False(Directory.Exists(Path.Combine(dataRoot, "backup")));
         }
+
+        [Fact]
+        public void PackWithAnotherSchemaVersionThanTheLocalDatabaseIsRejected()
+        {
+            string app = NewAppDir(out string dataRoot, out string db);
+            var packager = new DataPackager(dataRoot, "1.0.0");
+            string zip = packager.Export(null, Path.Combine(app, "out"));
+            Sql(db, "INSERT INTO SchemaVersions VALUES (3); UPDATE Note SET Text = 'local'");
+
+            Assert.Throws<ArgumentException>(() => packager.Import(zip));
+            Assert.Equal("local", Sql(db, "SELECT Text FROM Note"));
+        }
     }
 }

@@ -53,6 +53,7 @@ namespace NorveDex.Platform.Tests
                 new PluginRibbonRegistry.PluginRibbonGroup { GroupLabel = "导出", TabLabel = "演示", Buttons = new[] { Button("exp", "导出") } }
             });
             PluginRibbonRegistry.Register("public-func", "公共函数", new[] { Button("fx", "函数") });
+            PluginRibbonRegistry.Register("rx.gone", "未安装", new[] { Button("gone", "无") });
             try
             {
                 foreach (string xml in new[] { new UIManager().BuildRibbon(plugins), new UIManager(null, "excel").BuildExcelRibbon(plugins) })
@@ -64,6 +65,7 @@ namespace NorveDex.Platform.Tests
                     Assert.Equal(new[] { "导入", "导出" }, pluginTab.Elements().Select(g => (string)g.Attribute("label")));
                     Assert.Contains(tabs.Single(t => (string)t.Attribute("id") == "NorveDexTab").Elements(), g => (string)g.Attribute("tag") == "public-func");
                     Assert.DoesNotContain(doc.Descendants(), e => e.Attribute("tabLabel") != null);
+                    Assert.DoesNotContain(doc.Descendants(), e => (string)e.Attribute("tag") == "rx.gone");
 
                     string cleaned = RibbonCleaner.ReplaceCustomImagesWithMso(RibbonCleaner.StaticizePluginTabs(xml));
                     Assert.StartsWith("<?xml", cleaned);
@@ -77,6 +79,7 @@ namespace NorveDex.Platform.Tests
             {
                 PluginRibbonRegistry.Unregister("rx.demo");
                 PluginRibbonRegistry.Unregister("public-func");
+                PluginRibbonRegistry.Unregister("rx.gone");
             }
         }
 
