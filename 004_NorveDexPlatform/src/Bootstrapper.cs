@@ -4,25 +4,6 @@ using System.Collections.Generic;
 namespace NorveDex.Platform
 {
     /// <summary>
-    /// 启动阶段。仅作为日志/诊断用的标签，方便排查"卡在哪一步"。
-    /// </summary>
-    public enum BootstrapperStage
-    {
-        /// <summary>
-        /// Stages are labels only; Run executes steps in the order given and never sorts by stage.
-        /// </summary>
-        Init,
-        PluginManager,
-        PathEnv,
-        Diagnostics,
-        ServiceCheck,
-        LoadExisting,
-        Watchers,
-        Sdk,
-        Complete,
-    }
-
-    /// <summary>
     /// 单个启动步骤：名称 + 阶段标签 + 真正要做的事。
     /// </summary>
     public sealed class BootstrapperStep

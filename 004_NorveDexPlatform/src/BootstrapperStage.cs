@@ -1,18 +1,17 @@
 namespace NorveDex.Platform
 {
     /// <summary>
-    /// 引导阶段枚举。
+    /// 引导阶段枚举。仅作为日志/诊断用的标签，方便排查"卡在哪一步"。
     /// </summary>
     public enum BootstrapperStage
     {
         /// <summary>
-        /// Underlying values run from Detect = 0 to Theme = 5, in declaration order.
+        /// Stages are labels only; Run executes steps in the order given and never sorts by stage.
         /// </summary>
-        Detect,
-        Verify,
-        Scan,
+        Prepare,
+        Initialize,
         Load,
-        Ribbon,
-        Theme
+        Ready,
+        Complete
     }
 }
