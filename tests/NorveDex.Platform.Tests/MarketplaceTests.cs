@@ -87,7 +87,7 @@ namespace NorveDex.Platform.Tests
         public async Task Catalogue_TellsFreeFromPaid()
         {
             var resp = await new MarketplaceManager(_server.Url).GetAvailablePluginsAsync(1, 50);
-            Assert.True(resp.Plugins.Single(p => p.PluginId == "NorveDex.Sample").IsFree);
+            Assert.True(resp.Plugins.Single(p => p.PluginId == "sample").IsFree);
             var paid = resp.Plugins.Single(p => p.PluginId == "NorveDex.Report");
             Assert.False(paid.IsFree);
             Assert.Equal("2.1.0", paid.Version);
@@ -112,17 +112,17 @@ namespace NorveDex.Platform.Tests
         [Fact]
         public void ButtonDllUpdate_DownloadsTheChangedDll_AndRefusesItAtTheSignatureCheck()
         {
-            string served = Path.Combine(_temp, "server-plugins", "NorveDex.Sample");
+            string served = Path.Combine(_temp, "server-plugins", "sample");
             Directory.CreateDirectory(Path.Combine(served, "bin"));
             File.WriteAllText(Path.Combine(served, "bin", "Tool.dll"), "new build");
             File.WriteAllText(Path.Combine(served, "plugin.auth.Tool.dll"), "{\"v\":2,\"fileName\":\"Tool.dll\",\"alg\":\"ES256\",\"sig\":\"AAAA\"}");
-            string local = Path.Combine(_temp, "Plugins", "NorveDex.Sample", "bin", "Tool.dll");
+            string local = Path.Combine(_temp, "Plugins", "sample", "bin", "Tool.dll");
             Directory.CreateDirectory(Path.GetDirectoryName(local));
             File.WriteAllText(local, "old build");
 
             Assert.Equal(0, ButtonDllUpdater.CheckAll(_server.Url, Path.Combine(_temp, "Plugins"), null));
             Assert.Equal("old build", File.ReadAllText(local));
-            string audit = File.ReadAllText(Path.Combine(_temp, "Plugins", "NorveDex.Sample", "config", "audit", "dll-updates.json"));
+            string audit = File.ReadAllText(Path.Combine(_temp, "Plugins", "sample", "config", "audit", "dll-updates.json"));
             Assert.Contains("验签失败", audit);
         }
     }
