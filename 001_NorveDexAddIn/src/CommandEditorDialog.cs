@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using NorveDex.HostAbstraction.Commands;
 using NorveDex.Platform.Theme;
+using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.AddIn
 {

@@ -4,6 +4,7 @@ namespace NorveDex.AddIn
     using System.IO.Compression;
     using System.Text;
     using NorveDex.Platform.Contracts.Data;
+    using NorveDex.Platform.State;
 
     /// <summary>
     /// 数据导入前置门禁的只读预检：仅打开 zip 中的 manifest.json 读取清单 + 文件清单，
@@ -83,7 +84,7 @@ namespace NorveDex.AddIn
 
             try
             {
-                DataPackJsonScan.ForEachTopLevelPair(json, (key, raw) =>
+                DataPackJson.ForEachTopLevelPair(json, (key, raw) =>
                 {
                     if (key == "manifest")
                     {
@@ -127,8 +128,8 @@ namespace NorveDex.AddIn
 
                 // The checksum must be a 64-character hex string to be accepted. Here it is only
                 // shown to the user and is never compared against the archive contents.
-                string overall = DataPackJsonScan.TryReadStringValue(overallRaw);
-                if (overall == null || !DataPackJsonScan.IsHex64(overall))
+                string overall = DataPackManifestParse.ReadStringContent(overallRaw);
+                if (overall == null || !DataPackJson.IsHex64(overall))
                 {
                     result.Error = "manifest.json overallSha256 缺失或非法（须 64 位 hex）。";
                     return;
@@ -151,7 +152,7 @@ namespace NorveDex.AddIn
 
         private static void ParseManifestObject(string raw, Platform.Contracts.Data.DataPackManifest manifest)
         {
-            DataPackJsonScan.ForEachTopLevelPair(raw, (key, valueRaw) =>
+            DataPackJson.ForEachTopLevelPair(raw, (key, valueRaw) =>
             {
                 if (key == "formatVersion")
                 {
@@ -167,7 +168,7 @@ namespace NorveDex.AddIn
                 }
                 else if (key == "exportedAtUtc")
                 {
-                    string s = DataPackJsonScan.TryReadStringValue(valueRaw);
+                    string s = DataPackManifestParse.ReadStringContent(valueRaw);
                     System.DateTime dt;
                     if (s == null || !System.DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out dt))
                     {
@@ -178,15 +179,15 @@ namespace NorveDex.AddIn
                 }
                 else if (key == "addinVersion")
                 {
-                    manifest.AddinVersion = DataPackJsonScan.TryReadStringValue(valueRaw);
+                    manifest.AddinVersion = DataPackManifestParse.ReadStringContent(valueRaw);
                 }
                 else if (key == "plugins")
                 {
-                    DataPackJsonScan.ParseStringArray(valueRaw, manifest.Plugins);
+                    DataPackJson.ParseStringArrayRaw(valueRaw, manifest.Plugins);
                 }
                 else if (key == "schemaVersions")
                 {
-                    DataPackJsonScan.ForEachTopLevelPair(valueRaw, (pluginId, versionRaw) =>
+                    DataPackJson.ForEachTopLevelPair(valueRaw, (pluginId, versionRaw) =>
                     {
                         int ver;
                         // Unlike formatVersion, zero and negative schema versions are accepted.
@@ -202,7 +203,7 @@ namespace NorveDex.AddIn
                 }
                 else if (key == "files")
                 {
-                    DataPackJsonScan.ParseStringArray(valueRaw, manifest.Files);
+                    DataPackJson.ParseStringArrayRaw(valueRaw, manifest.Files);
                 }
             });
         }
@@ -217,9 +218,9 @@ namespace NorveDex.AddIn
                 return map;
             }
 
-            DataPackJsonScan.ForEachTopLevelPair(raw, (key, valueRaw) =>
+            DataPackJson.ForEachTopLevelPair(raw, (key, valueRaw) =>
             {
-                string v = DataPackJsonScan.TryReadStringValue(valueRaw);
+                string v = DataPackManifestParse.ReadStringContent(valueRaw);
                 if (v == null)
                 {
                     throw new System.FormatException("映射值非法。");

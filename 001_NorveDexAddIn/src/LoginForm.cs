@@ -38,7 +38,7 @@ namespace NorveDex.AddIn
             InitializeComponent();
             // At design time the theme is not applied. Only the other constructor wires events.
             if (DesignHostGuard.IsDesignTime) return;
-            Platform.Theme.GlobalTheme.ApplyTo(this, false);
+            Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, false);
         }
 
         private readonly bool _loggedInMode;
@@ -50,7 +50,7 @@ namespace NorveDex.AddIn
             _loggedInMode = loggedInMode;
 
             InitializeComponent();
-            Platform.Theme.GlobalTheme.ApplyTo(this, false);
+            Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, false);
 
             // Closing always clears Token and stops polling, so a cancelled dialog never carries a
             // token.
@@ -127,7 +127,7 @@ namespace NorveDex.AddIn
                 Log.Information("[LoginForm] 用户点击登出，开始清除登录态");
                 // LoggedOut and OK are set only if Logout returns without throwing. On an error
                 // the dialog stays open and shows the message.
-                addIn.Logout(clearRibbon: true);
+                addIn.Logout(notifyWebPage: true);
                 LoggedOut = true;
                 DialogResult = DialogResult.OK;
             }

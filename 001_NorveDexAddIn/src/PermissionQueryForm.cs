@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using NorveDex.Platform.Licensing;
 using NorveDex.Platform.Theme;
+using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.AddIn
 {
@@ -88,7 +89,7 @@ namespace NorveDex.AddIn
                 // The header gradient and footer line are painted from private colour fields, so
                 // they are set here separately from the control-wide theme.
                 ApplyHeaderTheme(st);
-                NorveDex.Platform.Theme.GlobalTheme.ApplyTo(this, st, false);
+                NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, st, false);
             }
 
             KeyDown += delegate(object s, KeyEventArgs e)
@@ -107,8 +108,8 @@ namespace NorveDex.AddIn
         public void ApplyHeaderTheme(NorveDex.Platform.Contracts.ThemeSettings s)
         {
             if (s == null) return;
-            _headerFrom = Color.FromArgb(s.HeaderFrom);
-            _headerTo = Color.FromArgb(s.HeaderTo);
+            _header.FromColor = Color.FromArgb(s.HeaderFrom);
+            _header.ToColor = Color.FromArgb(s.HeaderTo);
             _footerLineColor = Color.FromArgb(s.BorderLine);
             // Repaint so the new colours appear without waiting for another invalidation.
             if (_header != null) _header.Invalidate();
@@ -179,7 +180,7 @@ namespace NorveDex.AddIn
         private Panel BuildOverviewCard()
         {
             const int h = 92;
-            RoundCard card = new RoundCard { Height = h, BackColor = Color.Transparent };
+            CardPanel card = new CardPanel { Height = h, BackColor = Color.Transparent };
 
             // Every item with Loaded set counts here, including one that is also Disabled, even
             // though its card shows 已本地停用.
@@ -231,7 +232,7 @@ namespace NorveDex.AddIn
             const int h = 68;
             Color lvlColor = UiTheme.LevelColor(item.Level);
 
-            RoundCard card = new RoundCard { Width = Math.Max(200, cardWidth), Height = h, AccentColor = lvlColor, BackColor = Color.Transparent };
+            CardPanel card = new CardPanel { Width = Math.Max(200, cardWidth), Height = h, AccentColor = lvlColor, BackColor = Color.Transparent };
 
             // 插件名 + ID
             Label nameLb = new Label
@@ -352,7 +353,7 @@ namespace NorveDex.AddIn
 
         private static Panel BuildEmptyCard()
         {
-            RoundCard card = new RoundCard { Height = 96, AccentColor = Color.FromArgb(0xCB, 0xD5, 0xE1) };
+            CardPanel card = new CardPanel { Height = 96, AccentColor = Color.FromArgb(0xCB, 0xD5, 0xE1) };
             Label l1 = new Label
             {
                 Text      = "暂无已购插件",
@@ -389,11 +390,11 @@ namespace NorveDex.AddIn
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this._header = new Panel();
+            this._header = new GradientHeader();
             this._content = new Panel();
             this._footer = new Panel();
             this._hint = new Label();
-            this._btnClose = new FlatButton();
+            this._btnClose = new AccentButton();
 
             this.SuspendLayout();
 
@@ -404,9 +405,9 @@ namespace NorveDex.AddIn
             this._header.Name = "_header";
             this._header.Size = new Size(600, 96);
             this._header.TabIndex = 0;
+            this._header.Title = "权限查询";
+            this._header.Subtitle = "深爱办公插件 · 授权总览";
             this._header.Paint += new PaintEventHandler(this.Header_Paint);
-            this._header.MouseDown += new MouseEventHandler(this.Header_MouseDown);
-            this._header.MouseMove += new MouseEventHandler(this.Header_MouseMove);
 
             // _content
             this._content.AutoScroll = true;
@@ -463,7 +464,7 @@ namespace NorveDex.AddIn
         }
 
         private Label _hint;
-        private FlatButton _btnClose;
+        private AccentButton _btnClose;
 
         private static Color StateColor(string stateText)
         {
@@ -489,30 +490,10 @@ namespace NorveDex.AddIn
         // ------------------------------------------------------------
         private void Header_Paint(object sender, PaintEventArgs e)
         {
+            // Gradient, title, subtitle and ✕ are painted by GradientHeader; only the capsule is
+            // added here.
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (LinearGradientBrush lg = new LinearGradientBrush(
-                new Rectangle(0, 0, _header.Width, _header.Height), _headerFrom, _headerTo, 15f))
-            {
-                g.FillRectangle(lg, 0, 0, _header.Width, _header.Height);
-            }
-            // Alpha 38 keeps the decorative circles faint over the gradient. Both circles extend
-            // past the header and are cut off by its bounds.
-            using (var dec = new SolidBrush(Color.FromArgb(38, 255, 255, 255)))
-            {
-                g.FillEllipse(dec, _header.Width - 150, -80, 240, 240);
-                g.FillEllipse(dec, _header.Width - 60, 30, 140, 140);
-            }
-            using (Pen pen = new Pen(Color.FromArgb(60, 255, 255, 255), 1))
-                g.DrawLine(pen, 0, _header.Height - 1, _header.Width, _header.Height - 1);
-
-            using (Font titleFont = new Font("微软雅黑", 17f, FontStyle.Bold))
-            using (var tb = new SolidBrush(Color.White))
-                g.DrawString("权限查询", titleFont, tb, 26, 20);
-            using (Font subFont = new Font("微软雅黑", 9f))
-            using (var sb = new SolidBrush(Color.FromArgb(210, 255, 255, 255)))
-                g.DrawString("深爱办公插件 · 授权总览", subFont, sb, 28, 56);
-
             // 登录态胶囊
             string loginText = _data.LoggedIn ? "已登录 · " + _data.Username : "未登录";
             using (Font f = new Font("微软雅黑", 8.5f))
@@ -532,105 +513,13 @@ namespace NorveDex.AddIn
                 using (var tBrush = new SolidBrush(Color.White))
                     g.DrawString(loginText, f, tBrush, capR.X + 13, capR.Y + 5);
             }
-
-            // 关闭 ×
-            Rectangle closeR = new Rectangle(_header.Width - 40, 20, 28, 28);
-            using (Font cf = new Font("微软雅黑", 11f, FontStyle.Bold))
-            using (var cb = new SolidBrush(Color.FromArgb(210, 255, 255, 255)))
-            {
-                StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString("✕", cf, cb, closeR, sf);
-            }
         }
 
-        private void Header_MouseDown(object sender, MouseEventArgs e)
-        {
-            if (e.Button != MouseButtons.Left) return;
-            // The right 44 px of the top 52 px cover the ✕ drawn in Header_Paint at x from
-            // Width-40 to Width-12 and y from 20 to 48. A press there closes the dialog instead of
-            // starting a drag.
-            if (e.X >= _header.Width - 44 && e.Y <= 52) { Close(); return; }
-            _dragging = true;
-            _dragOffset = new Point(e.X, e.Y);
-        }
-        private void Header_MouseMove(object sender, MouseEventArgs e)
-        {
-            // Dragging stops as soon as a move arrives without the left button held, which covers
-            // a release that happened outside the header.
-            if (e.Button != MouseButtons.Left) _dragging = false;
-            if (!_dragging) return;
-            // e is relative to _header, which is docked at the top at (0,0), so header coordinates
-            // equal form client coordinates. With no border, the client origin is the window
-            // origin, so subtracting the press offset keeps the grabbed point under the cursor.
-            Point p = PointToScreen(new Point(e.X, e.Y));
-            Location = new Point(p.X - _dragOffset.X, p.Y - _dragOffset.Y);
-        }
-
-        private Panel _header;
+        private GradientHeader _header;
         private Panel _content;
         private Panel _footer;
-        private bool _dragging;
-        private Point _dragOffset;
-        private Color _headerFrom = UiTheme.BrandFrom;
-        private Color _headerTo = UiTheme.BrandTo;
         private Color _footerLineColor = UiTheme.LineColor;
         private System.ComponentModel.IContainer components;
-
-        // ============================================================
-        // 内部控件：圆角白卡片（淡边 + 左侧色条）
-        // ============================================================
-        internal class RoundCard : Panel
-        {
-            public Color AccentColor = Color.FromArgb(0xCB, 0xD5, 0xE1);
-
-            internal Color FillColor = Color.White;
-            internal Color BorderColor = UiTheme.LineColor;
-
-            public RoundCard()
-            {
-                // User painting with a transparent back colour and double buffering lets the
-                // rounded card show the content background at its corners without flicker.
-                SetStyle(ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor |
-                         ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-                BackColor = Color.Transparent;
-            }
-
-            public void ApplyTheme(NorveDex.Platform.Contracts.ThemeSettings s)
-            {
-                if (s == null) return;
-                FillColor = Color.FromArgb(s.CardBack);
-                BorderColor = Color.FromArgb(s.CardBorder);
-                Invalidate();
-            }
-
-            protected override void OnPaint(PaintEventArgs e)
-            {
-                Graphics g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-
-                // 白卡底 + 淡边
-                using (GraphicsPath path = UiTheme.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 9))
-                {
-                    using (SolidBrush fill = new SolidBrush(FillColor))
-                        g.FillPath(fill, path);
-                    using (Pen border = new Pen(BorderColor, 1))
-                        g.DrawPath(border, path);
-                }
-
-                // 左侧色条（与圆角裁切）
-                using (GraphicsPath bar = UiTheme.RoundedPath(new Rectangle(0, 0, 14, Height - 1), 9))
-                {
-                    // The clip is saved and restored so the rounded bar clip does not cut off
-                    // base.OnPaint or child painting.
-                    Region old = g.Clip;
-                    g.SetClip(bar);
-                    using (SolidBrush bb = new SolidBrush(AccentColor))
-                        g.FillRectangle(bb, 0, 0, 5, Height);
-                    g.Clip = old;
-                }
-                base.OnPaint(e);
-            }
-        }
 
         // ============================================================
         // 内部控件：等级徽标（胶囊）
@@ -706,70 +595,6 @@ namespace NorveDex.AddIn
                     StringFormat sf = new StringFormat { LineAlignment = StringAlignment.Center };
                     // The text starts 14 px in, leaving 6 px after the 8 px dot.
                     g.DrawString(Text, f, tb, new RectangleF(14, 0, Width - 14, Height), sf);
-                }
-            }
-        }
-
-        // ============================================================
-        // 扁平按钮（渐变填充）
-        // ============================================================
-        public class FlatButton : Control
-        {
-            private bool _hover;
-            internal Color FromColor = UiTheme.BrandFrom;
-            internal Color ToColor = UiTheme.BrandTo;
-            internal Color SolidFore = Color.White;
-            internal Color HoverFrom = Color.FromArgb(0x3F, 0x7A, 0xFF);
-            internal Color HoverTo = Color.FromArgb(0x6E, 0xA2, 0xFF);
-
-            public FlatButton()
-            {
-                SetStyle(ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor |
-                         ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-                this.BackColor = Color.Transparent;
-                this.Cursor = Cursors.Hand;
-            }
-
-            public void ApplyTheme(NorveDex.Platform.Contracts.ThemeSettings s)
-            {
-                if (s == null) return;
-                FromColor = Color.FromArgb(s.BrandPrimary);
-                ToColor = Color.FromArgb(s.BrandSecondary);
-                SolidFore = Color.FromArgb(s.ButtonText);
-                HoverFrom = Color.FromArgb(s.ButtonHoverBack);
-                // Both hover ends use the same colour, so the hover fill becomes a flat colour
-                // rather than a gradient.
-                HoverTo = Color.FromArgb(s.ButtonHoverBack);
-                Invalidate();
-            }
-
-            protected override void OnMouseEnter(EventArgs e)
-            {
-                _hover = true;
-                Invalidate();
-                base.OnMouseEnter(e);
-            }
-            protected override void OnMouseLeave(EventArgs e)
-            {
-                _hover = false;
-                Invalidate();
-                base.OnMouseLeave(e);
-            }
-
-            protected override void OnPaint(PaintEventArgs e)
-            {
-                Graphics g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                Color from = _hover ? HoverFrom : FromColor;
-                Color to = _hover ? HoverTo : ToColor;
-                using (GraphicsPath path = UiTheme.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 8))
-                using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, 0, Width, Height), from, to, 0f))
-                    g.FillPath(lg, path);
-                using (Font f = new Font("微软雅黑", 9.5f, FontStyle.Bold))
-                using (SolidBrush tb = new SolidBrush(SolidFore))
-                {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    g.DrawString(Text, f, tb, new RectangleF(0, 0, Width, Height), sf);
                 }
             }
         }

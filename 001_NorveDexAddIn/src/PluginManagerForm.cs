@@ -61,7 +61,7 @@ namespace NorveDex.AddIn
             BuildToolbar();
             WireEvents();
             // 应用全局主题
-            NorveDex.Platform.Theme.GlobalTheme.ApplyTo(this, false);
+            NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, false);
 
             try
             {
@@ -432,7 +432,7 @@ namespace NorveDex.AddIn
                 var ts = NorveDex.Platform.Theme.ThemeSettingsManager.Current;
                 if (ts != null && !ts.IsDefault())
                 {
-                    NorveDex.Platform.Theme.GlobalTheme.ApplyTo(dlg, ts, false);
+                    NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(dlg, ts, false);
                 }
             }
             catch (Exception themeEx)
@@ -977,7 +977,7 @@ namespace NorveDex.AddIn
                 var ts = NorveDex.Platform.Theme.ThemeSettingsManager.Current;
                 if (ts != null && !ts.IsDefault())
                 {
-                    NorveDex.Platform.Theme.GlobalTheme.ApplyTo(_panelToolbar, ts, false);
+                    NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(_panelToolbar, ts, false);
                 }
             }
             catch (Exception themeEx)

@@ -67,7 +67,7 @@ namespace NorveDex.AddIn
             {
                 var s = NorveDex.Platform.Theme.ThemeSettingsManager.Current;
                 if (s != null && !s.IsDefault())
-                    NorveDex.Platform.Theme.GlobalTheme.ApplyTo(this, s, exportPalette: false);
+                    NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, s, force: false);
             }
             catch { }
         }

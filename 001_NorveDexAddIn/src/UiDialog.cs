@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using NorveDex.Platform.Contracts;
 using NorveDex.Platform.Theme;
+using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.AddIn
 {
@@ -106,6 +107,7 @@ namespace NorveDex.AddIn
             _header.FromColor = c1;
             _header.ToColor = c2;
             _header.Title = title ?? "深爱";
+            _header.Subtitle = subtitle;
 
             // 底栏
             _footer.Paint += (s, e) =>

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using NorveDex.Platform.Contracts;
 using NorveDex.Platform.Theme;
+using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.AddIn
 {
@@ -85,7 +86,7 @@ namespace NorveDex.AddIn
             // SyncColorButtons then replaces the default ARGB values that AddColorItem stored.
             _workSettings = BuildCurrentSettings();
             SyncColorButtons();
-            GlobalTheme.ApplyTo(this, isControlContext: false);
+            GlobalTheme.ApplyTo(this, force: false);
         }
 
         private void InitializeOptions()
@@ -507,7 +508,7 @@ namespace NorveDex.AddIn
             var preview = BuildCurrentSettings();
             // Only the preview panel is themed here. The panel gets a freshly built object and
             // does not see _workSettings.
-            GlobalTheme.ApplyTo(_previewPanel, preview, isControlContext: true);
+            GlobalTheme.ApplyTo(_previewPanel, preview, force: true);
         }
 
         private void OnGroupColorClick(ColorItem item)
@@ -536,7 +537,7 @@ namespace NorveDex.AddIn
             // preset path.
             _customDirty = true;
 
-            GlobalTheme.ApplyTo(this, _workSettings, isControlContext: true);
+            GlobalTheme.ApplyTo(this, _workSettings, force: true);
             ThemeSettingsManager.ReapplyToOpenForms(this);
             _lblHint.Text = "正在编辑自定义主题（未保存）……";
         }
@@ -675,7 +676,7 @@ namespace NorveDex.AddIn
                 snapshot = BuildCurrentSettings();
                 ok = ThemeSettingsManager.Save(snapshot);
             }
-            GlobalTheme.ApplyTo(this, snapshot, isControlContext: true);
+            GlobalTheme.ApplyTo(this, snapshot, force: true);
             ThemeSettingsManager.ReapplyToOpenForms(this);
             SeedPreviewLabel(ThemeSettingsManager.Current);
             // _customDirty is read here to pick the message, so it must be cleared only after this

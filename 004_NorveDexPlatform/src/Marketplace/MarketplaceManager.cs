@@ -272,9 +272,9 @@ namespace NorveDex.Platform.Marketplace
         }
 
         /// <summary>
-        /// 下载插件 ZIP 包到临时目录
+        /// 下载插件 ZIP 包到临时目录，返回 ZIP 路径（解压安装由调用方完成）
         /// </summary>
-        public async Task DownloadAndInstallAsync(string pluginId, CancellationToken ct = default(CancellationToken))
+        public async Task<string> DownloadAndInstallAsync(string pluginId, CancellationToken ct = default(CancellationToken))
         {
             Log.Information("DownloadAndInstallAsync → PluginId={Id}", pluginId);
 
@@ -296,6 +296,7 @@ namespace NorveDex.Platform.Marketplace
             File.WriteAllBytes(tempZipPath, fileBytes);
 
             Log.Information("插件 ZIP 已下载: {Path} ({Bytes} bytes)", tempZipPath, fileBytes.Length);
+            return tempZipPath;
         }
 
         // ---------------- 私有解析辅助 ----------------

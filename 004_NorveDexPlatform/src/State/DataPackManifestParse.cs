@@ -154,7 +154,7 @@ namespace NorveDex.Platform.State
             return value;
         }
 
-        private static string ReadStringContent(string raw)
+        internal static string ReadStringContent(string raw)
         {
             if (raw == null)
                 return null;
