@@ -737,10 +737,10 @@ namespace NorveDex.AddIn
                         }
                     }
 
-                    // 权限可能变化 → 重置为 Normal，重刷权限并重新扫描加载
-                    _loadManager.CurrentLicenseState = LicenseState.Normal;
-                    // Set to Normal before RefreshPermissions and ScanAndLoad so that loading uses
-                    // the restored state rather than an earlier GracePeriod or Degraded state.
+                    // 权限可能变化 → 重置为 Valid，重刷权限并重新扫描加载
+                    _loadManager.CurrentLicenseState = LicenseState.Valid;
+                    // Set to Valid before RefreshPermissions and ScanAndLoad so that loading uses
+                    // the restored state rather than an earlier Grace or Degraded state.
                     _loadManager.RefreshPermissions();
                     _loadManager.ScanAndLoad();
 
@@ -1807,8 +1807,8 @@ namespace NorveDex.AddIn
                 if (_loadManager == null) return "—";
                 switch (_loadManager.CurrentLicenseState)
                 {
-                    case LicenseState.Normal: return "有效";
-                    case LicenseState.GracePeriod: return "宽限期";
+                    case LicenseState.Valid: return "有效";
+                    case LicenseState.Grace: return "宽限期";
                     case LicenseState.Degraded: return "已降级";
                     case LicenseState.Revoked: return "已吊销";
                     default: return "—";
@@ -1852,7 +1852,7 @@ namespace NorveDex.AddIn
             }
             catch { }
 
-            using (var loginForm = new LoginForm(url, isLoggedIn: true, curUsername: CurrentUsername))
+            using (var loginForm = new LoginForm(url, loggedInMode: true, username: CurrentUsername))
             {
                 // The form performs the logout itself, and this method only logs that it happened.
                 if (loginForm.ShowDialog() == DialogResult.OK && loginForm.LoggedOut)
