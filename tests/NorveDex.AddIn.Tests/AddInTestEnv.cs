@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// The add-in keeps process-wide state (AddIn.Current, ribbon registry, HostBridge, port 28765): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NorveDex.AddIn.Tests
+{
+    /// <summary>
+    /// Points %APPDATA% and the Desktop at a temp folder before the add-in first reads them, with
+    /// HostSettings.json sending every marketplace call to a closed port on 127.0.0.1.
+    /// </summary>
+    internal static class AddInTestEnv
+    {
+        private static readonly object _lock = new object();
+        private static string _root;
+
+        public static string Root { get { Init(); return _root; } }
+        public static string AppData => Path.Combine(Root, "config");
+        public static string NorveDexDir => Path.Combine(AppData, "NorveDex");
+        public static string PluginsDir => Path.Combine(NorveDexDir, "Plugins");
+        public static string LogDir => Path.Combine(Root, "Desktop", "NorveDexLogs");
+
+        public static void Init()
+        {
+            lock (_lock)
+            {
+                if (_root != null) return;
+                var root = Path.Combine(Path.GetTempPath(), "norvedex-addin-tests-" + Guid.NewGuid().ToString("N"));
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(root, "Desktop"));
+                Directory.CreateDirectory(Path.Combine(root, "config", "NorveDex", "Plugins"));
+                File.WriteAllText(Path.Combine(root, "config", "NorveDex", "HostSettings.json"),
+                    "{\n  \"MarketplaceUrl\": \"http://127.0.0.1:9\"\n}");
+                _root = root;
+            }
+        }
+
+        /// <summary>
+        /// Runs the action on its own STA thread. Every modal dialog that opens meanwhile is read
+        /// (all its texts joined) and closed; the texts come back in opening order.
+        /// </summary>
+        public static List<string> RunSta(Action action)
+        {
+            Init();
+            var seen = new List<string>();
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form f in new List<Form>(EnumerateForms()))
+                    {
+                        if (!f.Modal) continue;
+                        seen.Add(AllText(f));
+                        f.Close();
+                    }
+                };
+                timer.Start();
+                try { action(); }
+                catch (Exception ex) { error = ex; }
+                finally
+                {
+                    timer.Dispose();
+                    foreach (Form f in new List<Form>(EnumerateForms())) f.Dispose();
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "UI action did not finish");
+            if (error != null) throw new Exception("UI action failed", error);
+            return seen;
+        }
+
+        private static IEnumerable<Form> EnumerateForms()
+        {
+            foreach (Form f in Application.OpenForms) yield return f;
+        }
+
+        public static string AllText(Control c)
+        {
+            var text = c.Text ?? string.Empty;
+            foreach (Control child in c.Controls) text += "\n" + AllText(child);
+            return text;
+        }
+
+        /// <summary>GET/POST against the local AI API with or without its bearer token.</summary>
+        public static HttpResponseMessage Api(string path, string token, string postBody = null)
+        {
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+            {
+                var req = new HttpRequestMessage(postBody == null ? HttpMethod.Get : HttpMethod.Post, "http://127.0.0.1:28765" + path);
+                if (token != null) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+                if (postBody != null) req.Content = new StringContent(postBody, System.Text.Encoding.UTF8, "application/json");
+                var resp = client.SendAsync(req).GetAwaiter().GetResult();
+                resp.Content.LoadIntoBufferAsync().GetAwaiter().GetResult();
+                return resp;
+            }
+        }
+
+        public static string ApiToken()
+        {
+            return File.ReadAllText(Path.Combine(NorveDexDir, "config", "ai_api_token.txt")).Trim();
+        }
+
+        public static string ReadLogs()
+        {
+            var text = string.Empty;
+            if (!Directory.Exists(LogDir)) return text;
+            foreach (var f in Directory.GetFiles(LogDir, "*.log"))
+                using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var r = new StreamReader(s))
+                    text += r.ReadToEnd();
+            return text;
+        }
+    }
+
+    /// <summary>Ribbon control as the host hands it to a callback: id and tag from the XML.</summary>
+    internal sealed class RibbonControl : ExcelDna.Integration.CustomUI.IRibbonControl
+    {
+        public RibbonControl(string id, string tag) { Id = id; Tag = tag; }
+        public string Id { get; }
+        public string Tag { get; }
+    }
+}
