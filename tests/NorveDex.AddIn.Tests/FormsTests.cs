@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using NorveDex.HostAbstraction.Commands;
+using NorveDex.Platform.Contracts;
+using NorveDex.Platform.Theme;
+using Xunit;
+
+namespace NorveDex.AddIn.Tests
+{
+    /// <summary>
+    /// The add-in's own windows, driven through their handlers on an STA thread under Xvfb;
+    /// modal dialogs that open meanwhile are answered by <c>answer</c> (OK when it returns true).
+    /// </summary>
+    public class FormsTests
+    {
+        public FormsTests() { AddInTestEnv.Init(); }
+
+        [Fact]
+        public void ThemeSettingsSaveDarkPresetThenResetToDefault()
+        {
+            string path = Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json");
+            Sta(() =>
+            {
+                using (var form = new UiThemeSettingsForm())
+                {
+                    form.Show();
+                    var combo = Get<ComboBox>(form, "_cboTheme");
+                    combo.SelectedIndex = 1; // 深色
+                    Call(form, "OnSaveClick");
+                    Assert.Equal("dark", ThemeSettingsManager.Current.Name);
+                    Assert.Contains("dark", File.ReadAllText(path));
+
+                    Call(form, "OnResetClick");
+                    Assert.True(ThemeSettingsManager.Current.IsDefault());
+                    Assert.Equal(0, combo.SelectedIndex);
+                }
+            }, null);
+        }
+
+        [Fact]
+        public void CommandManagerListsCommandsJsonAndSavesAnEditKeepingUnknownFields()
+        {
+            string json = Path.Combine(AddInTestEnv.PluginsDir, "formsdemo", "config", "commands.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(json));
+            File.WriteAllText(json, "{\"version\":2,\"commands\":[{\"id\":\"Hello\",\"name\":\"问候\",\"category\":\"示例\"," +
+                "\"status\":\"active\",\"assembly\":\"Demo.dll\"}]}");
+            PluginRibbonRegistry.Register("formsdemo", "表单示例", new[] { new RibbonButton { Id = "Hello", Label = "问候", Tag = "Hello" } });
+            try
+            {
+                var shown = new List<string>();
+                Sta(() =>
+                {
+                    using (var form = new PluginManagerForm())
+                    {
+                        form.Show();
+                        Application.DoEvents();
+                        var tree = Get<TreeView>(form, "_treePlugins");
+                        TreeNode node = tree.Nodes.Cast<TreeNode>().Single(n => (string)n.Tag == "formsdemo").Nodes[0].Nodes[0];
+                        Assert.Equal("问候", node.Text);
+                        tree.SelectedNode = node;
+
+                        Call(form, "OnEditClick"); // CommandEditorDialog: answer() renames and presses OK
+                        Call(form, "OnSaveClick");
+                        Get<Label>(form, "_lblStatus"); // form still alive after the info dialog
+                    }
+                }, dlg =>
+                {
+                    shown.Add(dlg.GetType().Name);
+                    if (dlg is CommandEditorDialog)
+                    {
+                        Get<TextBox>(dlg, "_txtName").Text = "你好";
+                        Call(dlg, "OnOKClick");
+                        return null;
+                    }
+                    return true;
+                });
+
+                Assert.Equal(new[] { "CommandEditorDialog", "UiDialog" }, shown);
+                var saved = CommandCatalog.Load(json).Commands.Single();
+                Assert.Equal("你好", saved.Name);
+                string text = File.ReadAllText(json);
+                Assert.Contains("Demo.dll", text);   // unknown field of the record kept
+                Assert.Contains("\"version\"", text); // other top-level keys kept
+            }
+            finally { PluginRibbonRegistry.Unregister("formsdemo"); }
+        }
+
+        [Fact]
+        public void DataCenterExportsThenImportsAfterConfirmingTheManifest()
+        {
+            string theme = Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json");
+            Directory.CreateDirectory(Path.Combine(AddInTestEnv.NorveDexDir, "Data"));
+            File.WriteAllText(theme, "{\"name\":\"packed\"}");
+            string outDir = Path.Combine(AddInTestEnv.Root, "packs-" + Guid.NewGuid().ToString("N"));
+            string confirmText = null;
+            Sta(() =>
+            {
+                using (var form = new DataCenterForm())
+                {
+                    form.Show();
+                    Assert.Contains("files/ui-theme.json", Get<TextBox>(form, "_txtPreview").Text);
+
+                    string zip = form.ExportTo(outDir);
+                    Assert.True(File.Exists(zip));
+                    File.WriteAllText(theme, "{\"name\":\"changed\"}");
+
+                    Assert.True(form.ImportFrom(zip));
+                }
+            }, dlg => { confirmText = AddInTestEnv.AllText(dlg); return true; });
+
+            Assert.Contains("files/ui-theme.json", confirmText);
+            Assert.Contains("整体 SHA-256", confirmText);
+            Assert.Equal("{\"name\":\"packed\"}", File.ReadAllText(theme));
+        }
+
+        [Fact]
+        public void DataPackPreviewRefusesAZipWithoutManifest()
+        {
+            string zip = Path.Combine(AddInTestEnv.Root, "nomanifest.zip");
+            using (var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+                z.CreateEntry("files/other.db");
+            var r = DataPackPreview.Read(zip);
+            Assert.Null(r.Manifest);
+            Assert.Contains("manifest.json", r.Error);
+        }
+
+        [Fact]
+        public void LoginRefusesAnEmptyFieldBeforeAnyRequest()
+        {
+            Sta(() =>
+            {
+                using (var form = new LoginForm("http://127.0.0.1:9"))
+                {
+                    Get<TextBox>(form, "_txtUsername").Text = "  ";
+                    Get<TextBox>(form, "_txtPassword").Text = "secret";
+                    Call(form, "BtnLogin_Click");
+                    Assert.Equal("请输入账号和密码", Get<Label>(form, "_lblStatus").Text);
+                    Assert.True(Get<AccentButton>(form, "_btnLogin").Enabled);
+                    Assert.Null(form.Token);
+                }
+            }, null);
+        }
+
+        // ---- helpers ----
+
+        private static T Get<T>(object target, string field)
+        {
+            return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static void Call(object target, string method)
+        {
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(target, new object[] { target, EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Runs action on an STA thread. Each modal form that opens is passed to answer: true
+        /// closes it as OK (a UiDialog through its OK button), false as Cancel, null leaves it to
+        /// answer itself.
+        /// </summary>
+        private static void Sta(Action action, Func<Form, bool?> answer)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var seen = new HashSet<Form>();
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (!f.Modal || !f.Visible || !seen.Add(f)) continue;
+                        bool? ok = answer != null ? answer(f) : false;
+                        if (ok == true && f is UiDialog) Click(Get<AccentButton>(f, "_btnOk"));
+                        else if (ok != null) { f.DialogResult = ok.Value ? DialogResult.OK : DialogResult.Cancel; f.Close(); }
+                    }
+                };
+                timer.Start();
+                try { action(); }
+                catch (Exception ex) { error = ex; }
+                finally { timer.Dispose(); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "UI action did not finish");
+            if (error != null) throw new Exception("UI action failed", error);
+        }
+
+        private static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+        }
+    }
+}
