@@ -146,6 +146,61 @@ namespace NorveDex.AddIn.Tests
             }, null);
         }
 
+        [Fact]
+        public void PluginManageListsMarketPluginsAndInstallsOneOnlyWithASession()
+        {
+            string root = Path.Combine(AddInTestEnv.Root, "market-" + Guid.NewGuid().ToString("N"));
+            string data = Path.Combine(root, "data"), served = Path.Combine(root, "served", "NorveDex.Sample");
+            string pluginDir = Path.Combine(root, "plugins");
+            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(Path.Combine(served, "lib"));
+            File.WriteAllText(Path.Combine(data, "plugins.tsv"), "NorveDex.Sample\t示例插件\t1.2.0\tNorveDex\ttrial\n");
+            File.WriteAllText(Path.Combine(data, "users.tsv"), "demo\tdemo123\n");
+            File.WriteAllText(Path.Combine(served, "plugin.manifest.json"), "{\"pluginId\":\"NorveDex.Sample\",\"version\":\"1.2.0\"}");
+            File.WriteAllText(Path.Combine(served, "lib", "readme.txt"), "sample");
+
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var server = new NorveDex.Stubs.MarketServer.MarketServer(port, data, Path.GetDirectoryName(served)))
+            {
+                server.Start();
+                string token;
+                using (var http = new System.Net.Http.HttpClient())
+                {
+                    string body = http.PostAsync(server.Url + "/api/v1/user/login", new System.Net.Http.StringContent(
+                        "{\"username\":\"demo\",\"password\":\"demo123\"}")).Result.Content.ReadAsStringAsync().Result;
+                    token = System.Text.RegularExpressions.Regex.Match(body, "\"token\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
+                }
+                string session = null;
+                int unauthorized = 0;
+                Sta(() =>
+                {
+                    using (var form = new PluginManageForm(server.Url, () => session, pluginDir, () => unauthorized++))
+                    {
+                        form.Show();
+                        var list = Get<ListView>(form, "_list");
+                        var status = Get<Label>(form, "_lblStatus");
+                        Pump(() => list.Items.Count == 1);
+                        Assert.Equal(new[] { "示例插件", "NorveDex.Sample", "—", "1.2.0", "未安装" },
+                            list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+                        list.Items[0].Selected = true;
+
+                        Call(form, "OnInstallClick"); // no session: the download answers 401
+                        Pump(() => status.Text.StartsWith("安装失败"));
+                        Assert.Equal(1, unauthorized);
+
+                        session = token;
+                        Call(form, "OnInstallClick");
+                        Pump(() => status.Text.StartsWith("共 "));
+                    }
+                }, null);
+                Assert.Equal("sample", File.ReadAllText(Path.Combine(pluginDir, "NorveDex.Sample", "lib", "readme.txt")));
+                Assert.True(File.Exists(Path.Combine(pluginDir, "NorveDex.Sample", "plugin.manifest.json")));
+            }
+        }
+
         // ---- helpers ----
 
         private static T Get<T>(object target, string field)
@@ -190,6 +245,17 @@ namespace NorveDex.AddIn.Tests
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "UI action did not finish");
             if (error != null) throw new Exception("UI action failed", error);
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out waiting for the form");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
         }
 
         private static void Click(Control c)
