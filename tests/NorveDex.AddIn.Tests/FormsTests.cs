@@ -91,6 +91,42 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void RibbonPreviewClickTogglesTheCommandsRibbonFlag()
+        {
+            var cmd = new CommandItem { Id = "A", Name = "甲", Category = "组" };
+            int toggled = 0;
+            Sta(() =>
+            {
+                using (var panel = new RibbonPreviewPanel())
+                {
+                    panel.RibbonToggled += (s, e) => toggled++;
+                    panel.UpdatePreview("p", new List<CommandItem> { cmd });
+                    Click(Find<Button>(panel, "甲"));
+                    Assert.Equal(UiTheme.BrandFrom.ToArgb(), Find<Button>(panel, "甲").BackColor.ToArgb());
+                }
+            }, null);
+            Assert.True(cmd.Ribbon);
+            Assert.Equal(1, toggled);
+        }
+
+        [Fact]
+        public void PermissionQueryShowsEachPluginsState()
+        {
+            var data = new PermissionQueryData { Username = "demo", LoggedIn = true, LicenseStateText = "有效" };
+            data.Items.Add(new PermissionQueryItem { PluginId = "a", Name = "停用的", Level = "standard", Loaded = true, Disabled = true });
+            data.Items.Add(new PermissionQueryItem { PluginId = "b", Name = "加载的", Level = "lifetime", Loaded = true });
+            data.Items.Add(new PermissionQueryItem { PluginId = "c", Name = "过期的", Level = "standard", EndDate = "2000-01-01" });
+            string text = null;
+            Sta(() =>
+            {
+                using (var form = new PermissionQueryForm(data))
+                    text = AddInTestEnv.AllText(form);
+            }, null);
+            foreach (var expected in new[] { "已本地停用", "已加载", "已过期", "2 / 3", " · — ~ 2000-01-01" })
+                Assert.Contains(expected, text);
+        }
+
+        [Fact]
         public void DataCenterExportsThenImportsAfterConfirmingTheManifest()
         {
             string theme = Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json");
@@ -206,6 +242,17 @@ namespace NorveDex.AddIn.Tests
         private static T Get<T>(object target, string field)
         {
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static T Find<T>(Control root, string text) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T t && c.Text == text) return t;
+                var inner = Find<T>(c, text);
+                if (inner != null) return inner;
+            }
+            return null;
         }
 
         private static void Call(object target, string method)
