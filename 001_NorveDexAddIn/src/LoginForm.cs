@@ -340,7 +340,9 @@ namespace NorveDex.AddIn
             if (!response.IsSuccessStatusCode)
             {
                 Log.Warning("[LoginForm] Login HTTP {Status}", response.StatusCode);
-                throw new Exception(string.Format("服务器返回 {0}", response.StatusCode));
+                // 服务端的错误说明（message）优先显示
+                var message = ExtractJsonValue(await response.Content.ReadAsStringAsync(), "message");
+                throw new Exception(!string.IsNullOrEmpty(message) ? message : string.Format("服务器返回 {0}", response.StatusCode));
             }
 
             var json = await response.Content.ReadAsStringAsync();

@@ -40,6 +40,9 @@ namespace NorveDex.Stubs.MarketServer
             _listener.Prefixes.Add(Url + "/");
         }
 
+        /// <summary>请求日志（控制台程序设为 Console.Out；为 null 时不记）</summary>
+        public TextWriter Log { get; set; }
+
         /// <summary>服务地址（即宿主 HostSettings 的 MarketplaceUrl）</summary>
         public string Url { get; private set; }
 
@@ -75,12 +78,12 @@ namespace NorveDex.Stubs.MarketServer
                 string path = req.Url.AbsolutePath.TrimEnd('/');
                 string[] seg = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
                                    .Select(Uri.UnescapeDataString).ToArray();
-                Console.WriteLine("{0:HH:mm:ss} {1} {2}", DateTime.Now, req.HttpMethod, req.Url.PathAndQuery);
+                if (Log != null) Log.WriteLine("{0:HH:mm:ss} {1} {2}", DateTime.Now, req.HttpMethod, req.Url.PathAndQuery);
                 Route(req, resp, req.HttpMethod.ToUpperInvariant(), path, seg);
             }
             catch (Exception ex)
             {
-                Console.WriteLine("处理失败: " + ex);
+                if (Log != null) Log.WriteLine("处理失败: " + ex);
                 try { Json(resp, 500, Message("服务器内部错误")); } catch { }
             }
             finally

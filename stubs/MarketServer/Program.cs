@@ -20,7 +20,7 @@ namespace NorveDex.Stubs.MarketServer
             string dataDir = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
             string pluginsDir = args.Length > 2 ? args[2] : null;
 
-            using (var server = new MarketServer(port, dataDir, pluginsDir))
+            using (var server = new MarketServer(port, dataDir, pluginsDir) { Log = Console.Out })
             {
                 server.Start();
                 Console.WriteLine("插件市场替身已启动: {0}（数据目录 {1}），Ctrl+C 退出", server.Url, Path.GetFullPath(dataDir));
