@@ -37,6 +37,8 @@ namespace NorveDex.AddIn.Tests
             _server = new MarketServer(_port, ServerData);
             _server.Start();
             _oldSettings = File.ReadAllText(_settingsPath);
+            // 其它测试留下的主题文件（缺颜色）会让对话框背景透明而抛异常：这里用默认主题
+            File.Delete(Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json"));
             File.WriteAllText(_settingsPath, "{\n  \"MarketplaceUrl\": \"" + _server.Url + "\"\n}");
         }
 
@@ -233,9 +235,12 @@ namespace NorveDex.AddIn.Tests
             {
                 // Mono's WindowsFormsSynchronizationContext posts through one static control made on the
                 // first thread that used it; it is made anew here so awaits and posts reach this thread.
+                // The previous control is put back afterwards.
+                var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+                object before = field?.GetValue(null);
                 var home = new Control();
                 home.CreateControl();
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, home);
+                field?.SetValue(null, home);
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 var handled = new HashSet<Form>();
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -250,7 +255,7 @@ namespace NorveDex.AddIn.Tests
                 timer.Start();
                 try { action(); }
                 catch (Exception ex) { error = ex; }
-                finally { timer.Dispose(); }
+                finally { timer.Dispose(); field?.SetValue(null, before); }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -266,12 +271,12 @@ namespace NorveDex.AddIn.Tests
             Click(Field<Control>(f, "_btnLogin"));
         }
 
-        private static void Pump(Func<bool> done)
+        private static void Pump(Func<bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             var until = DateTime.UtcNow.AddSeconds(30);
             while (!done())
             {
-                Assert.True(DateTime.UtcNow < until, "timed out");
+                Assert.True(DateTime.UtcNow < until, "timed out at line " + line);
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
