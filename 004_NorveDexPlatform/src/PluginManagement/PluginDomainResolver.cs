@@ -14,10 +14,17 @@ namespace NorveDex.Platform.PluginManagement
     {
         private string _hostDepsDir;
 
-        /// <summary>宿主依赖目录：宿主域中 NorveDex.Platform.Contracts.dll 所在的目录。</summary>
+        /// <summary>宿主依赖目录：宿主域中 NorveDex.Platform.Contracts.dll 所在的目录（影子复制时取其原始目录，平台依赖都在那里）。</summary>
         public static string ResolveHostDepsDir()
         {
-            var location = typeof(IPluginContract).Assembly.Location;
+            var assembly = typeof(IPluginContract).Assembly;
+            try
+            {
+                var original = new Uri(assembly.CodeBase).LocalPath;
+                if (File.Exists(original)) return Path.GetDirectoryName(original);
+            }
+            catch (Exception) { }
+            var location = assembly.Location;
             return string.IsNullOrEmpty(location) ? null : Path.GetDirectoryName(location);
         }
 
