@@ -820,7 +820,7 @@ namespace NorveDex.Platform.PluginManagement
             public string Name { get; set; } = string.Empty;
             public string Version { get; set; } = string.Empty;
             public string EntryPoint { get; set; } = string.Empty;
-            public string EntryType { get; set; } = "dll";
+            public string EntryType { get; set; } = string.Empty;
             public string RequiredLevel { get; set; } = "trial";
             public string MinHostVersion { get; set; } = "1.0.0";
             public string Description { get; set; } = string.Empty;

@@ -9,7 +9,7 @@ namespace NorveDex.Platform.PluginManagement
     /// 插件域内的激活器（跨 AppDomain 远程对象）：创建插件入口类型实例，并代宿主驱动 PluginBase 生命周期
     /// （SetPermission → OnInstall/OnUpgrade → OnLoad → OnStart … OnStop → OnUnload）与注册、命令执行。
     /// </summary>
-    public sealed class PluginActivator : MarshalByRefObject
+    public class PluginActivator : MarshalByRefObject
     {
         /// <summary>插件已安装版本的标记文件（runtime 目录下），用于判定首装 / 升级。</summary>
         private const string InstalledVersionFileName = "installed.version";
@@ -62,7 +62,8 @@ namespace NorveDex.Platform.PluginManagement
 
         public string GetPluginId() => _plugin?.PluginId;
 
-        public void OnHostReady() => _plugin?.OnHostReady();
+        // virtual：调用方写 activator?.OnHostReady() 时编译为非虚 call，Mono 对非虚 call 不经远程代理
+        public virtual void OnHostReady() => _plugin?.OnHostReady();
 
         public void Unload()
         {
