@@ -59,6 +59,7 @@ namespace NorveDex.Platform.Tests
             Assert.True(manager.SaveRibbonOverride(PluginId, "calc", new RibbonOverride { Group = "常用", Order = 1 }));
             Assert.False(manager.SaveRibbonOverride(PluginId, "unknown", new RibbonOverride { Group = "x" }));
             Assert.Equal("常用", OverrideGroup(root));
+            Assert.True(File.Exists(Path.Combine(root, @"config\audit", "Mg.Tools.json")));
             Assert.True(manager.ExportConfiguration(PluginId, package));
 
             Assert.True(manager.ResetToDefault(PluginId));

@@ -325,7 +325,7 @@ namespace NorveDex.Platform.Management.Services
             // Precedence is Assembly, then AssemblyWps, then AssemblyExcel. The ?? chain skips
             // only nulls, so an empty Assembly still wins and yields null here.
             string asm = item.Assembly ?? item.AssemblyWps ?? item.AssemblyExcel;
-            if (!string.IsNullOrWhiteSpace(asm)) return Path.GetFileNameWithoutExtension(asm);
+            if (!string.IsNullOrWhiteSpace(asm)) return Path.GetFileName(asm);
             return null;
         }
 
