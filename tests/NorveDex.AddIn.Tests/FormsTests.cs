@@ -271,6 +271,12 @@ namespace NorveDex.AddIn.Tests
             Exception error = null;
             var thread = new Thread(() =>
             {
+                // Mono posts every WinForms await continuation to the first UI thread of the
+                // process (which may be gone); this thread gets its own so the forms' awaits resume here.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                var pump = new Control();
+                pump.CreateControl();
+                SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
                 var seen = new HashSet<Form>();
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
                 timer.Tick += (s, e) =>
@@ -286,7 +292,7 @@ namespace NorveDex.AddIn.Tests
                 timer.Start();
                 try { action(); }
                 catch (Exception ex) { error = ex; }
-                finally { timer.Dispose(); }
+                finally { timer.Dispose(); pump.Dispose(); WindowsFormsSynchronizationContext.AutoInstall = true; }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -303,6 +309,14 @@ namespace NorveDex.AddIn.Tests
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
+        }
+
+        private sealed class ControlContext : SynchronizationContext
+        {
+            private readonly Control _control;
+            public ControlContext(Control control) { _control = control; }
+            public override void Post(SendOrPostCallback d, object state) { _control.BeginInvoke(d, state); }
+            public override SynchronizationContext CreateCopy() { return this; }
         }
 
         private static void Click(Control c)
