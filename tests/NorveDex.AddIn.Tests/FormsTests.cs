@@ -230,6 +230,11 @@ namespace NorveDex.AddIn.Tests
                         session = token;
                         Call(form, "OnInstallClick");
                         Pump(() => status.Text.StartsWith("共 "));
+
+                        // A licence change reported from another thread reloads the open window.
+                        list.Items.Clear();
+                        System.Threading.Tasks.Task.Run(() => PluginManageForm.NotifyPermissionUpdated("NorveDex.Sample")).Wait();
+                        Pump(() => list.Items.Count == 1);
                     }
                 }, null);
                 Assert.Equal("sample", File.ReadAllText(Path.Combine(pluginDir, "NorveDex.Sample", "lib", "readme.txt")));
