@@ -67,6 +67,7 @@ namespace NorveDex.AddIn
             // Format information is placed (and reserved) before the data, so data skips its
             // cells and the mask does not flip them.
             PlaceFormatInfo(0);
+            PlaceVersionInfo();
             PlaceData(data);
             ApplyBestMask();
 
@@ -110,8 +111,7 @@ namespace NorveDex.AddIn
                 codewords[i] = val;
             }
             int ecCodewords = GetEcCodewords(_version);
-            var ec = RsEncode(codewords, ecCodewords);
-            var full = Interleave(codewords, ec);
+            var full = Interleave(codewords, ecCodewords);
             int bitIdx = 0;
             bool upward = true;
             // Data runs in two-column strips from the right edge, zigzagging up and then down.
@@ -286,10 +286,10 @@ namespace NorveDex.AddIn
                 case 4: return new[] { 26 };
                 case 5: return new[] { 30 };
                 case 6: return new[] { 34 };
-                case 7: return new[] { 22, 38 };
-                case 8: return new[] { 24, 42 };
-                case 9: return new[] { 26, 46 };
-                case 10: return new[] { 28, 50 };
+                case 7: return new[] { 6, 22, 38 };
+                case 8: return new[] { 6, 24, 42 };
+                case 9: return new[] { 6, 26, 46 };
+                case 10: return new[] { 6, 28, 50 };
                 default: return new int[0];
             }
         }
@@ -362,12 +362,52 @@ namespace NorveDex.AddIn
             }
         }
 
-        private int[] Interleave(int[] data, int[] ec)
+        /// <summary>
+        /// Splits the data into the version's ECC-L blocks (1 up to version 5, 2 for 6-9, 4 for 10;
+        /// later blocks one codeword longer when it does not divide), adds each block's EC
+        /// codewords, and interleaves data then EC column by column.
+        /// </summary>
+        private int[] Interleave(int[] data, int ecTotal)
         {
+            int blocks = _version <= 5 ? 1 : _version <= 9 ? 2 : 4;
+            int ecLen = ecTotal / blocks;
+            int shortLen = data.Length / blocks;
+            int longFrom = blocks - data.Length % blocks;
+            var dataBlocks = new List<int[]>();
+            var ecBlocks = new List<int[]>();
+            for (int b = 0, pos = 0; b < blocks; b++)
+            {
+                var block = new int[shortLen + (b >= longFrom ? 1 : 0)];
+                Array.Copy(data, pos, block, 0, block.Length);
+                pos += block.Length;
+                dataBlocks.Add(block);
+                ecBlocks.Add(RsEncode(block, ecLen));
+            }
             var result = new List<int>();
-            result.AddRange(data);
-            result.AddRange(ec);
+            for (int i = 0; i <= shortLen; i++)
+                foreach (var block in dataBlocks)
+                    if (i < block.Length) result.Add(block[i]);
+            for (int i = 0; i < ecLen; i++)
+                foreach (var block in ecBlocks)
+                    result.Add(block[i]);
             return result.ToArray();
+        }
+
+        /// <summary>Version information (versions 7 and up): 18 bits, next to both upper/lower-left finders.</summary>
+        private void PlaceVersionInfo()
+        {
+            if (_version < 7) return;
+            int rem = _version;
+            for (int i = 0; i < 12; i++)
+                rem = (rem << 1) ^ ((rem >> 11) * 0x1F25);
+            int bits = (_version << 12) | rem;
+            for (int i = 0; i < 18; i++)
+            {
+                bool bit = ((bits >> i) & 1) == 1;
+                int a = _size - 11 + i % 3, b = i / 3;
+                SetFunction(b, a, bit);
+                SetFunction(a, b, bit);
+            }
         }
 
         private int GetTotalDataCodewords(int version)

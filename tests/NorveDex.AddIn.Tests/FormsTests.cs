@@ -242,6 +242,18 @@ namespace NorveDex.AddIn.Tests
             }
         }
 
+        [Theory]
+        [InlineData("http://127.0.0.1:8080/api/v1/user/wechat-scan/3f2a9c")]
+        [InlineData("https://open.example/connect/qrconnect?appid=wx0123456789abcdef&redirect_uri=https%3A%2F%2Fmarket.example%2Fcb&state=9f8e7d6c5b4a39281706f5e4d3c2b1a0")]
+        public void QrCodeRendersContentAScannerReadsBack(string content)
+        {
+            using (var bmp = new QrCodeGenerator(content, 200).Render())
+            {
+                var reader = new ZXing.BarcodeReader { Options = { PossibleFormats = new[] { ZXing.BarcodeFormat.QR_CODE }, TryHarder = true } };
+                Assert.Equal(content, reader.Decode(bmp)?.Text);
+            }
+        }
+
         // ---- helpers ----
 
         private static T Get<T>(object target, string field)
