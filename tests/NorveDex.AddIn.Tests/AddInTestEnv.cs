@@ -104,6 +104,25 @@ namespace NorveDex.AddIn.Tests
             }
         }
 
+        /// <summary>
+        /// Waits (up to a minute) until nothing else listens on the AI API port, e.g. another test
+        /// run on the same machine.
+        /// </summary>
+        public static void WaitForApiPort()
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                try
+                {
+                    var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 28765);
+                    probe.Start();
+                    probe.Stop();
+                    return;
+                }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+            }
+        }
+
         public static string ApiToken()
         {
             return File.ReadAllText(Path.Combine(NorveDexDir, "config", "ai_api_token.txt")).Trim();

@@ -23,6 +23,7 @@ namespace NorveDex.AddIn.Tests
 
             var host = new HostImpl(new Dictionary<string, string>(), Log.Logger);
             var api = new AiApiHost(new LoadManager(host, AddInTestEnv.PluginsDir, Log.Logger), Log.Logger);
+            AddInTestEnv.WaitForApiPort();
             api.Start();
             try
             {

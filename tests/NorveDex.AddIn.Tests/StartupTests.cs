@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using Xunit;
@@ -10,6 +11,9 @@ namespace NorveDex.AddIn.Tests
         [Fact]
         public void AutoOpen_runs_every_startup_step_and_AutoClose_stops_the_api_and_timers()
         {
+            // Start from the user's default theme, whatever other tests left in ui-theme.json.
+            File.Delete(Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json"));
+            AddInTestEnv.WaitForApiPort();
             var addIn = new AddIn();
             HttpStatusCode health = 0;
             AddInTestEnv.RunSta(() =>
