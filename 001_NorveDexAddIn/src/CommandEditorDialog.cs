@@ -274,11 +274,15 @@ namespace NorveDex.AddIn
             _layoutMain.Controls.Add(_lblStatus, 0, 6); _layoutMain.Controls.Add(_txtStatus, 1, 6);
             _layoutMain.Controls.Add(new Label(), 0, 7); _layoutMain.Controls.Add(_chkRibbon, 1, 7);
             _layoutMain.Controls.Add(_lblNotes, 0, 8); _layoutMain.Controls.Add(_txtNotes, 1, 8);
+            // Row styles go by index: rows 0-7 stay AutoSize so the fixed heights land on Notes (8),
+            // AI 描述 (12) and AI 参数 (13).
+            for (int i = 0; i < 8; i++) _layoutMain.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             _layoutMain.RowStyles.Add(new RowStyle(SizeType.Absolute, 60));
             _layoutMain.Controls.Add(_lblVbaModules, 0, 9); _layoutMain.Controls.Add(_txtVbaModules, 1, 9);
             _layoutMain.Controls.Add(_lblDepends, 0, 10); _layoutMain.Controls.Add(_txtDepends, 1, 10);
             _layoutMain.Controls.Add(_lblAiExposed, 0, 11); _layoutMain.Controls.Add(_chkAiExposed, 1, 11);
             _layoutMain.Controls.Add(_lblAiDescription, 0, 12); _layoutMain.Controls.Add(_txtAiDescription, 1, 12);
+            for (int i = 9; i < 12; i++) _layoutMain.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             _layoutMain.RowStyles.Add(new RowStyle(SizeType.Absolute, 50));
             _layoutMain.Controls.Add(_lblAiParams, 0, 13); _layoutMain.Controls.Add(_txtAiParams, 1, 13);
             _layoutMain.RowStyles.Add(new RowStyle(SizeType.Absolute, 50));
