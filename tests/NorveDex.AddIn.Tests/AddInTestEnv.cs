@@ -24,7 +24,6 @@ namespace NorveDex.AddIn.Tests
         public static string AppData => Path.Combine(Root, "config");
         public static string NorveDexDir => Path.Combine(AppData, "NorveDex");
         public static string PluginsDir => Path.Combine(NorveDexDir, "Plugins");
-        public static string LogDir => Path.Combine(Root, "Desktop", "NorveDexLogs");
 
         public static void Init()
         {
@@ -128,16 +127,29 @@ namespace NorveDex.AddIn.Tests
             return File.ReadAllText(Path.Combine(NorveDexDir, "config", "ai_api_token.txt")).Trim();
         }
 
-        public static string ReadLogs()
+        /// <summary>Start-up then reads the default theme, whatever other tests left in ui-theme.json.</summary>
+        public static void UseDefaultTheme()
         {
-            var text = string.Empty;
-            if (!Directory.Exists(LogDir)) return text;
-            foreach (var f in Directory.GetFiles(LogDir, "*.log"))
-                using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var r = new StreamReader(s))
-                    text += r.ReadToEnd();
-            return text;
+            File.Delete(Path.Combine(NorveDexDir, "ui-theme.json"));
         }
+
+        /// <summary>
+        /// Sends the add-in's log to the sink: AppSettings sets up its file log once per process, so
+        /// it runs first and the sink replaces it.
+        /// </summary>
+        public static void CaptureLog(CaptureSink sink)
+        {
+            Init();
+            AppSettings.Initialize();
+            Serilog.Log.Logger = new Serilog.LoggerConfiguration().WriteTo.Sink(sink).CreateLogger();
+        }
+    }
+
+    internal sealed class CaptureSink : Serilog.Core.ILogEventSink
+    {
+        public readonly List<string> Lines = new List<string>();
+        public void Emit(Serilog.Events.LogEvent logEvent) { lock (Lines) Lines.Add(logEvent.RenderMessage()); }
+        public string Text { get { lock (Lines) return string.Join("\n", Lines); } }
     }
 
     /// <summary>Ribbon control as the host hands it to a callback: id and tag from the XML.</summary>
