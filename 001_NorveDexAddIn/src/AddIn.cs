@@ -851,7 +851,7 @@ namespace NorveDex.AddIn
                     Log.Information("所有插件已卸载");
                 }
 
-                // 2. 停止定时器（更新检查 / 授权心跳 / 函数数据同步）
+                // 2. 停止定时器（更新检查 / 授权心跳 / 函数数据同步 / 按钮 DLL 更新）
                 if (_updateTimer != null)
                 {
                     _updateTimer.Dispose();
@@ -861,6 +861,7 @@ namespace NorveDex.AddIn
 
                 if (_licenseTimer != null) { _licenseTimer.Dispose(); _licenseTimer = null; Log.Information("授权心跳定时器已停止"); }
                 if (_dataSyncTimer != null) { _dataSyncTimer.Dispose(); _dataSyncTimer = null; Log.Information("函数数据同步定时器已停止"); }
+                if (_buttonDllUpdateTimer != null) { _buttonDllUpdateTimer.Dispose(); _buttonDllUpdateTimer = null; Log.Information("按钮 DLL 自动更新定时器已停止"); }
 
                 // 3. 清理更新检查器
                 if (_updateChecker != null)

@@ -32,7 +32,8 @@ namespace NorveDex.AddIn.Tests
             foreach (var step in new[] { "兼容检测完成", "Token 加载完成", "待生效更新检测完成", "宿主代理初始化完成", "UI 管理器初始化完成",
                 "数据库迁移器已注入加载管理器", "授权状态评估", "加载管理器初始化完成", "函数数据同步定时器已启动" })
                 Assert.Contains(step, log.Text);
-            foreach (var stopped in new[] { "AI API Host 已停止", "更新定时器已停止", "授权心跳定时器已停止", "函数数据同步定时器已停止", "=== AddIn.AutoClose 完成 ===" })
+            foreach (var stopped in new[] { "AI API Host 已停止", "更新定时器已停止", "授权心跳定时器已停止", "函数数据同步定时器已停止", "按钮 DLL 自动更新定时器已停止",
+                "=== AddIn.AutoClose 完成 ===" })
                 Assert.Contains(stopped, log.Text);
         }
     }
