@@ -46,6 +46,12 @@ namespace NorveDex.AddIn.Tests
                 var context = AddInTestEnv.Api("/context", token);
                 Assert.Equal(HttpStatusCode.OK, context.StatusCode);
                 Assert.Contains("Host application not available", context.Content.ReadAsStringAsync().Result);
+
+                Assert.Equal(HttpStatusCode.MethodNotAllowed, AddInTestEnv.Api("/tools", token, "{}").StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, AddInTestEnv.Api("/nothing", token).StatusCode);
+                // At most 60 requests per client in 10 s, counted before the token check.
+                int sent = 10;
+                while (AddInTestEnv.Api("/health", token).StatusCode != (HttpStatusCode)429) Assert.True(++sent <= 61, "no rate limit");
             }
             finally
             {

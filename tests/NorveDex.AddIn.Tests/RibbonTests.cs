@@ -15,6 +15,7 @@ namespace NorveDex.AddIn.Tests
             {
                 xml = ribbon.GetCustomUI("Microsoft.Excel.Workbook");
                 ribbon.OnButtonAction(new RibbonControl("BtnAbout", "about"));
+                ribbon.OnPluginCommand(new RibbonControl("Broken", "no-separator"));
             });
 
             var doc = XDocument.Parse(xml);
@@ -23,9 +24,11 @@ namespace NorveDex.AddIn.Tests
             foreach (var tag in new[] { "market", "login", "logout", "update", "license", "plugin-mgr", "appearance", "ctp", "about" })
                 Assert.Contains(tag, tags);
 
-            var about = Assert.Single(dialogs);
-            Assert.Contains("关于", about);
-            Assert.Contains("插件系统", about);
+            Assert.Equal(2, dialogs.Count);
+            Assert.Contains("关于", dialogs[0]);
+            Assert.Contains("插件系统", dialogs[0]);
+            // A plugin button whose tag is not pluginId|commandId is reported, not run.
+            Assert.Contains("插件按钮异常", dialogs[1]);
         }
     }
 }

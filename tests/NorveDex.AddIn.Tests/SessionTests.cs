@@ -17,8 +17,9 @@ namespace NorveDex.AddIn.Tests
             File.WriteAllText(Path.Combine(runtime, "pending-delete.txt"), oldDll + "\n");
             TokenManager.SaveToken("session-token", "李雷");
 
-            bool restored = false, afterLogout = true;
-            string user = null;
+            bool restored = false, afterLogout = true, logoutVisible = false, logoutVisibleAfter = true;
+            string user = null, loginLabel = null, loginLabelAfter = null;
+            var ribbon = new RibbonUI();
             AddInTestEnv.WaitForApiPort();
             var addIn = new AddIn();
             AddInTestEnv.RunSta(() =>
@@ -28,15 +29,23 @@ namespace NorveDex.AddIn.Tests
                 {
                     restored = addIn.IsLoggedIn && addIn.CurrentToken == "session-token";
                     user = addIn.CurrentUsername;
+                    ribbon.GetLoginLabel(null, ref loginLabel);
+                    ribbon.GetLogoutVisible(null, ref logoutVisible);
                     addIn.Logout(notifyWebPage: false);
                     afterLogout = addIn.IsLoggedIn;
+                    ribbon.GetLoginLabel(null, ref loginLabelAfter);
+                    ribbon.GetLogoutVisible(null, ref logoutVisibleAfter);
                 }
                 finally { addIn.AutoClose(); }
             });
 
             Assert.True(restored);
             Assert.Equal("李雷", user);
+            Assert.Equal("已登录", loginLabel);
+            Assert.True(logoutVisible);
             Assert.False(afterLogout);
+            Assert.Equal("登录", loginLabelAfter);
+            Assert.False(logoutVisibleAfter);
             Assert.Null(TokenManager.LoadToken());
             Assert.False(File.Exists(oldDll));
             Assert.False(File.Exists(Path.Combine(runtime, "pending-delete.txt")));
