@@ -21,7 +21,7 @@ namespace ExcelHost
 
         private readonly bool _readScript;
         private readonly TabControl _ribbonTabs = new TabControl { Dock = DockStyle.Top, Height = 120 };
-        private readonly TextBox _nameBox = new TextBox { Dock = DockStyle.Left, Width = 90 };
+        private readonly TextBox _nameBox = new TextBox { Dock = DockStyle.Left, Width = 90, Text = "A1" };
         private readonly TextBox _formulaBox = new TextBox { Dock = DockStyle.Fill };
         private readonly Panel _body = new Panel { Dock = DockStyle.Fill };
         private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill };
