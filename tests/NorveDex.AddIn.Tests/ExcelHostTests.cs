@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Windows.Forms;
+using ExcelHost;
+using Microsoft.Web.WebView2.WinForms;
+using NorveDex.Platform.Contracts;
+using Xunit;
+
+namespace NorveDex.AddIn.Tests
+{
+    /// <summary>Jobs run from the Excel stand-in program: its window, ribbon clicks and formula box.</summary>
+    public class ExcelHostTests
+    {
+        /// <summary>
+        /// Opens the host window with its own message loop (the add-in starts when it shows), runs the
+        /// script once it has started, then closes it (AutoClose). Returns the modal dialogs' texts.
+        /// </summary>
+        private static List<string> RunHost(Action<HostForm> script)
+        {
+            Exception error = null;
+            var dialogs = AddInTestEnv.RunSta(() =>
+            {
+                var host = new HostForm(false);
+                host.Shown += (s, e) => host.BeginInvoke(new Action(() =>
+                {
+                    try { script(host); }
+                    catch (Exception ex) { error = ex; }
+                    finally { host.Close(); }
+                }));
+                Application.Run(host);
+            });
+            if (error != null) throw new Exception("host script failed", error);
+            return dialogs;
+        }
+
+        private static T WaitFor<T>(Func<T> probe) where T : class
+        {
+            var until = DateTime.UtcNow.AddSeconds(15);
+            T value;
+            while ((value = probe()) == null && DateTime.UtcNow < until) Application.DoEvents();
+            return value;
+        }
+
+        private static IEnumerable<Control> All(Control c)
+        {
+            foreach (Control child in c.Controls)
+            {
+                yield return child;
+                foreach (var d in All(child)) yield return d;
+            }
+        }
+
+        [Fact]
+        public void Host_shows_the_addin_ribbon_while_the_api_runs_and_closes_the_addin()
+        {
+            string tab = null;
+            List<string> buttons = null;
+            HttpStatusCode health = 0;
+            RunHost(host =>
+            {
+                tab = host.Controls.OfType<TabControl>().Single().TabPages[0].Text;
+                buttons = host.Ribbon.VisibleLabels.ToList();
+                health = AddInTestEnv.Api("/health", AddInTestEnv.ApiToken()).StatusCode;
+            });
+
+            Assert.Equal("深爱", tab);
+            Assert.Contains("login=登录", buttons);
+            foreach (var tag in new[] { "market", "update", "license", "plugin-mgr", "appearance", "about" })
+                Assert.Contains(buttons, b => b.StartsWith(tag + "="));
+            Assert.DoesNotContain(buttons, b => b.StartsWith("logout="));
+            Assert.Equal(HttpStatusCode.OK, health);
+            Assert.ThrowsAny<HttpRequestException>(() => AddInTestEnv.Api("/health", null));
+            var log = AddInTestEnv.ReadLogs();
+            Assert.Contains("=== AddIn.AutoOpen 完成 ===", log);
+            Assert.Contains("=== AddIn.AutoClose 完成 ===", log);
+        }
+
+        [Fact]
+        public void About_shows_host_and_addin_versions()
+        {
+            var dialogs = RunHost(host => Assert.Equal("click about", host.RunCommand("click about")));
+
+            var about = Assert.Single(dialogs);
+            Assert.Contains("16.0", about);
+            Assert.Contains("NorveDex v1.0.0", about);
+        }
+
+        [Fact]
+        public void Formula_box_calls_the_addin_functions_into_the_selected_cell()
+        {
+            string hello = null, empty = null;
+            object cell = null;
+            RunHost(host =>
+            {
+                hello = host.RunCommand("=WpsHello(\"李\")");
+                host.RunCommand("select B2");
+                empty = host.RunCommand("=WpsHello(\"\")");
+                cell = host.Application.ActiveSheet.Range("B2").Value;
+            });
+
+            Assert.Equal("=WpsHello(\"李\") → Hello, 李", hello);
+            Assert.Equal("=WpsHello(\"\") → #VALUE!", empty);
+            Assert.Equal("#VALUE!", cell);
+        }
+
+        [Fact]
+        public void Appearance_saves_the_dark_preset_rethemes_open_windows_and_resets()
+        {
+            string saved = null, reset = null;
+            System.Drawing.Color before = default(System.Drawing.Color), after = default(System.Drawing.Color);
+            var themeFile = Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json");
+            RunHost(host =>
+            {
+                host.RunCommand("click appearance");
+                var form = Application.OpenForms.OfType<UiThemeSettingsForm>().Single();
+                var combo = (ComboBox)form.Controls.Find("_cboTheme", true).Single();
+                combo.SelectedItem = combo.Items.Cast<object>().Single(i => (string)i.GetType().GetField("Key").GetValue(i) == "dark");
+                before = host.BackColor;
+                ((Button)form.Controls.Find("_btnSave", true).Single()).PerformClick();
+                after = host.BackColor;
+                saved = File.ReadAllText(themeFile);
+                ((Button)form.Controls.Find("_btnReset", true).Single()).PerformClick();
+                reset = File.ReadAllText(themeFile);
+            });
+
+            Assert.Contains("\"dark\"", saved);
+            Assert.NotEqual(before, after);
+            Assert.Contains(ThemeSettings.GetDefault().Name, reset);
+            Assert.DoesNotContain("\"dark\"", reset);
+        }
+
+        [Fact]
+        public void Market_pane_opens_docked_with_the_market_page()
+        {
+            var settings = Path.Combine(AddInTestEnv.NorveDexDir, "HostSettings.json");
+            var original = File.ReadAllText(settings);
+            var listener = new HttpListener();
+            var url = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                // 只有首页给页面，其余接口 404
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        var page = Encoding.UTF8.GetBytes("<html><head><title>插件市场</title></head><body><h1>全部插件</h1></body></html>");
+                        ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/" ? 200 : 404;
+                        ctx.Response.ContentType = "text/html; charset=utf-8";
+                        ctx.Response.OutputStream.Write(page, 0, page.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            string address = null, text = null;
+            bool docked = false;
+            try
+            {
+                File.WriteAllText(settings, "{ \"MarketplaceUrl\": \"" + url.TrimEnd('/') + "\" }");
+                RunHost(host =>
+                {
+                    host.RunCommand("click market");
+                    var pane = WaitFor(() => All(host).OfType<CTPControls>().FirstOrDefault());
+                    docked = pane != null && pane.Parent.Dock == DockStyle.Right && pane.Parent.Visible;
+                    var view = All(pane).OfType<WebView2>().Single();
+                    text = WaitFor(() => All(view).OfType<TextBox>().Select(t => t.Text).FirstOrDefault(t => t.Contains("全部插件")));
+                    address = view.CoreWebView2.Source;
+                });
+            }
+            finally
+            {
+                listener.Close();
+                File.WriteAllText(settings, original);
+            }
+
+            Assert.True(docked);
+            Assert.Equal(url + "?from=host", address);
+            Assert.Contains("插件市场", text);
+        }
+
+        private static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
