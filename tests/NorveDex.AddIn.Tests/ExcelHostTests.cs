@@ -121,10 +121,10 @@ namespace NorveDex.AddIn.Tests
                 var combo = (ComboBox)form.Controls.Find("_cboTheme", true).Single();
                 combo.SelectedItem = combo.Items.Cast<object>().Single(i => (string)i.GetType().GetField("Key").GetValue(i) == "dark");
                 before = host.BackColor;
-                ((Button)form.Controls.Find("_btnSave", true).Single()).PerformClick();
+                Click(form.Controls.Find("_btnSave", true).Single());
                 after = host.BackColor;
                 saved = File.ReadAllText(themeFile);
-                ((Button)form.Controls.Find("_btnReset", true).Single()).PerformClick();
+                Click(form.Controls.Find("_btnReset", true).Single());
                 reset = File.ReadAllText(themeFile);
             });
 
@@ -184,6 +184,42 @@ namespace NorveDex.AddIn.Tests
             Assert.True(docked);
             Assert.Equal(url + "?from=host", address);
             Assert.Contains("插件市场", text);
+        }
+
+        [Fact]
+        public void Plugin_manager_lists_the_installed_plugins_commands_and_opens_the_data_centre()
+        {
+            var json = Path.Combine(AddInTestEnv.PluginsDir, "hostdemo", "config", "commands.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(json));
+            File.WriteAllText(json, "{\"commands\":[{\"id\":\"Hi\",\"name\":\"问好\",\"category\":\"示例\",\"ribbon\":true}]}");
+            string tree = null, preview = null;
+            List<string> dialogs;
+            PluginRibbonRegistry.Register("hostdemo", "宿主示例", new[] { new RibbonButton { Id = "Hi", Label = "问好", Tag = "Hi" } });
+            try
+            {
+                dialogs = RunHost(host =>
+                {
+                    host.RunCommand("click plugin-mgr");
+                    var form = Application.OpenForms.OfType<PluginManagerForm>().Single();
+                    var nodes = form.Controls.Find("_treePlugins", true).OfType<TreeView>().Single();
+                    var command = nodes.Nodes.Cast<TreeNode>().Single(n => (string)n.Tag == "hostdemo").Nodes[0].Nodes[0];
+                    tree = command.Text;
+                    nodes.SelectedNode = command;
+                    preview = AddInTestEnv.AllText(All(form).OfType<RibbonPreviewPanel>().Single());
+                    Click(All(form).Single(c => c.Text == "数据导出中心"));
+                });
+            }
+            finally { PluginRibbonRegistry.Unregister("hostdemo"); }
+
+            Assert.Equal("问好", tree);
+            Assert.Contains("问好", preview);
+            Assert.Single(dialogs);
+        }
+
+        private static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(c, new object[] { EventArgs.Empty });
         }
 
         private static int FreePort()
