@@ -66,7 +66,7 @@ namespace ExcelHost
         public HostApplication Application { get; private set; }
 
         /// <summary>功能区视图（可按 id/tag 点击）</summary>
-        internal RibbonView Ribbon { get { return _ribbon; } }
+        public RibbonView Ribbon { get { return _ribbon; } }
 
         /// <summary>窗口已存在：按 ExcelDna 的顺序启动加载项</summary>
         internal void StartAddIn()
@@ -101,6 +101,10 @@ namespace ExcelHost
             if (_addIn == null) return;
             _addIn.AutoClose();
             _addIn = null;
+            // 宿主退出：不再交出应用对象、UI 线程和窗格区域
+            HostBridge.Application = null;
+            HostBridge.UiContext = null;
+            HostBridge.TaskPaneContainer = null;
         }
 
         /// <summary>与 ExcelDna 一样登记公开类型里带 [ExcelFunction] 的公共静态方法</summary>

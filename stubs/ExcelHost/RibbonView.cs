@@ -10,7 +10,7 @@ using ExcelDna.Integration.CustomUI;
 
 namespace ExcelHost
 {
-    internal sealed class RibbonView : IRibbonUI
+    public sealed class RibbonView : IRibbonUI
     {
         private readonly TabControl _tabs;
         private readonly object _ribbon;

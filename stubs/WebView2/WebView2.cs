@@ -99,6 +99,9 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>取页面（HTTP GET），显示地址与正文，然后触发 NavigationCompleted</summary>
         public async void Navigate(string uri)
         {
+            Uri parsed;
+            // 同浏览器一样给出规范化地址
+            if (Uri.TryCreate(uri, UriKind.Absolute, out parsed)) uri = parsed.AbsoluteUri;
             Source = uri;
             _view.ShowPage(uri, "加载中…");
             bool ok;

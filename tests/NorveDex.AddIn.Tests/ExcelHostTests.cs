@@ -145,20 +145,20 @@ namespace NorveDex.AddIn.Tests
             listener.Start();
             new System.Threading.Thread(() =>
             {
-                // 只有首页给页面，其余接口 404
-                try
+                // 首页给页面，其余接口 404
+                var page = Encoding.UTF8.GetBytes("<html><head><title>插件市场</title></head><body><h1>全部插件</h1></body></html>");
+                while (listener.IsListening)
                 {
-                    while (true)
+                    try
                     {
                         var ctx = listener.GetContext();
-                        var page = Encoding.UTF8.GetBytes("<html><head><title>插件市场</title></head><body><h1>全部插件</h1></body></html>");
                         ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/" ? 200 : 404;
                         ctx.Response.ContentType = "text/html; charset=utf-8";
                         ctx.Response.OutputStream.Write(page, 0, page.Length);
                         ctx.Response.Close();
                     }
+                    catch (Exception) { }
                 }
-                catch (Exception) { }
             }) { IsBackground = true }.Start();
             string address = null, text = null;
             bool docked = false;
