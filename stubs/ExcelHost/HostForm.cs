@@ -29,6 +29,8 @@ namespace ExcelHost
         private readonly ToolStripStatusLabel _statusText = new ToolStripStatusLabel();
         private IExcelAddIn _addIn;
         private RibbonView _ribbon;
+        private int _scriptDepth;
+        private bool _quitRequested;
 
         public HostForm(bool readScript)
         {
@@ -141,7 +143,11 @@ namespace ExcelHost
                 case "select":
                     return Select(arg);
                 case "quit":
-                    Close();
+                    // 先关掉打开着的对话框；在对话框里收到时，等外层命令返回后再关主窗口
+                    foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f != this).ToList())
+                        f.Close();
+                    if (_scriptDepth > 1) _quitRequested = true;
+                    else Close();
                     return "quit";
                 default:
                     return "未知命令：" + line;
@@ -187,13 +193,17 @@ namespace ExcelHost
                 // 按顺序投递到 UI 线程；模态窗口打开时也会继续执行
                 BeginInvoke(new Action(() =>
                 {
-                    var output = RunCommand(l);
+                    string output;
+                    _scriptDepth++;
+                    try { output = RunCommand(l); }
+                    finally { _scriptDepth--; }
                     if (output != null)
                     {
                         Console.Out.WriteLine(output);
                         Console.Out.Flush();
                         Report(output);
                     }
+                    if (_quitRequested && _scriptDepth == 0) Close();
                 }));
             }
         }

@@ -70,10 +70,13 @@ namespace ExcelHost
                 foreach (var group in tab.Elements().Where(e => e.Name.LocalName == "group"))
                 {
                     if (!IsVisible(group)) continue;
-                    var box = new GroupBox { Text = Label(group), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
-                    var items = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+                    var box = new GroupBox { Text = Label(group) };
+                    var items = new FlowLayoutPanel { Location = new System.Drawing.Point(3, 16), AutoSize = true, WrapContents = false };
                     AddItems(group, items);
                     box.Controls.Add(items);
+                    var size = items.GetPreferredSize(System.Drawing.Size.Empty);
+                    items.Size = size;
+                    box.Size = new System.Drawing.Size(size.Width + 8, size.Height + 22);
                     flow.Controls.Add(box);
                 }
                 page.Controls.Add(flow);
