@@ -108,9 +108,9 @@ namespace Microsoft.Web.WebView2.Core
             string text;
             try
             {
-                using (var resp = await Http.GetAsync(uri))
+                using (var resp = await Http.GetAsync(uri).ConfigureAwait(false))
                 {
-                    var body = await resp.Content.ReadAsStringAsync();
+                    var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                     ok = resp.IsSuccessStatusCode;
                     text = (ok ? "" : "HTTP " + (int)resp.StatusCode + Environment.NewLine) + HtmlToText(body);
                 }
@@ -120,10 +120,16 @@ namespace Microsoft.Web.WebView2.Core
                 ok = false;
                 text = "无法打开页面：" + ex.Message;
             }
-            if (Source != uri) return; // 已导航到别处
-            _view.ShowPage(uri, text);
-            var h = NavigationCompleted;
-            if (h != null) h(this, new CoreWebView2NavigationCompletedEventArgs(ok));
+            // 回到控件所在的 UI 线程再显示并触发事件
+            Action done = () =>
+            {
+                if (Source != uri) return; // 已导航到别处
+                _view.ShowPage(uri, text);
+                var h = NavigationCompleted;
+                if (h != null) h(this, new CoreWebView2NavigationCompletedEventArgs(ok));
+            };
+            if (_view.InvokeRequired) _view.BeginInvoke(done);
+            else done();
         }
 
         public void Reload()
