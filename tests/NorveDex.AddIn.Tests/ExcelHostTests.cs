@@ -189,30 +189,34 @@ namespace NorveDex.AddIn.Tests
         [Fact]
         public void Plugin_manager_lists_the_installed_plugins_commands_and_opens_the_data_centre()
         {
-            var json = Path.Combine(AddInTestEnv.PluginsDir, "hostdemo", "config", "commands.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(json));
-            File.WriteAllText(json, "{\"commands\":[{\"id\":\"Hi\",\"name\":\"问好\",\"category\":\"示例\",\"ribbon\":true}]}");
-            string tree = null, preview = null;
-            List<string> dialogs;
-            PluginRibbonRegistry.Register("hostdemo", "宿主示例", new[] { new RibbonButton { Id = "Hi", Label = "问好", Tag = "Hi" } });
+            // 示例插件装进 Plugins 目录；其功能区分组照插件加载时的样子登记（验签拦下的插件不会自己登记）
+            var folder = NorveDex.Samples.SamplePluginFolder.CreateIn(AddInTestEnv.PluginsDir);
+            PluginRibbonRegistry.Register("sample", "示例", new[] { new RibbonButton { Id = "hello", Label = "问候", Tag = "hello" } });
+            List<string> commands = null, dialogs;
+            string preview = null, selected = null;
             try
             {
                 dialogs = RunHost(host =>
                 {
                     host.RunCommand("click plugin-mgr");
                     var form = Application.OpenForms.OfType<PluginManagerForm>().Single();
-                    var nodes = form.Controls.Find("_treePlugins", true).OfType<TreeView>().Single();
-                    var command = nodes.Nodes.Cast<TreeNode>().Single(n => (string)n.Tag == "hostdemo").Nodes[0].Nodes[0];
-                    tree = command.Text;
-                    nodes.SelectedNode = command;
+                    var tree = form.Controls.Find("_treePlugins", true).OfType<TreeView>().Single();
+                    var plugin = tree.Nodes.Cast<TreeNode>().Single(n => (string)n.Tag == "sample");
+                    commands = plugin.Nodes.Cast<TreeNode>().SelectMany(c => c.Nodes.Cast<TreeNode>()).Select(n => n.Text).ToList();
+                    tree.SelectedNode = plugin.Nodes[0].Nodes[0];
+                    selected = tree.SelectedNode.Text;
                     preview = AddInTestEnv.AllText(All(form).OfType<RibbonPreviewPanel>().Single());
                     Click(All(form).Single(c => c.Text == "数据导出中心"));
                 });
             }
-            finally { PluginRibbonRegistry.Unregister("hostdemo"); }
+            finally
+            {
+                PluginRibbonRegistry.Unregister("sample");
+                Directory.Delete(folder, true);
+            }
 
-            Assert.Equal("问好", tree);
-            Assert.Contains("问好", preview);
+            Assert.Equal(new[] { "问候", "加载管理", "功能调整" }.OrderBy(x => x), commands.OrderBy(x => x));
+            Assert.Contains(selected, preview);
             Assert.Single(dialogs);
         }
 
