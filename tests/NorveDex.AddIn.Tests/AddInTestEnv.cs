@@ -46,7 +46,7 @@ namespace NorveDex.AddIn.Tests
         /// </summary>
         public static List<string> RunSta(Action action)
         {
-            Init();
+            EnsureLog();
             var seen = new List<string>();
             Exception error = null;
             var thread = new Thread(() =>
@@ -133,23 +133,77 @@ namespace NorveDex.AddIn.Tests
             File.Delete(Path.Combine(NorveDexDir, "ui-theme.json"));
         }
 
-        /// <summary>
-        /// Sends the add-in's log to the sink: AppSettings sets up its file log once per process, so
-        /// it runs first and the sink replaces it.
-        /// </summary>
+        private static readonly CaptureSink _allLogs = new CaptureSink();
+        private static CaptureSink _testLog;
+        private static Serilog.ILogger _logger;
+
+        /// <summary>Also sends the add-in's log to this sink (until the next call).</summary>
         public static void CaptureLog(CaptureSink sink)
+        {
+            lock (_lock) _testLog = sink;
+            EnsureLog();
+        }
+
+        /// <summary>
+        /// Every line the add-in logged in this test process: the daily files if AppSettings' own
+        /// log ran, then the in-memory log that replaces it from here on.
+        /// </summary>
+        public static string ReadLogs()
+        {
+            EnsureLog();
+            var text = string.Empty;
+            var dir = Path.Combine(Root, "Desktop", "NorveDexLogs");
+            if (Directory.Exists(dir))
+                foreach (var f in Directory.GetFiles(dir, "*.log"))
+                    using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (var r = new StreamReader(s))
+                        text += r.ReadToEnd();
+            return text + _allLogs.Text;
+        }
+
+        /// <summary>
+        /// AppSettings sets up its file log once per process and AutoClose closes the log for good, so
+        /// the log is (re)pointed at the in-memory sinks before each add-in run.
+        /// </summary>
+        private static void EnsureLog()
         {
             Init();
             AppSettings.Initialize();
-            Serilog.Log.Logger = new Serilog.LoggerConfiguration().WriteTo.Sink(sink).CreateLogger();
+            lock (_lock)
+            {
+                if (_logger != null && ReferenceEquals(Serilog.Log.Logger, _logger)) return;
+                _logger = new Serilog.LoggerConfiguration().MinimumLevel.Information()
+                    .WriteTo.Sink(new FanOutSink()).CreateLogger();
+                Serilog.Log.Logger = _logger;
+            }
+        }
+
+        private sealed class FanOutSink : Serilog.Core.ILogEventSink
+        {
+            public void Emit(Serilog.Events.LogEvent logEvent)
+            {
+                _allLogs.Emit(logEvent);
+                var test = _testLog;
+                if (test != null) test.Emit(logEvent);
+            }
         }
     }
 
+    /// <summary>Keeps log lines as the add-in's file log writes them (message and exception).</summary>
     internal sealed class CaptureSink : Serilog.Core.ILogEventSink
     {
+        private static readonly Serilog.Formatting.Display.MessageTemplateTextFormatter Format =
+            new Serilog.Formatting.Display.MessageTemplateTextFormatter("{Message:lj}{NewLine}{Exception}");
         public readonly List<string> Lines = new List<string>();
-        public void Emit(Serilog.Events.LogEvent logEvent) { lock (Lines) Lines.Add(logEvent.RenderMessage()); }
-        public string Text { get { lock (Lines) return string.Join("\n", Lines); } }
+
+        public void Emit(Serilog.Events.LogEvent logEvent)
+        {
+            var w = new StringWriter();
+            Format.Format(logEvent, w);
+            lock (Lines) Lines.Add(w.ToString());
+        }
+
+        public string Text { get { lock (Lines) return string.Join(string.Empty, Lines); } }
     }
 
     /// <summary>Ribbon control as the host hands it to a callback: id and tag from the XML.</summary>
