@@ -19,6 +19,7 @@ namespace NorveDex.Platform.Tests
             string plugins = Path.Combine(Path.GetTempPath(), "ndx-mgmt-" + Guid.NewGuid().ToString("N"));
             string pluginRoot = root = Path.Combine(plugins, PluginId);
             Directory.CreateDirectory(Path.Combine(root, "bin"));
+            Directory.CreateDirectory(Path.Combine(root, "config"));
             File.WriteAllBytes(Path.Combine(root, "bin", "Mg.Tools.dll"), new byte[] { 1, 2, 3 });
             File.WriteAllBytes(Path.Combine(root, "bin", "NorveDex.Platform.Contracts.dll"), new byte[] { 4 });
             File.WriteAllText(Path.Combine(root, "plugin.auth"),
