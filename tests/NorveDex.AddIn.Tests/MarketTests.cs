@@ -37,8 +37,7 @@ namespace NorveDex.AddIn.Tests
             _server = new MarketServer(_port, ServerData);
             _server.Start();
             _oldSettings = File.ReadAllText(_settingsPath);
-            // 其它测试留下的主题文件（缺颜色）会让对话框背景透明而抛异常：这里用默认主题
-            File.Delete(Path.Combine(AddInTestEnv.NorveDexDir, "ui-theme.json"));
+            AddInTestEnv.UseDefaultTheme();
             File.WriteAllText(_settingsPath, "{\n  \"MarketplaceUrl\": \"" + _server.Url + "\"\n}");
         }
 
