@@ -86,7 +86,7 @@ namespace NorveDex.AddIn
             // initialisers stay in effect.
             if (st != null && !st.IsDefault())
             {
-                // The header gradient and footer line are painted from private colour fields, so
+                // The header gradient (GradientHeader) and footer line keep their own colours, so
                 // they are set here separately from the control-wide theme.
                 ApplyHeaderTheme(st);
                 NorveDex.Ui.Framework.Ui.Theme.GlobalTheme.ApplyTo(this, st, false);
@@ -108,8 +108,7 @@ namespace NorveDex.AddIn
         public void ApplyHeaderTheme(NorveDex.Platform.Contracts.ThemeSettings s)
         {
             if (s == null) return;
-            _header.FromColor = Color.FromArgb(s.HeaderFrom);
-            _header.ToColor = Color.FromArgb(s.HeaderTo);
+            if (_header != null) { _header.FromColor = Color.FromArgb(s.HeaderFrom); _header.ToColor = Color.FromArgb(s.HeaderTo); }
             _footerLineColor = Color.FromArgb(s.BorderLine);
             // Repaint so the new colours appear without waiting for another invalidation.
             if (_header != null) _header.Invalidate();

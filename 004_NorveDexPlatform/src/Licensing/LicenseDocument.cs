@@ -39,7 +39,7 @@ namespace NorveDex.Platform.Licensing
 
         /// <summary>
         /// 签名原文（与插件授权的 canonical 同式）：UTF-8 of
-        /// "v2\n" + licenseId + "\n" + pluginId + "\n" + level + "\n" + startDate + "\n" + endDate。
+        /// "v" + V + "\n" + licenseId + "\n" + pluginId + "\n" + level + "\n" + startDate + "\n" + endDate。
         /// </summary>
         public byte[] ToCanonicalBytes()
         {
