@@ -139,27 +139,9 @@ namespace NorveDex.AddIn.Tests
         {
             var settings = Path.Combine(AddInTestEnv.NorveDexDir, "HostSettings.json");
             var original = File.ReadAllText(settings);
-            var listener = new HttpListener();
-            var url = "http://127.0.0.1:" + FreePort() + "/";
-            listener.Prefixes.Add(url);
-            listener.Start();
-            new System.Threading.Thread(() =>
-            {
-                // 首页给页面，其余接口 404
-                var page = Encoding.UTF8.GetBytes("<html><head><title>插件市场</title></head><body><h1>全部插件</h1></body></html>");
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var ctx = listener.GetContext();
-                        ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/" ? 200 : 404;
-                        ctx.Response.ContentType = "text/html; charset=utf-8";
-                        ctx.Response.OutputStream.Write(page, 0, page.Length);
-                        ctx.Response.Close();
-                    }
-                    catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
+            var server = new NorveDex.Stubs.MarketServer.MarketServer(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            server.Start();
+            var url = server.Url + "/";
             string address = null, text = null;
             bool docked = false;
             try
@@ -171,13 +153,13 @@ namespace NorveDex.AddIn.Tests
                     var pane = WaitFor(() => All(host).OfType<CTPControls>().FirstOrDefault());
                     docked = pane != null && pane.Parent.Dock == DockStyle.Right && pane.Parent.Visible;
                     var view = All(pane).OfType<WebView2>().Single();
-                    text = WaitFor(() => All(view).OfType<TextBox>().Select(t => t.Text).FirstOrDefault(t => t.Contains("全部插件")));
+                    text = WaitFor(() => All(view).OfType<TextBox>().Select(t => t.Text).FirstOrDefault(t => t.Contains("示例插件")));
                     address = view.CoreWebView2.Source;
                 });
             }
             finally
             {
-                listener.Close();
+                server.Dispose();
                 File.WriteAllText(settings, original);
             }
 
