@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using NorveDex.Platform.Marketplace;
@@ -188,23 +187,11 @@ namespace NorveDex.AddIn
             await RefreshListAsync();
         }
 
-        /// <summary>把下载的插件 ZIP 解压到 targetDir（覆盖同名文件），完成后删除 ZIP。</summary>
+        /// <summary>把下载的插件 ZIP 解压到 targetDir（覆盖同名文件，越界条目整包拒绝），完成后删除 ZIP。</summary>
         internal static void InstallPackage(string zipPath, string targetDir)
         {
             Directory.CreateDirectory(targetDir);
-            string root = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            using (var zip = ZipFile.OpenRead(zipPath))
-            {
-                foreach (var entry in zip.Entries)
-                {
-                    string dest = Path.GetFullPath(Path.Combine(root, entry.FullName));
-                    if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException("插件包含非法路径：" + entry.FullName);
-                    if (entry.Name.Length == 0) { Directory.CreateDirectory(dest); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                    entry.ExtractToFile(dest, true);
-                }
-            }
+            NorveDex.Platform.Update.UpdatePackageVerifier.ExtractPackageSafe(zipPath, targetDir);
             File.Delete(zipPath);
         }
 
