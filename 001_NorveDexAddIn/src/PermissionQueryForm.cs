@@ -108,10 +108,10 @@ namespace NorveDex.AddIn
         public void ApplyHeaderTheme(NorveDex.Platform.Contracts.ThemeSettings s)
         {
             if (s == null) return;
-            if (_header != null) { _header.FromColor = Color.FromArgb(s.HeaderFrom); _header.ToColor = Color.FromArgb(s.HeaderTo); }
+            // GradientHeader.ApplyTheme repaints the header itself.
+            if (_header != null) _header.ApplyTheme(s);
             _footerLineColor = Color.FromArgb(s.BorderLine);
             // Repaint so the new colours appear without waiting for another invalidation.
-            if (_header != null) _header.Invalidate();
             if (_footer != null) _footer.Invalidate();
         }
 
