@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using NorveDex.Platform.Security;
 
@@ -8,7 +7,7 @@ namespace NorveDex.AddIn
 {
     /// <summary>
     /// 市场会话（Token + 用户名）本地持久化：%APPDATA%\NorveDex\config\session.dat。
-    /// 优先用 DPAPI（当前用户）保护；不可用时用 KeyManager 主密钥 AES 加密；两者都不可用时原样保存。
+    /// 优先用 DPAPI（当前用户）保护；不可用时原样保存。
     /// </summary>
     internal static class TokenManager
     {
@@ -16,7 +15,6 @@ namespace NorveDex.AddIn
 
         // 首字节标记保护方式
         private const byte MarkDpapi = (byte)'D';
-        private const byte MarkMasterKey = (byte)'K';
         private const byte MarkPlain = (byte)'P';
 
         private static readonly object _lock = new object();
@@ -90,23 +88,6 @@ namespace NorveDex.AddIn
             if (DpapiProtector.TryProtect(plain, out protectedData))
                 return Prefix(MarkDpapi, protectedData);
 
-            var key = TryGetMasterKey();
-            if (key != null)
-            {
-                using (var aes = Aes.Create())
-                {
-                    aes.Key = key;
-                    aes.GenerateIV();
-                    using (var enc = aes.CreateEncryptor())
-                    {
-                        var cipher = enc.TransformFinalBlock(plain, 0, plain.Length);
-                        var blob = new byte[aes.IV.Length + cipher.Length];
-                        Buffer.BlockCopy(aes.IV, 0, blob, 0, aes.IV.Length);
-                        Buffer.BlockCopy(cipher, 0, blob, aes.IV.Length, cipher.Length);
-                        return Prefix(MarkMasterKey, blob);
-                    }
-                }
-            }
             return Prefix(MarkPlain, plain);
         }
 
@@ -120,35 +101,11 @@ namespace NorveDex.AddIn
                 case MarkDpapi:
                     byte[] plain;
                     return DpapiProtector.TryUnprotect(body, out plain) ? plain : null;
-                case MarkMasterKey:
-                    var key = TryGetMasterKey();
-                    if (key == null || body.Length < 16) return null;
-                    using (var aes = Aes.Create())
-                    {
-                        aes.Key = key;
-                        var iv = new byte[16];
-                        Buffer.BlockCopy(body, 0, iv, 0, 16);
-                        aes.IV = iv;
-                        // 主密钥已更换时视为无会话
-                        try
-                        {
-                            using (var dec = aes.CreateDecryptor())
-                                return dec.TransformFinalBlock(body, 16, body.Length - 16);
-                        }
-                        catch (CryptographicException) { return null; }
-                    }
                 case MarkPlain:
                     return body;
                 default:
                     return null;
             }
-        }
-
-        private static byte[] TryGetMasterKey()
-        {
-            // KeyManager 未初始化时抛出 InvalidOperationException
-            try { return KeyManager.GetMasterKey(); }
-            catch (InvalidOperationException) { return null; }
         }
 
         private static byte[] Prefix(byte mark, byte[] body)
