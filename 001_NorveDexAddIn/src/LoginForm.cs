@@ -582,7 +582,7 @@ namespace NorveDex.AddIn
 
             // LoginForm
             AutoScaleDimensions = new SizeF(6F, 12F);
-            AutoScaleMode = AutoScaleMode.Font;
+            AutoScaleMode = AutoScaleMode.None;
             BackColor = Color.FromArgb(249, 250, 251);
             ClientSize = new Size(440, BaseHeight);
             Controls.Add(_qrPanel);

@@ -416,7 +416,7 @@ namespace NorveDex.AddIn
             // UiDialog
             // 
             AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
-            AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             BackColor = Color.FromArgb(0xF9, 0xFA, 0xFB);
             ClientSize = new System.Drawing.Size(DialogWidth, 320);
             Controls.Add(_body);

@@ -284,7 +284,7 @@ namespace NorveDex.AddIn
             _lblHint.Size = new Size(468, 22);
 
             AutoScaleDimensions = new SizeF(6F, 12F);
-            AutoScaleMode = AutoScaleMode.Font;
+            AutoScaleMode = AutoScaleMode.None;
             ClientSize = new Size(520, 790);
             Controls.Add(_header);
             Controls.Add(_lblHint);

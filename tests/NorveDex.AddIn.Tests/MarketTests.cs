@@ -88,6 +88,7 @@ namespace NorveDex.AddIn.Tests
                     form.Show();
                     Click(Field<Control>(form, "_btnWechat"));
                     Pump(() => Field<PictureBox>(form, "_qrPictureBox").Image != null);
+                    Assert.True(form.ClientRectangle.Contains(Field<Panel>(form, "_qrPanel").Bounds));
                     string id = Field<string>(form, "_wechatSessionId");
                     Pump(() => Field<Label>(form, "_lblQrStatus").Text == "请使用微信扫描二维码");
                     // 打开二维码地址 = 手机扫码并确认
@@ -134,7 +135,7 @@ namespace NorveDex.AddIn.Tests
         {
             var addIn = new AddIn();
             var ribbon = new RibbonUI();
-            bool logoutVisible = true;
+            bool logoutVisible = true, okInside = false;
             var dialogs = Run(addIn, () =>
             {
                 addIn.SetTokenFromMarketplace(Login(), "demo");
@@ -144,10 +145,12 @@ namespace NorveDex.AddIn.Tests
             {
                 var ok = Find(f, "确 认 登 出");
                 if (ok == null) return false;
+                okInside = f.ClientRectangle.Contains(f.RectangleToClient(ok.RectangleToScreen(ok.ClientRectangle)));
                 Click(ok);
                 return true;
             });
 
+            Assert.True(okInside);
             Assert.False(addIn.IsLoggedIn);
             Assert.False(logoutVisible);
             Assert.Null(TokenManager.LoadToken());
