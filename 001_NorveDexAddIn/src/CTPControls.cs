@@ -441,8 +441,10 @@ namespace NorveDex.AddIn
             // _lblTitle —— 顶部标题栏
             this._lblTitle.BackColor = System.Drawing.Color.FromArgb(45, 106, 250);
             this._lblTitle.Dock = System.Windows.Forms.DockStyle.Top;
-            this._lblTitle.Height = 36;
+            this._lblTitle.Size = new System.Drawing.Size(420, 36);
             this._lblTitle.Name = "_lblTitle";
+            this._lblTitle.Controls.Add(this._btnRefresh);
+            this._lblTitle.Controls.Add(this._lblTitleText);
 
             // _lblTitleText —— 标题文字
             this._lblTitleText.AutoSize = false;

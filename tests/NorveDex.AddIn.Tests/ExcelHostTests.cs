@@ -143,7 +143,7 @@ namespace NorveDex.AddIn.Tests
             server.Start();
             var url = server.Url + "/";
             string address = null, text = null;
-            bool docked = false;
+            bool docked = false, titled = false;
             try
             {
                 File.WriteAllText(settings, "{ \"MarketplaceUrl\": \"" + url.TrimEnd('/') + "\" }");
@@ -152,6 +152,9 @@ namespace NorveDex.AddIn.Tests
                     host.RunCommand("click market");
                     var pane = WaitFor(() => All(host).OfType<CTPControls>().FirstOrDefault());
                     docked = pane != null && pane.Parent.Dock == DockStyle.Right && pane.Parent.Visible;
+                    var bar = pane.Controls.Find("_lblTitle", false).Single();
+                    titled = bar.Controls.Find("_lblTitleText", false).Any(l => l.Text.Contains("应用市场"))
+                        && bar.Controls.Find("_btnRefresh", false).Any(b => bar.ClientRectangle.Contains(b.Bounds));
                     var view = All(pane).OfType<WebView2>().Single();
                     text = WaitFor(() => All(view).OfType<TextBox>().Select(t => t.Text).FirstOrDefault(t => t.Contains("示例插件")));
                     address = view.CoreWebView2.Source;
@@ -164,6 +167,7 @@ namespace NorveDex.AddIn.Tests
             }
 
             Assert.True(docked);
+            Assert.True(titled);
             Assert.Equal(url + "?from=host", address);
             Assert.Contains("插件市场", text);
         }
