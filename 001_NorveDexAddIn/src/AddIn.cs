@@ -1915,6 +1915,13 @@ namespace NorveDex.AddIn
             catch { return false; }
         }
 
+        /// <summary>插件是否已加载；loadError 为最近一次扫描记下的拒绝原因（无记录时为 null）</summary>
+        internal bool IsPluginLoaded(string pluginId, out string loadError)
+        {
+            loadError = _loadManager?.GetLoadError(pluginId);
+            return _loadManager != null && _loadManager.IsPluginLoadedById(pluginId);
+        }
+
         internal List<string> GetDisabledPluginIds()
         {
             try { return _loadManager != null ? _loadManager.GetDisabledPluginIds() : new List<string>(); }

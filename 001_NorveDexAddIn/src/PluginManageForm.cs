@@ -33,6 +33,7 @@ namespace NorveDex.AddIn
             public string Installed;
             public string Latest;
             public bool Disabled;
+            public bool Loaded;
         }
 
         public PluginManageForm(string marketUrl, Func<string> token, string pluginBaseDir, Action onUnauthorized)
@@ -112,6 +113,7 @@ namespace NorveDex.AddIn
                         // The add-in's cache may lag behind the list just read; the list is the fallback.
                         Latest = addIn?.GetRemoteLatestVersion(p.PluginId) ?? p.Version,
                         Disabled = disabled.Contains(p.PluginId),
+                        Loaded = addIn != null && addIn.IsPluginLoaded(p.PluginId, out _),
                     };
                     var item = new ListViewItem(new[] { row.Name, row.PluginId, row.Installed ?? "—", row.Latest ?? "—", StateText(row) }) { Tag = row };
                     _list.Items.Add(item);
@@ -133,7 +135,7 @@ namespace NorveDex.AddIn
             if (r.Disabled) return "已停用";
             if (!string.IsNullOrEmpty(r.Latest) && !string.Equals(r.Installed, r.Latest, StringComparison.OrdinalIgnoreCase))
                 return "可更新";
-            return "已启用";
+            return r.Loaded ? "已启用" : "未加载";
         }
 
         private Row Selected
@@ -163,20 +165,24 @@ namespace NorveDex.AddIn
             var r = Selected;
             if (r == null || _busy) return;
             SetBusy(true, "正在下载 " + r.Name + "…");
+            string status;
             try
             {
                 var addIn = AddIn.Current;
                 // Loaded plugin files are released before they are overwritten.
                 if (!string.IsNullOrEmpty(r.Installed)) addIn?.UnloadPluginForUpdate(r.PluginId);
                 var zip = await NewManager().DownloadAndInstallAsync(r.PluginId);
+                string loadError = null;
+                bool loaded = false;
                 await Task.Run(() =>
                 {
                     InstallPackage(zip, Path.Combine(_pluginBaseDir, r.PluginId));
                     // Rescans the plugin folder (the signature check applies as on every load).
                     addIn?.RefreshPermissionsFromServer();
+                    loaded = addIn != null && addIn.IsPluginLoaded(r.PluginId, out loadError);
                 });
-                Log.Information("[PluginManage] 插件已安装: {Id}", r.PluginId);
-                SetBusy(false, r.Name + " 已安装");
+                status = loaded ? r.Name + " 已安装" : "安装失败：" + (loadError ?? "插件未能加载，详见日志");
+                Log.Information("[PluginManage] {Id}: {Status}", r.PluginId, status);
             }
             catch (Exception ex)
             {
@@ -184,7 +190,9 @@ namespace NorveDex.AddIn
                 SetBusy(false, "安装失败：" + ex.Message);
                 return;
             }
+            SetBusy(false, status);
             await RefreshListAsync();
+            _lblStatus.Text = status;
         }
 
         /// <summary>把下载的插件 ZIP 解压到 targetDir（覆盖同名文件，越界条目整包拒绝），完成后删除 ZIP。</summary>

@@ -186,20 +186,19 @@ namespace NorveDex.AddIn.Tests
         public void PluginManageListsMarketPluginsAndInstallsOneOnlyWithASession()
         {
             string root = Path.Combine(AddInTestEnv.Root, "market-" + Guid.NewGuid().ToString("N"));
-            string data = Path.Combine(root, "data"), served = Path.Combine(root, "served", "NorveDex.Sample");
-            string pluginDir = Path.Combine(root, "plugins");
+            string data = Path.Combine(root, "data"), served = Path.Combine(root, "served");
+            string installed = Path.Combine(AddInTestEnv.PluginsDir, "sample");
+            if (Directory.Exists(installed)) Directory.Delete(installed, true);
             Directory.CreateDirectory(data);
-            Directory.CreateDirectory(Path.Combine(served, "lib"));
-            File.WriteAllText(Path.Combine(data, "plugins.tsv"), "NorveDex.Sample\t示例插件\t1.2.0\tNorveDex\ttrial\n");
+            NorveDex.Samples.SamplePluginFolder.CreateIn(served);
+            File.WriteAllText(Path.Combine(data, "plugins.tsv"), "sample\t示例插件\t1.0.0\tNorveDex\ttrial\n");
             File.WriteAllText(Path.Combine(data, "users.tsv"), "demo\tdemo123\n");
-            File.WriteAllText(Path.Combine(served, "plugin.manifest.json"), "{\"pluginId\":\"NorveDex.Sample\",\"version\":\"1.2.0\"}");
-            File.WriteAllText(Path.Combine(served, "lib", "readme.txt"), "sample");
 
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
             int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            using (var server = new NorveDex.Stubs.MarketServer.MarketServer(port, data, Path.GetDirectoryName(served)))
+            using (var server = new NorveDex.Stubs.MarketServer.MarketServer(port, data, served))
             {
                 server.Start();
                 string token;
@@ -209,36 +208,59 @@ namespace NorveDex.AddIn.Tests
                         "{\"username\":\"demo\",\"password\":\"demo123\"}")).Result.Content.ReadAsStringAsync().Result;
                     token = System.Text.RegularExpressions.Regex.Match(body, "\"token\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
                 }
-                string session = null;
+                string session = null, refused = null;
                 int unauthorized = 0;
-                Sta(() =>
+                string[] row = null;
+                var addIn = new AddIn();
+                try
                 {
-                    using (var form = new PluginManageForm(server.Url, () => session, pluginDir, () => unauthorized++))
+                    Sta(() =>
                     {
-                        form.Show();
-                        var list = Get<ListView>(form, "_list");
-                        var status = Get<Label>(form, "_lblStatus");
-                        Pump(() => list.Items.Count == 1);
-                        Assert.Equal(new[] { "示例插件", "NorveDex.Sample", "—", "1.2.0", "未安装" },
-                            list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
-                        list.Items[0].Selected = true;
+                        addIn.AutoOpen();
+                        try
+                        {
+                            // The rescan after an install runs with the add-in's session.
+                            int synced = SyncsDone();
+                            addIn.SetTokenFromMarketplace(token, "demo");
+                            Pump(() => SyncsDone() > synced);
+                            using (var form = new PluginManageForm(server.Url, () => session, AddInTestEnv.PluginsDir, () => unauthorized++))
+                            {
+                                form.Show();
+                                var list = Get<ListView>(form, "_list");
+                                var status = Get<Label>(form, "_lblStatus");
+                                Pump(() => list.Items.Count == 1);
+                                Assert.Equal(new[] { "示例插件", "sample", "—", "1.0.0", "未安装" },
+                                    list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+                                list.Items[0].Selected = true;
 
-                        Call(form, "OnInstallClick"); // no session: the download answers 401
-                        Pump(() => status.Text.StartsWith("安装失败"));
-                        Assert.Equal(1, unauthorized);
+                                Call(form, "OnInstallClick"); // no session: the download answers 401
+                                Pump(() => status.Text.StartsWith("安装失败"));
+                                Assert.Equal(1, unauthorized);
 
-                        session = token;
-                        Call(form, "OnInstallClick");
-                        Pump(() => status.Text.StartsWith("共 "));
+                                // Installed, then refused at the signature check on the rescan (Mono has no ECDsa).
+                                session = token;
+                                status.Text = string.Empty;
+                                Call(form, "OnInstallClick");
+                                Pump(() => status.Text.StartsWith("安装失败"));
+                                refused = status.Text;
+                                row = list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
 
-                        // A licence change reported from another thread reloads the open window.
-                        list.Items.Clear();
-                        System.Threading.Tasks.Task.Run(() => PluginManageForm.NotifyPermissionUpdated("NorveDex.Sample")).Wait();
-                        Pump(() => list.Items.Count == 1);
-                    }
-                }, null);
-                Assert.Equal("sample", File.ReadAllText(Path.Combine(pluginDir, "NorveDex.Sample", "lib", "readme.txt")));
-                Assert.True(File.Exists(Path.Combine(pluginDir, "NorveDex.Sample", "plugin.manifest.json")));
+                                // A licence change reported from another thread reloads the open window.
+                                list.Items.Clear();
+                                System.Threading.Tasks.Task.Run(() => PluginManageForm.NotifyPermissionUpdated("sample")).Wait();
+                                Pump(() => list.Items.Count == 1);
+                            }
+                        }
+                        finally { addIn.Logout(false); addIn.AutoClose(); }
+                    }, null);
+                    Assert.True(File.Exists(Path.Combine(installed, "bin", "SamplePlugin.dll")));
+                }
+                finally
+                {
+                    if (Directory.Exists(installed)) Directory.Delete(installed, true);
+                }
+                Assert.StartsWith("安装失败：签名校验未通过", refused);
+                Assert.Equal(new[] { "示例插件", "sample", "1.0.0", "1.0.0", "未加载" }, row);
             }
         }
 
@@ -255,6 +277,11 @@ namespace NorveDex.AddIn.Tests
         }
 
         // ---- helpers ----
+
+        private static int SyncsDone()
+        {
+            return System.Text.RegularExpressions.Regex.Matches(AddInTestEnv.ReadLogs(), "登录后同步完成").Count;
+        }
 
         private static T Get<T>(object target, string field)
         {

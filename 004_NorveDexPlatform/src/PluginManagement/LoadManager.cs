@@ -124,6 +124,7 @@ namespace NorveDex.Platform.PluginManagement
                 if (!passed)
                 {
                     _logger.Error("[LoadManager] Plugin {Name} authentication FAILED. DLL may be tampered or signed by unknown key.", pluginName);
+                    RecordLoadError(manifest.PluginId, "签名校验未通过（DLL 可能被篡改或签名密钥未知）");
                     throw new System.Security.SecurityException($"Plugin '{pluginName}' authentication failed: signature mismatch.");
                 }
                 _logger.Information("[LoadManager] Plugin {Name} authentication passed.", pluginName);
