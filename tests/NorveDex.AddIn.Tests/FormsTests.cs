@@ -212,53 +212,46 @@ namespace NorveDex.AddIn.Tests
                 int unauthorized = 0;
                 string[] row = null;
                 var addIn = new AddIn();
-                try
+                Sta(() =>
                 {
-                    Sta(() =>
+                    addIn.AutoOpen();
+                    try
                     {
-                        addIn.AutoOpen();
-                        try
+                        // The rescan after an install runs with the add-in's session.
+                        int synced = SyncsDone();
+                        addIn.SetTokenFromMarketplace(token, "demo");
+                        Pump(() => SyncsDone() > synced);
+                        using (var form = new PluginManageForm(server.Url, () => session, AddInTestEnv.PluginsDir, () => unauthorized++))
                         {
-                            // The rescan after an install runs with the add-in's session.
-                            int synced = SyncsDone();
-                            addIn.SetTokenFromMarketplace(token, "demo");
-                            Pump(() => SyncsDone() > synced);
-                            using (var form = new PluginManageForm(server.Url, () => session, AddInTestEnv.PluginsDir, () => unauthorized++))
-                            {
-                                form.Show();
-                                var list = Get<ListView>(form, "_list");
-                                var status = Get<Label>(form, "_lblStatus");
-                                Pump(() => list.Items.Count == 1);
-                                Assert.Equal(new[] { "示例插件", "sample", "—", "1.0.0", "未安装" },
-                                    list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
-                                list.Items[0].Selected = true;
+                            form.Show();
+                            var list = Get<ListView>(form, "_list");
+                            var status = Get<Label>(form, "_lblStatus");
+                            Pump(() => list.Items.Count == 1);
+                            Assert.Equal(new[] { "示例插件", "sample", "—", "1.0.0", "未安装" },
+                                list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+                            list.Items[0].Selected = true;
 
-                                Call(form, "OnInstallClick"); // no session: the download answers 401
-                                Pump(() => status.Text.StartsWith("安装失败"));
-                                Assert.Equal(1, unauthorized);
+                            Call(form, "OnInstallClick"); // no session: the download answers 401
+                            Pump(() => status.Text.StartsWith("安装失败"));
+                            Assert.Equal(1, unauthorized);
 
-                                // Installed, then refused at the signature check on the rescan (Mono has no ECDsa).
-                                session = token;
-                                status.Text = string.Empty;
-                                Call(form, "OnInstallClick");
-                                Pump(() => status.Text.StartsWith("安装失败"));
-                                refused = status.Text;
-                                row = list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
+                            // Installed, then refused at the signature check on the rescan (Mono has no ECDsa).
+                            session = token;
+                            status.Text = string.Empty;
+                            Call(form, "OnInstallClick");
+                            Pump(() => status.Text.StartsWith("安装失败"));
+                            refused = status.Text;
+                            row = list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
 
-                                // A licence change reported from another thread reloads the open window.
-                                list.Items.Clear();
-                                System.Threading.Tasks.Task.Run(() => PluginManageForm.NotifyPermissionUpdated("sample")).Wait();
-                                Pump(() => list.Items.Count == 1);
-                            }
+                            // A licence change reported from another thread reloads the open window.
+                            list.Items.Clear();
+                            System.Threading.Tasks.Task.Run(() => PluginManageForm.NotifyPermissionUpdated("sample")).Wait();
+                            Pump(() => list.Items.Count == 1);
                         }
-                        finally { addIn.Logout(false); addIn.AutoClose(); }
-                    }, null);
-                    Assert.True(File.Exists(Path.Combine(installed, "bin", "SamplePlugin.dll")));
-                }
-                finally
-                {
-                    if (Directory.Exists(installed)) Directory.Delete(installed, true);
-                }
+                    }
+                    finally { addIn.Logout(false); addIn.AutoClose(); }
+                }, null);
+                Assert.True(File.Exists(Path.Combine(installed, "bin", "SamplePlugin.dll")));
                 Assert.StartsWith("安装失败：签名校验未通过", refused);
                 Assert.Equal(new[] { "示例插件", "sample", "1.0.0", "1.0.0", "未加载" }, row);
             }
