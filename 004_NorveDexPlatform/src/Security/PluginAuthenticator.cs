@@ -185,9 +185,11 @@ namespace NorveDex.Platform.Security
         private static string ResolveAuthOutputPath(string outputPath)
         {
             // An existing directory, or any path without an extension, is treated as a directory
-            // and gets plugin.auth appended. For example, out/pkg becomes out/pkg/plugin.auth.
+            // (created if missing) and gets plugin.auth appended. For example, out/pkg becomes
+            // out/pkg/plugin.auth.
             if (Directory.Exists(outputPath) || string.IsNullOrEmpty(Path.GetExtension(outputPath)))
             {
+                Directory.CreateDirectory(outputPath);
                 return Path.Combine(outputPath, AuthFileName);
             }
 
