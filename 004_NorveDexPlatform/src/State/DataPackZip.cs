@@ -158,12 +158,17 @@ namespace NorveDex.Platform.State
             using (var stream = entry.Open())
             using (var ms = new MemoryStream())
             {
-                stream.CopyTo(ms);
-                var bytes = ms.ToArray();
-                // 防 zip bomb：条目实际输出超限直接拒绝（不依赖可被伪造的 ZIP 头声明大小）。
-                if (bytes.Length > MaxEntryBytes)
-                    throw new SecurityException("数据包条目过大（疑似 zip bomb）: " + entry.FullName);
-                return bytes;
+                var buffer = new byte[81920];
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    ms.Write(buffer, 0, read);
+                    // 防 zip bomb：条目实际输出超限直接拒绝（不依赖可被伪造的 ZIP 头声明大小），
+                    // 边解压边计数，不先把整个条目读进内存。
+                    if (ms.Length > MaxEntryBytes)
+                        throw new SecurityException("数据包条目过大（疑似 zip bomb）: " + entry.FullName);
+                }
+                return ms.ToArray();
             }
         }
 
