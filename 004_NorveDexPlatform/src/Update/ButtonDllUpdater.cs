@@ -303,12 +303,23 @@ namespace NorveDex.Platform.Update
             string backupRoot = Path.Combine(pluginRoot, "OLD_File");
             Directory.CreateDirectory(backupRoot);
             string backupDir = MakeUniqueDir(backupRoot, "dll-update-", stamp);
-            // Backup before copy keeps the previous DLL and auth file in OLD_File if the copy
-            // fails.
-            if (File.Exists(dstDll)) File.Move(dstDll, Path.Combine(backupDir, file));
-            if (File.Exists(dstAuth)) File.Move(dstAuth, Path.Combine(backupDir, "plugin.auth." + file));
-            File.Copy(tempDll, dstDll, true);
-            if (File.Exists(tempAuth)) File.Copy(tempAuth, dstAuth, true);
+            // The previous DLL and auth file go to OLD_File before the copy. If a move or copy
+            // fails, they are moved back into place, so bin keeps a DLL and the next check retries.
+            string oldDll = Path.Combine(backupDir, file);
+            string oldAuth = Path.Combine(backupDir, "plugin.auth." + file);
+            try
+            {
+                if (File.Exists(dstDll)) File.Move(dstDll, oldDll);
+                if (File.Exists(dstAuth)) File.Move(dstAuth, oldAuth);
+                File.Copy(tempDll, dstDll, true);
+                if (File.Exists(tempAuth)) File.Copy(tempAuth, dstAuth, true);
+            }
+            catch
+            {
+                if (File.Exists(oldDll)) { File.Delete(dstDll); File.Move(oldDll, dstDll); }
+                if (File.Exists(oldAuth)) { File.Delete(dstAuth); File.Move(oldAuth, dstAuth); }
+                throw;
+            }
             WriteAudit(pluginRoot, "applied", file, "ok", logger);
             logger.Information("[ButtonDllUpdater] 按钮 DLL 已更新落位: {File}（旧件移 OLD_File\\dll-update-{Stamp}）",
                                file, stamp);
