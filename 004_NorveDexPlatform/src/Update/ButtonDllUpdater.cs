@@ -176,7 +176,18 @@ namespace NorveDex.Platform.Update
             // is never installed.
             if (!File.Exists(local)) return 0;
             string curSha = UpdatePackageVerifier.ComputeSha256(local);
-            if (string.Equals(curSha, sha, StringComparison.OrdinalIgnoreCase)) return 0;
+            if (string.Equals(curSha, sha, StringComparison.OrdinalIgnoreCase))
+            {
+                // bin already holds the listed version, so a copy still waiting in pending (e.g.
+                // after a rollback) is dropped and not installed at the next start.
+                string stalePending = Path.Combine(Path.Combine(pluginRoot, "pending"), file);
+                if (File.Exists(stalePending))
+                {
+                    File.Delete(stalePending);
+                    File.Delete(Path.Combine(Path.Combine(pluginRoot, "pending"), "plugin.auth." + file));
+                }
+                return 0;
+            }
 
             // 若 pending 已指向该版本则不重复下载
             string pendingDll = Path.Combine(Path.Combine(pluginRoot, "pending"), file);
