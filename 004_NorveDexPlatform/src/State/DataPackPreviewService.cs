@@ -283,6 +283,9 @@ namespace NorveDex.Platform.State
                         case 'n': sb.Append('\n'); i += 2; continue;
                         case 'r': sb.Append('\r'); i += 2; continue;
                         case 't': sb.Append('\t'); i += 2; continue;
+                        case 'b': sb.Append('\b'); i += 2; continue;
+                        case 'f': sb.Append('\f'); i += 2; continue;
+                        case '/': sb.Append('/'); i += 2; continue;
                         case 'u':
                             if (i + 5 < json.Length)
                             {
