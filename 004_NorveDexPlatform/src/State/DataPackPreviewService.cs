@@ -208,9 +208,9 @@ namespace NorveDex.Platform.State
 
                 var start = i;
                 i = SkipValue(json, i);
-                // The callback gets the raw value text; a scalar runs up to the next comma or
-                // brace and may carry trailing whitespace, so callers trim. A repeated key is
-                // reported once per occurrence.
+                // The callback gets the raw value text; a string runs to its closing quote, any
+                // other scalar up to the next comma or brace and may carry trailing whitespace,
+                // so callers trim. A repeated key is reported once per occurrence.
                 pair(key, json.Substring(start, i - start));
 
                 i = SkipWs(json, i);
@@ -340,8 +340,10 @@ namespace NorveDex.Platform.State
             var c = json[i];
             if (c == '{') return SkipBalanced(json, i, '{', '}');
             if (c == '[') return SkipBalanced(json, i, '[', ']');
+            // 字符串到其闭合引号为止，其中的逗号与括号不截断。
+            if (c == '"') { ReadEscapedString(json, ref i); return i; }
 
-            // 标量（字符串 / 数字 / true/false/null），直到逗号或闭合符号。
+            // 标量（数字 / true/false/null），直到逗号或闭合符号。
             while (i < json.Length)
             {
                 var ch = json[i];
