@@ -283,11 +283,13 @@ namespace NorveDex.Platform.State
             }
 
             string tempPath = targetPath + TempSuffix;
-            // Overwrites any stale temp file left by an interrupted run.
-            File.WriteAllBytes(tempPath, bytes);
 
             try
             {
+                // Overwrites any stale temp file left by an interrupted run. Written inside the
+                // try, so a write that fails partway (e.g. disk full) removes its temp file too.
+                File.WriteAllBytes(tempPath, bytes);
+
                 // File.Replace needs an existing target, while File.Move fails when the target
                 // exists.
                 if (File.Exists(targetPath))
