@@ -205,7 +205,9 @@ namespace NorveDex.Platform.State
 
                 byte[] fileHash;
                 using (SHA256 sha = SHA256.Create())
-                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                // FileShare.ReadWrite, as in the backup, lets a database that a plugin still holds
+                // open for writing be exported.
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // One read pass feeds both the per-file hash and the overall hash.
                     byte[] buffer = new byte[81920];
@@ -253,7 +255,7 @@ namespace NorveDex.Platform.State
 
                 if (sourceFile != null)
                 {
-                    using (FileStream sourceStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (FileStream sourceStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         sourceStream.CopyTo(stream);
                     }
