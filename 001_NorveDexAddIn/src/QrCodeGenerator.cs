@@ -152,7 +152,7 @@ namespace NorveDex.AddIn
                 for (int col = 0; col < _size; col++)
                 {
                     // The checkerboard mask flips only data cells. Its index, 0, must match the
-                    // format word written after it.
+                    // format word placed before the data.
                     if (!_reserved[row, col] && (row + col) % 2 == 0)
                         _modules[row, col] = !_modules[row, col];
                 }
