@@ -9,8 +9,9 @@ using NorveDex.Platform.Contracts;
 namespace NorveDex.Ui.Framework.Ui.Theme.Render
 {
     /// <summary>
-    /// Switches combo boxes, list boxes and checked list boxes to fixed owner-draw so their rows
-    /// use theme colors. Each control is hooked at most once, tracked by weak reference.
+    /// Switches combo boxes, list boxes and checked list boxes that honour it to fixed owner-draw
+    /// so their rows use theme colors. Each control is hooked at most once, tracked by weak
+    /// reference.
     /// </summary>
     public static class OwnerDrawController
     {
@@ -47,6 +48,9 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
                         if (clb == null) return;
                         if (clb.DrawMode != DrawMode.Normal) return;
                         clb.DrawMode = DrawMode.OwnerDrawFixed;
+                        // A stock CheckedListBox ignores DrawMode and never raises DrawItem, so it
+                        // is neither hooked nor recorded.
+                        if (clb.DrawMode != DrawMode.OwnerDrawFixed) return;
                         clb.DrawItem += OnCheckedListBoxDrawItem;
                         break;
                     default:
@@ -126,7 +130,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
             if (clb == null || e.Index < 0) return;
             var s = Current;
             bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-            bool isChecked = (e.State & DrawItemState.Checked) == DrawItemState.Checked;
+            bool isChecked = clb.GetItemChecked(e.Index);
             bool disabled = (e.State & DrawItemState.Disabled) == DrawItemState.Disabled;
 
             using (var bb = new SolidBrush(selected ? ThemePalette.SelectedBack(s)
