@@ -114,6 +114,31 @@ namespace NorveDex.Ui.Tests
             Assert.Equal(DrawMode.OwnerDrawVariable, ownCombo.DrawMode);
         }
 
+        private sealed class SelfPaintedPanel : Panel
+        {
+            public SelfPaintedPanel() { SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true); }
+            protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.White); }
+        }
+
+        [Fact]
+        public void StockContainersTakeTheThemedBackgroundAndSelfPaintedOnesKeepTheirs()
+        {
+            var dark = ThemeSettings.CreatePreset("dark");
+            var root = new Panel();
+            var panel = new Panel();
+            var group = new GroupBox();
+            var split = new SplitContainer();
+            var own = new SelfPaintedPanel { BackColor = Color.Transparent };
+            root.Controls.AddRange(new Control[] { panel, group, split, own });
+
+            GlobalTheme.ApplyTo(root, dark);
+
+            Assert.Equal(dark.ControlBack, panel.BackColor.ToArgb());
+            Assert.Equal(dark.ControlBack, group.BackColor.ToArgb());
+            Assert.Equal(dark.ControlBack, split.BackColor.ToArgb());
+            Assert.Equal(Color.Transparent, own.BackColor);
+        }
+
         [Fact]
         public void FontScaleDoesNotCompoundAndReturnsToTheBaseSize()
         {

@@ -270,8 +270,8 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
             if (c is Panel || c is GroupBox || c is TabControl
                 || c is SplitContainer || c is SplitterPanel)
             {
-                // A container with UserPaint set paints its own surface, so its background is left
-                // unchanged.
+                // A container whose own class paints its surface with UserPaint set keeps its
+                // background unchanged.
                 if (IsUserPaintContainer(c)) return;
                 c.BackColor = ThemePalette.ControlBack(s);
             }
@@ -325,6 +325,11 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
             try
             {
                 if (c == null || _getStyle == null) return false;
+                // Stock panels, group boxes and split containers have UserPaint on by default, so it
+                // counts only where a class outside WinForms paints the surface in its own OnPaint.
+                var onPaint = c.GetType().GetMethod("OnPaint", System.Reflection.BindingFlags.Instance
+                    | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(PaintEventArgs) }, null);
+                if (onPaint == null || onPaint.DeclaringType.Assembly == typeof(Control).Assembly) return false;
                 return (bool)_getStyle.Invoke(c, new object[] { ControlStyles.UserPaint });
             }
             catch
