@@ -140,6 +140,20 @@ namespace NorveDex.Ui.Tests
         }
 
         [Fact]
+        public void AControlAddedToAThemedFormIsThemedItself()
+        {
+            var dark = ThemeSettings.CreatePreset("dark");
+            GlobalTheme.SetCurrent(dark);
+            using (var f = new SampleForm())
+            {
+                var box = new TextBox();
+                f.Controls.Add(box);
+                Assert.Equal(dark.ControlBack, box.BackColor.ToArgb());
+            }
+            GlobalTheme.SetCurrent(null);
+        }
+
+        [Fact]
         public void FontScaleDoesNotCompoundAndReturnsToTheBaseSize()
         {
             var root = new Panel();

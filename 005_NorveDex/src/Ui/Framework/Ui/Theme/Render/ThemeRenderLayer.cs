@@ -160,6 +160,9 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
                 // Under the default theme, added controls keep their native look, and force stays
                 // false.
                 if (cur == null || cur.IsDefault()) return;
+                // ApplyTree styles only the descendants, so the added control goes through
+                // ApplyControl first.
+                ApplyControl(added, cur, false);
                 ApplyTree(added, cur, false);
             }
             catch { }
