@@ -92,6 +92,10 @@ namespace NorveDex.HostAbstraction
                     return "跳过（单元格含公式，避免公式被写成常量）";
                 string addr = ComReflect.Default.Text(cell, "Address");
                 object v    = ComReflect.Default.GetProp(cell, "Value2");
+                // Text written back is parsed again by the host, so "001" or "1/2" in a General cell
+                // would turn into a number or a date; text cells are skipped like formula cells.
+                if (v is string)
+                    return "跳过（单元格为文本，写回会被宿主重新解析）";
                 // The same value is written back, so the host's write path is exercised without
                 // changing the content.
                 ComReflect.Default.SetProp(cell, "Value2", v); // 原样写回，不改变数据

@@ -77,7 +77,13 @@ namespace NorveDex.Contracts.Tests
 
         public sealed class FakeCell
         {
-            public object Value2 { get; set; } = 42.0;
+            public object Held = 42.0;
+            /// <summary>Like a General-format cell: text written in that reads as a number is kept as the number.</summary>
+            public object Value2
+            {
+                get => Held;
+                set => Held = value is string && double.TryParse((string)value, out double d) ? d : value;
+            }
             public bool HasFormula => false;
             public string Address => "$B$2";
         }
@@ -130,6 +136,17 @@ namespace NorveDex.Contracts.Tests
             Assert.Contains("打开的工作簿： 1 个", report);
             Assert.Contains("✓ 写入成功 $B$2：42 → 42", report);
             Assert.Contains("✗", HostChannel.Report((IHostProxy)new HostProxyStub(null).GetTransparentProxy(), false));
+        }
+
+        [Fact]
+        public void HostChannelFullReportLeavesNumberLikeTextAsText()
+        {
+            var app = new FakeApplication();
+            app.Selection.Cell.Held = "001";
+
+            HostChannel.Report((IHostProxy)new HostProxyStub(app).GetTransparentProxy(), true);
+
+            Assert.Equal("001", app.Selection.Cell.Held);
         }
     }
 }
