@@ -46,7 +46,7 @@ namespace NorveDex.Platform.Management.Forms
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
             };
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "DLL 文件", FillWeight = 34 });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "DLL 文件", FillWeight = 34, ReadOnly = true });
             _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "验签", FillWeight = 22, ReadOnly = true });
             _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "关联命令", FillWeight = 42, ReadOnly = true });
             _grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "启用", FillWeight = 10 });

@@ -114,7 +114,8 @@ namespace NorveDex.Platform.Management.Services
                 {
                     try
                     {
-                        obj = MiniJson.ParseObject(File.ReadAllText(path));
+                        // An empty file or a bare null parses to null and starts from the empty map.
+                        obj = MiniJson.ParseObject(File.ReadAllText(path)) ?? obj;
                     }
                     catch
                     {
