@@ -114,6 +114,45 @@ namespace NorveDex.Ui.Tests
             Assert.Equal(DrawMode.OwnerDrawVariable, ownCombo.DrawMode);
         }
 
+        private sealed class SelfPaintedPanel : Panel
+        {
+            public SelfPaintedPanel() { SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true); }
+            protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.White); }
+        }
+
+        [Fact]
+        public void StockContainersTakeTheThemedBackgroundAndSelfPaintedOnesKeepTheirs()
+        {
+            var dark = ThemeSettings.CreatePreset("dark");
+            var root = new Panel();
+            var panel = new Panel();
+            var group = new GroupBox();
+            var split = new SplitContainer();
+            var own = new SelfPaintedPanel { BackColor = Color.Transparent };
+            root.Controls.AddRange(new Control[] { panel, group, split, own });
+
+            GlobalTheme.ApplyTo(root, dark);
+
+            Assert.Equal(dark.ControlBack, panel.BackColor.ToArgb());
+            Assert.Equal(dark.ControlBack, group.BackColor.ToArgb());
+            Assert.Equal(dark.ControlBack, split.BackColor.ToArgb());
+            Assert.Equal(Color.Transparent, own.BackColor);
+        }
+
+        [Fact]
+        public void AControlAddedToAThemedFormIsThemedItself()
+        {
+            var dark = ThemeSettings.CreatePreset("dark");
+            GlobalTheme.SetCurrent(dark);
+            using (var f = new SampleForm())
+            {
+                var box = new TextBox();
+                f.Controls.Add(box);
+                Assert.Equal(dark.ControlBack, box.BackColor.ToArgb());
+            }
+            GlobalTheme.SetCurrent(null);
+        }
+
         [Fact]
         public void FontScaleDoesNotCompoundAndReturnsToTheBaseSize()
         {
