@@ -115,6 +115,9 @@ namespace NorveDex.AddIn
             if (string.IsNullOrWhiteSpace(url)) return;
             try
             {
+                // 站内路径（如 /plugins/x）按市场地址补全为绝对地址；绝对地址原样使用
+                Uri relative;
+                if (Uri.TryCreate(url, UriKind.Relative, out relative)) url = new Uri(new Uri(_marketUrl + "/"), relative).AbsoluteUri;
                 if (_webView != null && _webView.CoreWebView2 != null)
                 {
                     // 追加 from=host 标记

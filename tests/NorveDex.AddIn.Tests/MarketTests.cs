@@ -200,6 +200,30 @@ namespace NorveDex.AddIn.Tests
             Assert.Contains("localStorage.removeItem('token')", scripts);
         }
 
+        [Fact]
+        public void MarketPane_OpensASitePathOnTheMarketServer()
+        {
+            string address = null, page = null;
+            Sta(() =>
+            {
+                using (var host = new Form())
+                {
+                    var pane = new CTPControls { Dock = DockStyle.Fill };
+                    host.Controls.Add(pane);
+                    host.Show();
+                    var view = Field<Control>(pane, "_webView");
+                    Pump(() => Field<TextBox>(view, "_page").Text.Contains("插件市场"));
+                    pane.NavigateTo("/api/v1/marketplace/plugins");
+                    Pump(() => Field<TextBox>(view, "_page").Text != "加载中…");
+                    address = Field<TextBox>(view, "_address").Text;
+                    page = Field<TextBox>(view, "_page").Text;
+                }
+            }, f => false);
+
+            Assert.Equal(_server.Url + "/api/v1/marketplace/plugins?from=host", address);
+            Assert.Contains("示例插件", page);
+        }
+
         // ---- helpers ----
 
         private string Login()
