@@ -499,7 +499,9 @@ namespace NorveDex.AddIn
             }
             catch (Exception ex)
             {
-                sb.Append(",\"error\":\"").Append(EscapeJson(ex.Message)).Append('"');
+                // The comma goes in only after a field already written before the failure.
+                if (sb.Length > 1) sb.Append(',');
+                sb.Append("\"error\":\"").Append(EscapeJson(ex.Message)).Append('"');
             }
 
             sb.Append('}');
