@@ -88,7 +88,7 @@ namespace NorveDex.AddIn
                             case ".ico":
                                 // Icon.ToBitmap keeps the icon's own alpha, so no MakeTransparent
                                 // here.
-                                bitmap = new Icon(stream).ToBitmap();
+                                using (var icon = new Icon(stream)) bitmap = icon.ToBitmap();
                                 break;
                             case ".png":
                             case ".jpg":
