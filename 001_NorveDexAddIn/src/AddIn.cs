@@ -1824,8 +1824,7 @@ namespace NorveDex.AddIn
             try
             {
                 var manifestPath = Path.Combine(
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                        "NorveDex", "Plugins"),
+                    _pluginBaseDir ?? GetPluginBaseDir(LoadHostSettings()),
                     pluginId,
                     "plugin.manifest.json");
                 if (!File.Exists(manifestPath)) return pluginId;
