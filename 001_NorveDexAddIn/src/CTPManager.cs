@@ -90,7 +90,7 @@ namespace NorveDex.AddIn
                 {
                     Log.Error("CreateCustomTaskPane 返回 null（宿主 CTP 白名单未配置？ProgId={ProgId}），降级为独立窗体",
                         "NorveDex.CTPHost");
-                    ShowMarketWindow();
+                    ShowMarketWindow(url);
                     return;
                 }
 
@@ -112,7 +112,7 @@ namespace NorveDex.AddIn
                 Log.Error(ex, "CTP 创建失败（常见：宿主未配置 CTP 白名单 ProgId={ProgId}），降级为独立窗体",
                     "NorveDex.CTPHost");
                 // 降级方案：弹出独立窗体承载市场（不依赖 COM CTP 工厂）
-                ShowMarketWindow();
+                ShowMarketWindow(url);
                 return;
             }
 
@@ -131,7 +131,7 @@ namespace NorveDex.AddIn
             }
         }
 
-        private static void ShowMarketWindow()
+        private static void ShowMarketWindow(string url)
         {
             try
             {
@@ -156,6 +156,8 @@ namespace NorveDex.AddIn
                 }
                 _marketWindow.Show();
                 _marketWindow.Activate();
+                // 传入的地址交给窗体内的市场控件（内核未就绪时由它暂存）
+                if (!string.IsNullOrEmpty(url)) (_marketWindow.Controls[0] as CTPControls)?.NavigateTo(url);
                 Log.Information("应用市场已降级为独立窗体打开");
             }
             catch (Exception ex)
