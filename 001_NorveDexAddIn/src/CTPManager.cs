@@ -173,8 +173,12 @@ namespace NorveDex.AddIn
         /// </summary>
         public CTPControls GetActiveControl()
         {
-            // This returns the first stored pane's control in enumeration order. The standalone
-            // window's control is never returned because it is not in the map.
+            // The active window's pane comes first; else the first stored pane's control in
+            // enumeration order. The standalone window's control is never returned because it is
+            // not in the map.
+            CustomTaskPane active;
+            if (_ctpDict.TryGetValue(WpsCompat.GetActiveWindowHwnd().ToString(), out active) && active?.ContentControl is CTPControls activeCtrl)
+                return activeCtrl;
             foreach (var kv in _ctpDict)
             {
                 CTPControls ctrl = kv.Value?.ContentControl as CTPControls;
