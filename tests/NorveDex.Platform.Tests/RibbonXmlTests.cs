@@ -84,6 +84,22 @@ namespace NorveDex.Platform.Tests
         }
 
         [Fact]
+        public void BuildCommandGroupsSortsAGroupHoldingACommandWithoutId()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ndx-cmds-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, "{\"commands\":[" +
+                "{\"id\":\"late\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":2}}," +
+                "{\"id\":\"early\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":1}}," +
+                "{\"id\":\"gone\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":0}}]}");
+            CommandCatalog catalog = CommandCatalog.Load(path);
+            catalog.Commands[2].Id = null;
+
+            var groups = RibbonButtons.BuildCommandGroups("工具箱", null, catalog);
+
+            Assert.Equal(new[] { "early", "late" }, groups.Single().Buttons.Select(b => b.Tag));
+        }
+
+        [Fact]
         public void BuildCommandGroupsGroupsACommandCatalog()
         {
             string path = Path.Combine(Path.GetTempPath(), "ndx-cmds-" + Guid.NewGuid().ToString("N") + ".json");

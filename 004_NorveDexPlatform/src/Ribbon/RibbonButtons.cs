@@ -270,12 +270,12 @@ namespace NorveDex.Platform.Ribbon
         private static List<RibbonButton> SortByOverrideOrder(
             CommandCatalog catalog, List<RibbonButton> buttons)
         {
-            // Only top-level commands are read, and the first Order seen for an id wins. Ids match
-            // Tag regardless of case.
+            // Only top-level commands with an id are read, and the first Order seen for an id
+            // wins. Ids match Tag regardless of case.
             var orderMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var cmd in catalog.Commands)
             {
-                if (cmd == null || cmd.RibbonOverride == null)
+                if (cmd == null || string.IsNullOrEmpty(cmd.Id) || cmd.RibbonOverride == null)
                     continue;
                 if (cmd.RibbonOverride.Order.HasValue)
                 {
