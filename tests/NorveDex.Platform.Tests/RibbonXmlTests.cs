@@ -84,6 +84,25 @@ namespace NorveDex.Platform.Tests
         }
 
         [Fact]
+        public void StaticizePluginTabsEscapesRegistryLabels()
+        {
+            PluginRibbonRegistry.Register("rx.amp", "导入 & 导出", new[] { new RibbonButton { Id = "go", Label = "\"开始\" & <走>", Tag = "go" } });
+            try
+            {
+                string xml = "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\"><ribbon><tabs>" +
+                    "<tab id=\"PluginTab_rx_amp\" tag=\"rx.amp\"><group id=\"PluginGroup_rx_amp\"><button id=\"go\" tag=\"rx.amp|go\" /></group></tab>" +
+                    "</tabs></ribbon></customUI>";
+                XDocument doc = XDocument.Parse(RibbonCleaner.StaticizePluginTabs(xml));
+                Assert.Equal(new[] { "导入 & 导出", "导入 & 导出", "\"开始\" & <走>" },
+                    doc.Descendants().Where(e => e.Name.LocalName != "customUI" && e.Attribute("label") != null).Select(e => (string)e.Attribute("label")));
+            }
+            finally
+            {
+                PluginRibbonRegistry.Unregister("rx.amp");
+            }
+        }
+
+        [Fact]
         public void BuildCommandGroupsSortsAGroupHoldingACommandWithoutId()
         {
             string path = Path.Combine(Path.GetTempPath(), "ndx-cmds-" + Guid.NewGuid().ToString("N") + ".json");

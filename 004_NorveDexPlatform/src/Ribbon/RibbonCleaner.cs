@@ -93,7 +93,7 @@ namespace NorveDex.Platform.Ribbon
                         var group = NorveDex.Platform.Contracts.PluginRibbonRegistry.FindGroup(pluginId);
                         if (group != null && !string.IsNullOrEmpty(group.GroupLabel))
                         {
-                            finalGroupLabel = group.GroupLabel;
+                            finalGroupLabel = System.Security.SecurityElement.Escape(group.GroupLabel);
                         }
                     }
                     newTab = newTab.Replace("<tab id=\"", "<tab label=\"" + finalGroupLabel + "\" id=\"");
@@ -126,7 +126,7 @@ namespace NorveDex.Platform.Ribbon
                             var group = NorveDex.Platform.Contracts.PluginRibbonRegistry.FindGroup(pluginId);
                             if (group != null && !string.IsNullOrEmpty(group.GroupLabel))
                             {
-                                finalGLabel = group.GroupLabel;
+                                finalGLabel = System.Security.SecurityElement.Escape(group.GroupLabel);
                             }
                         }
                         newGroup = newGroup.Replace("<group id=\"", "<group label=\"" + finalGLabel + "\" id=\"");
@@ -172,7 +172,7 @@ namespace NorveDex.Platform.Ribbon
                                 var rb = NorveDex.Platform.Contracts.PluginRibbonRegistry.FindButton(pId, bId);
                                 if (rb != null && !string.IsNullOrEmpty(rb.Label))
                                 {
-                                    finalBLabel = rb.Label;
+                                    finalBLabel = System.Security.SecurityElement.Escape(rb.Label);
                                 }
                             }
                         }
