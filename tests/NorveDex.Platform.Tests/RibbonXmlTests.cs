@@ -46,7 +46,6 @@ namespace NorveDex.Platform.Tests
             LoadHostXmlStandIn();
             string plugins = Path.Combine(Path.GetTempPath(), "ndx-ribbon-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(plugins, "rx.demo"));
-            Directory.CreateDirectory(Path.Combine(plugins, "public-func"));
             PluginRibbonRegistry.RegisterMany("rx.demo", new[]
             {
                 new PluginRibbonRegistry.PluginRibbonGroup { GroupLabel = "导入", TabLabel = "演示", Buttons = new[] { Button("imp", "导入") } },
@@ -80,6 +79,24 @@ namespace NorveDex.Platform.Tests
                 PluginRibbonRegistry.Unregister("rx.demo");
                 PluginRibbonRegistry.Unregister("public-func");
                 PluginRibbonRegistry.Unregister("rx.gone");
+            }
+        }
+
+        [Fact]
+        public void BuildRibbonKeepsRegisteredGroupsWhenThePluginsFolderHasNoSubfolders()
+        {
+            LoadHostXmlStandIn();
+            string plugins = Path.Combine(Path.GetTempPath(), "ndx-ribbon-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(plugins);
+            PluginRibbonRegistry.Register("rx.flat", "平铺", new[] { Button("flat", "平铺") });
+            try
+            {
+                XDocument doc = XDocument.Parse(new UIManager().BuildRibbon(plugins));
+                Assert.Contains(doc.Descendants(), e => (string)e.Attribute("id") == "PluginTab_rx_flat");
+            }
+            finally
+            {
+                PluginRibbonRegistry.Unregister("rx.flat");
             }
         }
 

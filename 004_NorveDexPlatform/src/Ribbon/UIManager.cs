@@ -351,9 +351,10 @@ namespace NorveDex.Platform.Ribbon
 
         /// <summary>
         /// Keeps groups whose tag matches a subdirectory name under pluginBaseDir, compared
-        /// case-insensitively. Untagged groups are always kept. If the directory is missing, empty
-        /// or unreadable, nothing is filtered. Callers pass the ribbon cache directory here, so
-        /// plugins are expected as its subfolders.
+        /// case-insensitively. Untagged groups and the host's own "public-func" groups are always
+        /// kept. If the directory is missing, has no subdirectories or is unreadable, nothing is
+        /// filtered. Callers pass the ribbon cache directory here, so plugins are expected as its
+        /// subfolders.
         /// </summary>
         private IList<XElement> FilterByInstalledPlugins(IList<XElement> groupElements, string? pluginBaseDir)
         {
@@ -367,6 +368,7 @@ namespace NorveDex.Platform.Ribbon
                 installed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var dir in Directory.GetDirectories(pluginBaseDir))
                     installed.Add(Path.GetFileName(dir));
+                if (installed.Count == 0) return groupElements;
             }
             catch (Exception ex)
             {
@@ -379,7 +381,7 @@ namespace NorveDex.Platform.Ribbon
             foreach (var el in groupElements)
             {
                 var tag = GetTag(el);
-                if (string.IsNullOrEmpty(tag) || installed.Contains(tag))
+                if (string.IsNullOrEmpty(tag) || installed.Contains(tag) || string.Equals(tag, "public-func", StringComparison.OrdinalIgnoreCase))
                 {
                     kept.Add(el);
                     continue;
