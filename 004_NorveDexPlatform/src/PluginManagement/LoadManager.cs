@@ -293,6 +293,8 @@ namespace NorveDex.Platform.PluginManagement
             catch (Exception ex)
             {
                 _logger.Error(ex, "[LoadManager] Failed to load plugin {Name}, unloading AppDomain.", pluginName);
+                if (!string.IsNullOrEmpty(manifest.PluginId))
+                    lock (_pluginAssemblies) { _pluginAssemblies.Remove(manifest.PluginId); }
                 try { AppDomain.Unload(domain); } catch { }
                 throw;
             }
@@ -1045,6 +1047,7 @@ namespace NorveDex.Platform.PluginManagement
             if (catalog == null || catalog.Commands.Count == 0)
             {
                 PluginCommandPolicy.Apply(manifest.PluginId, null, disabledAssemblies, null);
+                _dllVerifiedCache.Clear();
                 return;
             }
 
