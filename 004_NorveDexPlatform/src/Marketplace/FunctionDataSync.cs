@@ -57,12 +57,15 @@ namespace NorveDex.Platform.Marketplace
             }
 
             using (var http = new HttpClient())
+            using (ct.Register(http.CancelPendingRequests))
             {
                 http.Timeout = TimeSpan.FromSeconds(30);
 
                 string baseUrl = serverUrl.TrimEnd('/');
                 foreach (string name in DataNames)
                 {
+                    // Cancelling ct aborts the request in flight and stops before the next file.
+                    if (ct.IsCancellationRequested) break;
                     try
                     {
                         string url = baseUrl + "/api/v1/marketplace/function-data/" + name;

@@ -279,13 +279,16 @@ namespace NorveDex.Platform.Marketplace
             Log.Information("DownloadAndInstallAsync → PluginId={Id}", pluginId);
 
             string url = _serverUrl + "/api/v1/marketplace/download/" + pluginId;
-            HttpResponseMessage response = await _httpClient.GetAsync(url, ct).ConfigureAwait(false);
-            CheckUnauthorized(response);
-            response.EnsureSuccessStatusCode();
+            byte[] fileBytes;
+            using (HttpResponseMessage response = await _httpClient.GetAsync(url, ct).ConfigureAwait(false))
+            {
+                CheckUnauthorized(response);
+                response.EnsureSuccessStatusCode();
 
-            // The whole package is buffered in memory and must arrive within the client's
-            // 30-second timeout.
-            byte[] fileBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                // The whole package is buffered in memory and must arrive within the client's
+                // 30-second timeout.
+                fileBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+            }
 
             // The name has second resolution. Two downloads of the same plugin within one second
             // share a path, and WriteAllBytes overwrites the first.
