@@ -46,7 +46,6 @@ namespace NorveDex.Platform.Tests
             LoadHostXmlStandIn();
             string plugins = Path.Combine(Path.GetTempPath(), "ndx-ribbon-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(plugins, "rx.demo"));
-            Directory.CreateDirectory(Path.Combine(plugins, "public-func"));
             PluginRibbonRegistry.RegisterMany("rx.demo", new[]
             {
                 new PluginRibbonRegistry.PluginRibbonGroup { GroupLabel = "导入", TabLabel = "演示", Buttons = new[] { Button("imp", "导入") } },
@@ -81,6 +80,59 @@ namespace NorveDex.Platform.Tests
                 PluginRibbonRegistry.Unregister("public-func");
                 PluginRibbonRegistry.Unregister("rx.gone");
             }
+        }
+
+        [Fact]
+        public void BuildRibbonKeepsRegisteredGroupsWhenThePluginsFolderHasNoSubfolders()
+        {
+            LoadHostXmlStandIn();
+            string plugins = Path.Combine(Path.GetTempPath(), "ndx-ribbon-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(plugins);
+            PluginRibbonRegistry.Register("rx.flat", "平铺", new[] { Button("flat", "平铺") });
+            try
+            {
+                XDocument doc = XDocument.Parse(new UIManager().BuildRibbon(plugins));
+                Assert.Contains(doc.Descendants(), e => (string)e.Attribute("id") == "PluginTab_rx_flat");
+            }
+            finally
+            {
+                PluginRibbonRegistry.Unregister("rx.flat");
+            }
+        }
+
+        [Fact]
+        public void StaticizePluginTabsEscapesRegistryLabels()
+        {
+            PluginRibbonRegistry.Register("rx.amp", "导入 & 导出", new[] { new RibbonButton { Id = "go", Label = "\"开始\" & <走>", Tag = "go" } });
+            try
+            {
+                string xml = "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\"><ribbon><tabs>" +
+                    "<tab id=\"PluginTab_rx_amp\" tag=\"rx.amp\"><group id=\"PluginGroup_rx_amp\"><button id=\"go\" tag=\"rx.amp|go\" /></group></tab>" +
+                    "</tabs></ribbon></customUI>";
+                XDocument doc = XDocument.Parse(RibbonCleaner.StaticizePluginTabs(xml));
+                Assert.Equal(new[] { "导入 & 导出", "导入 & 导出", "\"开始\" & <走>" },
+                    doc.Descendants().Where(e => e.Name.LocalName != "customUI" && e.Attribute("label") != null).Select(e => (string)e.Attribute("label")));
+            }
+            finally
+            {
+                PluginRibbonRegistry.Unregister("rx.amp");
+            }
+        }
+
+        [Fact]
+        public void BuildCommandGroupsSortsAGroupHoldingACommandWithoutId()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ndx-cmds-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, "{\"commands\":[" +
+                "{\"id\":\"late\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":2}}," +
+                "{\"id\":\"early\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":1}}," +
+                "{\"id\":\"gone\",\"category\":\"工具\",\"ribbonOverride\":{\"order\":0}}]}");
+            CommandCatalog catalog = CommandCatalog.Load(path);
+            catalog.Commands[2].Id = null;
+
+            var groups = RibbonButtons.BuildCommandGroups("工具箱", null, catalog);
+
+            Assert.Equal(new[] { "early", "late" }, groups.Single().Buttons.Select(b => b.Tag));
         }
 
         [Fact]
