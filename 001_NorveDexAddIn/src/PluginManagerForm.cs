@@ -1080,7 +1080,7 @@ namespace NorveDex.AddIn
             // 
             this._splitRight.Dock = System.Windows.Forms.DockStyle.Fill;
             this._splitRight.Name = "_splitRight";
-            this._splitRight.Orientation = System.Windows.Forms.Orientation.Vertical;
+            this._splitRight.Orientation = System.Windows.Forms.Orientation.Horizontal;
             this._splitRight.SplitterWidth = 6;
             // Panel1: preview panel
             this._splitRight.Panel1.BackColor = System.Drawing.Color.FromArgb(249, 250, 251);

@@ -43,6 +43,22 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void PluginManagerShowsTheRibbonPreviewAsAStripAboveThePropertyGrid()
+        {
+            Sta(() =>
+            {
+                using (var form = new PluginManagerForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    Control preview = Get<RibbonPreviewPanel>(form, "_ribbonPreview"), grid = Get<PropertyGrid>(form, "_propGrid");
+                    Assert.True(preview.RectangleToScreen(preview.ClientRectangle).Bottom <= grid.RectangleToScreen(grid.ClientRectangle).Top,
+                        "preview beside the property grid");
+                }
+            }, null);
+        }
+
+        [Fact]
         public void CommandManagerListsCommandsJsonAndSavesAnEditKeepingUnknownFields()
         {
             string json = Path.Combine(AddInTestEnv.PluginsDir, "formsdemo", "config", "commands.json");
