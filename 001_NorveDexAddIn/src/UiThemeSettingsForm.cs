@@ -416,6 +416,7 @@ namespace NorveDex.AddIn
             if (curBox != null)
             {
                 curBox.Height = rowY + 10;
+                y += curBox.Height + 10;
             }
 
             var noteLbl = new Label

@@ -43,6 +43,20 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void ThemeSettingsNoteSitsBelowTheLastColorGroup()
+        {
+            Sta(() =>
+            {
+                using (var form = new UiThemeSettingsForm())
+                {
+                    var host = Get<Panel>(form, "_groupHost");
+                    var note = host.Controls.OfType<Label>().Single();
+                    Assert.True(note.Top >= host.Controls.OfType<GroupBox>().Max(g => g.Bottom), "note overlaps the last group");
+                }
+            }, null);
+        }
+
+        [Fact]
         public void PluginManagerShowsTheRibbonPreviewAsAStripAboveThePropertyGrid()
         {
             Sta(() =>
