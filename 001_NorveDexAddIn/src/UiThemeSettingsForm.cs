@@ -506,9 +506,9 @@ namespace NorveDex.AddIn
         private void RebuildPreview()
         {
             // 预览在私有面板渲染
-            var preview = BuildCurrentSettings();
-            // Only the preview panel is themed here. The panel gets a freshly built object and
-            // does not see _workSettings.
+            var preview = _workSettings ?? BuildCurrentSettings();
+            // Only the preview panel is themed here, with the settings being edited, so unsaved
+            // color edits stay in the preview when only the font size changes.
             GlobalTheme.ApplyTo(_previewPanel, preview, force: true);
         }
 
@@ -635,8 +635,9 @@ namespace NorveDex.AddIn
         private void OnThemeSelectionChanged(object sender, EventArgs e)
         {
             var themeOpt = _cboTheme.SelectedItem as ThemeOption;
-            // 选预设是显式选择，重置 dirty，预览即选中的预设
-            if (themeOpt != null && themeOpt.Key != "custom")
+            // 选预设是显式选择，重置 dirty，预览即选中的预设；选“自定义”且无未保存的调节时，
+            // 编辑态改为已存的自定义配色（有调节时保留调节，如保存后回到“自定义…”）
+            if (themeOpt != null && (themeOpt.Key != "custom" || !_customDirty))
             {
                 _customDirty = false;
                 RefreshWorkSettings();

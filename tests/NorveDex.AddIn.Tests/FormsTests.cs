@@ -43,6 +43,30 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void ThemeSettingsCustomEntryEditsAndSavesTheStoredCustomColors()
+        {
+            var stored = ThemeSettings.CreatePreset("dark");
+            ThemeSettingsManager.SaveCustom(stored);
+            ThemeSettingsManager.ResetToDefault(); // a preset is current, the custom slot keeps the dark colours
+            try
+            {
+                Sta(() =>
+                {
+                    using (var form = new UiThemeSettingsForm())
+                    {
+                        form.Show();
+                        Get<ComboBox>(form, "_cboTheme").SelectedIndex = 7; // 自定义…
+                        var first = ((System.Collections.IList)Get<object>(form, "_colorItems"))[0];
+                        Click((Control)first.GetType().GetField("Button").GetValue(first)); // 窗体背景: the colour dialog answers OK
+                        Call(form, "OnSaveClick");
+                    }
+                }, dlg => true);
+                Assert.Equal(stored.TextPrimary, ThemeSettingsManager.LoadCustom().TextPrimary);
+            }
+            finally { ThemeSettingsManager.ResetToDefault(); }
+        }
+
+        [Fact]
         public void ThemeSettingsNoteSitsBelowTheLastColorGroup()
         {
             Sta(() =>
