@@ -71,8 +71,10 @@ namespace NorveDex.AddIn
                     DialogResult = DialogResult.Cancel;
                     Close();
                 }
-                else if (!_loggedInMode && e.KeyCode == Keys.Enter)
+                else if (!_loggedInMode && e.KeyCode == Keys.Enter && _btnLogin.Enabled)
                 {
+                    // Enter goes through the button's state, so it sends nothing while a login
+                    // request runs or WeChat polling holds the button disabled.
                     BtnLogin_Click(this, EventArgs.Empty);
                 }
             };
@@ -380,7 +382,10 @@ namespace NorveDex.AddIn
                 var qrBitmap = GenerateQrCode(qrCodeUrl);
                 if (qrBitmap != null)
                 {
+                    // A new QR code after expiry replaces the previous one, whose bitmap is released.
+                    var oldQr = _qrPictureBox.Image;
                     _qrPictureBox.Image = qrBitmap;
+                    oldQr?.Dispose();
                     _lblQrStatus.Text = "请使用微信扫描二维码登录";
                     _lblQrStatus.ForeColor = UiTheme.InkWeak;
                     _lblStatus.Text = "等待扫码...";

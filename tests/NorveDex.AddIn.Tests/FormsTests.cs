@@ -237,6 +237,26 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void LoginEnterWhileALoginRunsSendsNoSecondRequest()
+        {
+            var log = new CaptureSink();
+            AddInTestEnv.CaptureLog(log);
+            Sta(() =>
+            {
+                using (var form = new LoginForm("http://127.0.0.1:9"))
+                {
+                    Get<TextBox>(form, "_txtUsername").Text = "demo";
+                    Get<TextBox>(form, "_txtPassword").Text = "demo123";
+                    var enter = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                    enter.Invoke(form, new object[] { new KeyEventArgs(Keys.Enter) });
+                    enter.Invoke(form, new object[] { new KeyEventArgs(Keys.Enter) }); // the first request is still running
+                    Pump(() => Get<Label>(form, "_lblStatus").Text.StartsWith("登录失败") && Get<AccentButton>(form, "_btnLogin").Enabled);
+                }
+            }, null);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(log.Text, "POST http://127.0.0.1:9/api/v1/user/login"));
+        }
+
+        [Fact]
         public void PluginManageListsMarketPluginsAndInstallsOneOnlyWithASession()
         {
             string root = Path.Combine(AddInTestEnv.Root, "market-" + Guid.NewGuid().ToString("N"));
