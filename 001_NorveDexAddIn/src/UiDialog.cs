@@ -293,6 +293,8 @@ namespace NorveDex.AddIn
                 dlg.ShowDialog(owner);
             else
                 dlg.ShowDialog();
+            // Released once closed; Confirm only reads _confirmed from the returned dialog.
+            dlg.Dispose();
             return dlg;
         }
 

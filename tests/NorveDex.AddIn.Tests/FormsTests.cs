@@ -257,6 +257,16 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void UiDialogConfirmIsReleasedOnceAnswered()
+        {
+            Form shown = null;
+            bool confirmed = false;
+            Sta(() => confirmed = UiDialog.Confirm(null, "确认", "继续吗？"), dlg => { shown = dlg; return true; });
+            Assert.True(confirmed);
+            Assert.True(shown.IsDisposed);
+        }
+
+        [Fact]
         public void PluginManageListsMarketPluginsAndInstallsOneOnlyWithASession()
         {
             string root = Path.Combine(AddInTestEnv.Root, "market-" + Guid.NewGuid().ToString("N"));
