@@ -17,6 +17,9 @@ namespace NorveDex.AddIn
         private FlowLayoutPanel _flowLayout;
         private Label _lblPlaceholder;
         private List<CommandItem> _commands;
+        /// <summary>分组标题与命令按钮的字体：所有预览共用，不随面板释放。</summary>
+        private static readonly Font CategoryFont = new Font("微软雅黑", 8F, FontStyle.Bold);
+        private static readonly Font ButtonFont = new Font("微软雅黑", 8F);
 
         public string CurrentPluginId { get; private set; }
 
@@ -39,8 +42,9 @@ namespace NorveDex.AddIn
             // the flow layout re-attached before it is refilled.
             Controls.Clear();
             
-            // 重新挂载 FlowLayout
+            // 重新挂载 FlowLayout；上次预览的分组面板（连同按钮）释放，占位标签留用
             Controls.Add(_flowLayout);
+            foreach (Control old in _flowLayout.Controls.Cast<Control>().Where(c => c != _lblPlaceholder).ToList()) old.Dispose();
             _flowLayout.Controls.Clear();
 
             // A null or empty list shows the placeholder inside the flow layout, so the control
@@ -79,6 +83,7 @@ namespace NorveDex.AddIn
         {
             CurrentPluginId = null;
             Controls.Clear();
+            foreach (Control old in _flowLayout.Controls.Cast<Control>().Where(c => c != _lblPlaceholder).ToList()) old.Dispose();
             _flowLayout.Controls.Clear();
             _lblPlaceholder.Text = "选择插件节点以预览 Ribbon 布局";
             Controls.Add(_lblPlaceholder);
@@ -102,7 +107,7 @@ namespace NorveDex.AddIn
             var lblCategory = new Label
             {
                 Text = category,
-                Font = new Font("微软雅黑", 8F, FontStyle.Bold),
+                Font = CategoryFont,
                 ForeColor = Color.FromArgb(55, 65, 81),
                 Dock = DockStyle.Top,
                 Height = 20,
@@ -130,7 +135,7 @@ namespace NorveDex.AddIn
                     Text = cmd.Name ?? cmd.Id ?? "?",
                     Size = new Size(80, 56),
                     Margin = new Padding(2),
-                    Font = new Font("微软雅黑", 8F),
+                    Font = ButtonFont,
                     TextAlign = ContentAlignment.BottomCenter,
                     FlatStyle = FlatStyle.Flat,
                     Enabled = true,
@@ -185,7 +190,8 @@ namespace NorveDex.AddIn
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>
-        /// Only the designer container is disposed here; the child controls go through
+        /// The designer container, the flow layout and the placeholder are disposed here, as either
+        /// may be detached from Controls at this point; the other child controls go through
         /// base.Dispose.
         /// </summary>
         protected override void Dispose(bool disposing)
@@ -193,6 +199,11 @@ namespace NorveDex.AddIn
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                _flowLayout.Dispose();
+                _lblPlaceholder.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -155,8 +155,10 @@ namespace NorveDex.AddIn.Tests
                 {
                     panel.RibbonToggled += (s, e) => toggled++;
                     panel.UpdatePreview("p", new List<CommandItem> { cmd });
-                    Click(Find<Button>(panel, "甲"));
+                    var before = Find<Button>(panel, "甲");
+                    Click(before);
                     Assert.Equal(UiTheme.BrandFrom.ToArgb(), Find<Button>(panel, "甲").BackColor.ToArgb());
+                    Assert.True(before.IsDisposed); // the rebuilt layout released the old buttons
                 }
             }, null);
             Assert.True(cmd.Ribbon);
