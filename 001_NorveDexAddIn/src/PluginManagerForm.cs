@@ -37,6 +37,8 @@ namespace NorveDex.AddIn
         private bool _hasUnsavedChanges;
         private CommandItem _selectedCommand;
         private string _selectedPluginId;
+        /// <summary>插件节点的粗体字，各次重建树共用，窗体释放时释放。</summary>
+        private Font _pluginNodeFont;
 
         /// <summary>PluginId → 命令列表（内存中编辑）。</summary>
         private readonly Dictionary<string, List<CommandItem>> _pluginCommands = new Dictionary<string, List<CommandItem>>();
@@ -273,7 +275,7 @@ namespace NorveDex.AddIn
                 var pluginNode = new TreeNode($"{displayName} ({pluginId}){tag}  [{commands.Count} 条]")
                 {
                     Tag = pluginId,
-                    NodeFont = new Font(_treePlugins.Font, FontStyle.Bold)
+                    NodeFont = _pluginNodeFont ?? (_pluginNodeFont = new Font(_treePlugins.Font, FontStyle.Bold))
                 };
 
                 // Commands with a null or empty category are shown under "未分类", but their Category
@@ -483,7 +485,7 @@ namespace NorveDex.AddIn
             // 确定目标插件：优先选中的节点（命令 → 类别 → 插件），否则用第一个
             string addPluginId = _selectedPluginId;
             string targetCategory = null;
-            if (string.IsNullOrEmpty(addPluginId) && _treePlugins.SelectedNode != null)
+            if (_treePlugins.SelectedNode != null)
             {
                 var sn = _treePlugins.SelectedNode;
                 if (sn.Tag is CommandItem)
@@ -697,7 +699,7 @@ namespace NorveDex.AddIn
                     var pluginNode = new TreeNode($"{displayName} ({pluginId}){tag}  [{matched.Count} 条]")
                     {
                         Tag = pluginId,
-                        NodeFont = new Font(_treePlugins.Font, FontStyle.Bold)
+                        NodeFont = _pluginNodeFont ?? (_pluginNodeFont = new Font(_treePlugins.Font, FontStyle.Bold))
                     };
 
                     var catGroups = matched.GroupBy(c =>
@@ -1006,6 +1008,7 @@ namespace NorveDex.AddIn
         {
             if (disposing && (components != null)) { components.Dispose(); }
             base.Dispose(disposing);
+            if (disposing) _pluginNodeFont?.Dispose();
         }
 
         private void InitializeComponent()
