@@ -43,6 +43,60 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void ThemeSettingsCustomEntryEditsAndSavesTheStoredCustomColors()
+        {
+            var stored = ThemeSettings.CreatePreset("dark");
+            ThemeSettingsManager.SaveCustom(stored);
+            ThemeSettingsManager.ResetToDefault(); // a preset is current, the custom slot keeps the dark colours
+            try
+            {
+                Sta(() =>
+                {
+                    using (var form = new UiThemeSettingsForm())
+                    {
+                        form.Show();
+                        Get<ComboBox>(form, "_cboTheme").SelectedIndex = 7; // 自定义…
+                        var first = ((System.Collections.IList)Get<object>(form, "_colorItems"))[0];
+                        Click((Control)first.GetType().GetField("Button").GetValue(first)); // 窗体背景: the colour dialog answers OK
+                        Call(form, "OnSaveClick");
+                    }
+                }, dlg => true);
+                Assert.Equal(stored.TextPrimary, ThemeSettingsManager.LoadCustom().TextPrimary);
+            }
+            finally { ThemeSettingsManager.ResetToDefault(); }
+        }
+
+        [Fact]
+        public void ThemeSettingsNoteSitsBelowTheLastColorGroup()
+        {
+            Sta(() =>
+            {
+                using (var form = new UiThemeSettingsForm())
+                {
+                    var host = Get<Panel>(form, "_groupHost");
+                    var note = host.Controls.OfType<Label>().Single();
+                    Assert.True(note.Top >= host.Controls.OfType<GroupBox>().Max(g => g.Bottom), "note overlaps the last group");
+                }
+            }, null);
+        }
+
+        [Fact]
+        public void PluginManagerShowsTheRibbonPreviewAsAStripAboveThePropertyGrid()
+        {
+            Sta(() =>
+            {
+                using (var form = new PluginManagerForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    Control preview = Get<RibbonPreviewPanel>(form, "_ribbonPreview"), grid = Get<PropertyGrid>(form, "_propGrid");
+                    Assert.True(preview.RectangleToScreen(preview.ClientRectangle).Bottom <= grid.RectangleToScreen(grid.ClientRectangle).Top,
+                        "preview beside the property grid");
+                }
+            }, null);
+        }
+
+        [Fact]
         public void CommandManagerListsCommandsJsonAndSavesAnEditKeepingUnknownFields()
         {
             string json = Path.Combine(AddInTestEnv.PluginsDir, "formsdemo", "config", "commands.json");
@@ -101,8 +155,10 @@ namespace NorveDex.AddIn.Tests
                 {
                     panel.RibbonToggled += (s, e) => toggled++;
                     panel.UpdatePreview("p", new List<CommandItem> { cmd });
-                    Click(Find<Button>(panel, "甲"));
+                    var before = Find<Button>(panel, "甲");
+                    Click(before);
                     Assert.Equal(UiTheme.BrandFrom.ToArgb(), Find<Button>(panel, "甲").BackColor.ToArgb());
+                    Assert.True(before.IsDisposed); // the rebuilt layout released the old buttons
                 }
             }, null);
             Assert.True(cmd.Ribbon);
@@ -180,6 +236,36 @@ namespace NorveDex.AddIn.Tests
                     Assert.Null(form.Token);
                 }
             }, null);
+        }
+
+        [Fact]
+        public void LoginEnterWhileALoginRunsSendsNoSecondRequest()
+        {
+            var log = new CaptureSink();
+            AddInTestEnv.CaptureLog(log);
+            Sta(() =>
+            {
+                using (var form = new LoginForm("http://127.0.0.1:9"))
+                {
+                    Get<TextBox>(form, "_txtUsername").Text = "demo";
+                    Get<TextBox>(form, "_txtPassword").Text = "demo123";
+                    var enter = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                    enter.Invoke(form, new object[] { new KeyEventArgs(Keys.Enter) });
+                    enter.Invoke(form, new object[] { new KeyEventArgs(Keys.Enter) }); // the first request is still running
+                    Pump(() => Get<Label>(form, "_lblStatus").Text.StartsWith("登录失败") && Get<AccentButton>(form, "_btnLogin").Enabled);
+                }
+            }, null);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(log.Text, "POST http://127.0.0.1:9/api/v1/user/login"));
+        }
+
+        [Fact]
+        public void UiDialogConfirmIsReleasedOnceAnswered()
+        {
+            Form shown = null;
+            bool confirmed = false;
+            Sta(() => confirmed = UiDialog.Confirm(null, "确认", "继续吗？"), dlg => { shown = dlg; return true; });
+            Assert.True(confirmed);
+            Assert.True(shown.IsDisposed);
         }
 
         [Fact]
