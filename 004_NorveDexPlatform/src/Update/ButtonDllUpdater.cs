@@ -176,21 +176,20 @@ namespace NorveDex.Platform.Update
             // is never installed.
             if (!File.Exists(local)) return 0;
             string curSha = UpdatePackageVerifier.ComputeSha256(local);
+            string pendingDll = Path.Combine(Path.Combine(pluginRoot, "pending"), file);
             if (string.Equals(curSha, sha, StringComparison.OrdinalIgnoreCase))
             {
                 // bin already holds the listed version, so a copy still waiting in pending (e.g.
                 // after a rollback) is dropped and not installed at the next start.
-                string stalePending = Path.Combine(Path.Combine(pluginRoot, "pending"), file);
-                if (File.Exists(stalePending))
+                if (File.Exists(pendingDll))
                 {
-                    File.Delete(stalePending);
+                    File.Delete(pendingDll);
                     File.Delete(Path.Combine(Path.Combine(pluginRoot, "pending"), "plugin.auth." + file));
                 }
                 return 0;
             }
 
             // 若 pending 已指向该版本则不重复下载
-            string pendingDll = Path.Combine(Path.Combine(pluginRoot, "pending"), file);
             // A pending copy that already matches the manifest hash means the download is done and
             // waits for the next start. A pending copy with any other hash is overwritten.
             if (File.Exists(pendingDll))
