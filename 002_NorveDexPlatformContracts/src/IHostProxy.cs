@@ -29,17 +29,17 @@ namespace NorveDex.Platform.Contracts
         void RegisterRibbonTab(RibbonButton[] buttons);
 
         /// <summary>
-        /// 注册插件 Ribbon 分组（am7：按 dllGroups 展示，支持授权锁）
+        /// 注册插件 Ribbon 分组（按 dllGroups 展示，支持授权锁）
         /// </summary>
         void RegisterPluginRibbon(string pluginId, string groupLabel, RibbonButton[] buttons);
 
         /// <summary>
-        /// 注册插件 Ribbon 分组（am20：preview/auto + sizing + overflow，一次性写入）
+        /// 注册插件 Ribbon 分组（preview/auto + sizing + overflow，一次性写入）
         /// </summary>
         void RegisterPluginRibbonGroups(string pluginId, PluginRibbonRegistry.PluginRibbonGroup[] groups);
 
         /// <summary>
-        /// 执行阶段二 Ribbon 编排链（am28）：
+        /// 执行 Ribbon 编排链：
         ///   插件收集 -> RibbonPostProcessor 应用界面设置 ->
         ///   IRibbonBuildFilter 二次过滤 -> RibbonPresetSelector 预设切换 ->
         ///   RibbonBuilder 构建新的 Ribbon -> 失败回退为只含系统分组的 Ribbon。
@@ -47,7 +47,7 @@ namespace NorveDex.Platform.Contracts
         PluginRibbonRegistry.PluginRibbonGroup[] BuildCommandRibbon(RibbonBuildRequest request);
 
         /// <summary>
-        /// 触发 Ribbon 刷新（am28：强制按当前状态重建并失效缓存）
+        /// 触发 Ribbon 刷新（强制按当前状态重建并失效缓存）
         /// </summary>
         bool RefreshRibbon();
 
@@ -117,14 +117,14 @@ namespace NorveDex.Platform.Contracts
         NorveDex.Platform.Contracts.Theme.IThemeService GetThemeService();
 
         /// <summary>
-        /// am14 DllLoad：打开当前插件的 DLL 载入窗口（由宿主 UI 层实现，插件零 UI 依赖）
+        /// 打开当前插件的 DLL 载入窗口（由宿主 UI 层实现，插件零 UI 依赖）
         /// </summary>
         /// <param name="pluginId">插件标识</param>
         /// <returns>成功返回 null；失败返回错误描述字符串</returns>
         string OpenDllLoadControl(string pluginId);
 
         /// <summary>
-        /// am17 RibbonEdit：打开两栏 Ribbon 编辑器，写入/读取指定 ribbon_commands.json（由宿主 UI 层实现，插件零 UI 依赖）
+        /// 打开两栏 Ribbon 编辑器，写入/读取指定 ribbon_commands.json（由宿主 UI 层实现，插件零 UI 依赖）
         /// </summary>
         /// <param name="pluginId">插件标识（用于标题）</param>
         /// <param name="commandsJsonPath">ribbon_commands.json 的绝对路径（以 pluginsDir 为根、末级为 plugin_current）</param>
@@ -132,7 +132,7 @@ namespace NorveDex.Platform.Contracts
         string OpenRibbonEdit(string pluginId, string commandsJsonPath);
 
         /// <summary>
-        /// am31 M3：插件请求宿主关闭自己开启的管理类窗体（DLL 载入窗口、Ribbon 管理窗口）。
+        /// 插件请求宿主关闭自己开启的管理类窗体（DLL 载入窗口、Ribbon 管理窗口）。
         ///
         /// 典型调用时机：clean_files 模式运行前；同一插件的多个按钮同时只允许一个管理窗体。
         /// 宿主必须走 Elvazo 的"关闭审计旁路"：不读 canClose/replacePendingId、不写 close.attempt/close.decision，

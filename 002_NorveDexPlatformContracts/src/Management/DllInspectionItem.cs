@@ -1,7 +1,7 @@
 namespace NorveDex.Platform.Contracts.Management
 {
     /// <summary>
-    /// M5 单个 dll 的审核结果。
+    /// 单个 dll 的审核结果。
     /// Verified 表示 dll 可追溯到已安装 PackageId/PackageVersion；Error 为拒绝原因；CommandIds 为该 dll 含的 commandId 清单；Enabled 表示当前按钮启用状态。
     /// </summary>
     public sealed class DllInspectionItem
@@ -26,7 +26,7 @@ namespace NorveDex.Platform.Contracts.Management
         }
     }
 
-    /// <summary>M5 插件 dll 审核结果（verifiedDlls 为受展管理面板的输入）</summary>
+    /// <summary>插件 dll 审核结果（verifiedDlls 为受展管理面板的输入）</summary>
     public sealed class DllInspectionResult
     {
         public string PluginId { get; }

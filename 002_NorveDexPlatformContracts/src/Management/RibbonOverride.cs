@@ -1,7 +1,7 @@
 namespace NorveDex.Platform.Contracts.Management
 {
     /// <summary>
-    /// M5 阶段二界面设置叠加项（插件升级不重置）。所有可空字段为 null / 空数组表示"保留基础配置"，
+    /// 界面设置叠加项（插件升级不重置）。所有可空字段为 null / 空数组表示"保留基础配置"，
     /// 不对 ribbon_commands.json 做任何修改。
     /// </summary>
     public sealed class RibbonOverride

@@ -2,7 +2,7 @@ using System;
 
 namespace NorveDex.Platform.Contracts.State
 {
-    // —— am9 工具运行日志（% USERPROFILE%\.norvedex\logs\tool_log.db.tool_run_logs）—— id 是 INTEGER PRIMARY KEY，应用自增
+    // —— 工具运行日志（% USERPROFILE%\.norvedex\logs\tool_log.db.tool_run_logs）—— id 是 INTEGER PRIMARY KEY，应用自增
     [Serializable]
     public sealed class ToolRunLogDto
     {
