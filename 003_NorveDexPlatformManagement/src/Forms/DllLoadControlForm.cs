@@ -6,7 +6,7 @@ using NorveDex.Ui.Framework;
 
 namespace NorveDex.Platform.Management.Forms
 {
-    /// <summary>P21：域 DLL 加载控制窗体（验签状态 + 启用开关）。</summary>
+    /// <summary>域 DLL 加载控制窗体（验签状态 + 启用开关）。</summary>
     public sealed class DllLoadControlForm : HostedFormBase
     {
         /// <summary>

@@ -8,7 +8,7 @@ using NorveDex.Ui.Framework;
 
 namespace NorveDex.Platform.Management.Forms
 {
-    /// <summary>P21：Ribbon 编排窗体（用户级覆盖优先；结构性变化重启生效）。</summary>
+    /// <summary>Ribbon 编排窗体（用户级覆盖优先；结构性变化重启生效）。</summary>
     public sealed class RibbonEditForm : HostedFormBase
     {
         /// <summary>
