@@ -127,7 +127,7 @@ namespace NorveDex.Platform.Management.Forms
             }
             MessageBox.Show(this, any ? "已保存启用状态；重启 WPS/Excel 后生效（域内 DLL 已加载不可卸载）。"
                 : "没有可保存的变更。", "DLL 加载控制", MessageBoxButtons.OK,
-                any ? MessageBoxIcon.Information : MessageBoxIcon.Information);
+                MessageBoxIcon.Information);
         }
     }
 }
