@@ -376,12 +376,12 @@ namespace NorveDex.Platform.Management.Forms
         private static string[] ParseMenuIds(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return new string[0];
-            var src = text.Split(new[] { ',', '，', ';', '；', ' ', '\t', '\r', '\n' },
+            var tokens = text.Split(new[] { ',', '，', ';', '；', ' ', '\t', '\r', '\n' },
                 StringSplitOptions.RemoveEmptyEntries);
             var list = new List<string>();
-            foreach (var o in src)
+            foreach (var token in tokens)
             {
-                var id = o.Trim();
+                var id = token.Trim();
                 // Trim also strips Unicode whitespace that is not a separator, such as the
                 // ideographic space U+3000, so a token made only of it is skipped.
                 if (id.Length == 0) continue;
