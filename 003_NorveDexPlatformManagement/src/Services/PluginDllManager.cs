@@ -7,9 +7,7 @@ using NorveDex.Platform;
 using NorveDex.Platform.Contracts;
 using NorveDex.Platform.Contracts.Management;
 using NorveDex.Platform.Infrastructure;
-using RibbonButtonCls = NorveDex.Platform.Contracts.RibbonButton;
-using RibbonGroupCls = NorveDex.Platform.Contracts.PluginRibbonRegistry.PluginRibbonGroup;
-using NorveDex.Platform.Management.Services;
+using PluginRibbonGroup = NorveDex.Platform.Contracts.PluginRibbonRegistry.PluginRibbonGroup;
 using NorveDex.Platform.PluginManagement;
 using NorveDex.Platform.Ribbon;
 using NorveDex.Platform.Security;
@@ -362,15 +360,15 @@ namespace NorveDex.Platform.Management.Services
                 string overridePath = Path.Combine(root, UserOverrideFileName);
                 CommandCatalog.ApplyUserOverrides(catalog, CommandCatalog.LoadUserOverrides(overridePath));
 
-                RibbonButtonCls[] buttons;
+                RibbonButton[] buttons;
                 string groupLabel;
                 // Only the first registered group of this plugin seeds the rebuild, with its label
                 // and buttons. If none is registered, buttons stay null and the label falls back
                 // to the plugin id.
                 TakeFirstGroupSnapshot(pluginId, out buttons, out groupLabel);
 
-                RibbonGroupCls[] rebuilt = RibbonButtons.BuildCommandGroups(
-                    groupLabel, buttons, catalog, (IconCatalog)null, (IList<string>)null, "function",
+                PluginRibbonGroup[] rebuilt = RibbonButtons.BuildCommandGroups(
+                    groupLabel, buttons, catalog, null, null, "function",
                     delegate(string id) { return PluginCommandPolicy.IsCommandEnabled(pluginId, id); });
                 // Nothing is registered when the build yields no groups, so the current ribbon
                 // stays as it was.
@@ -399,11 +397,11 @@ namespace NorveDex.Platform.Management.Services
             }
         }
 
-        private static void TakeFirstGroupSnapshot(string pluginId, out RibbonButtonCls[] toolButtons, out string toolGroupLabel)
+        private static void TakeFirstGroupSnapshot(string pluginId, out RibbonButton[] toolButtons, out string toolGroupLabel)
         {
             toolButtons = null;
             toolGroupLabel = null;
-            foreach (RibbonGroupCls g in PluginRibbonRegistry.GetGroups())
+            foreach (PluginRibbonGroup g in PluginRibbonRegistry.GetGroups())
             {
                 if (g == null) continue;
                 if (!string.Equals(g.PluginId, pluginId, StringComparison.OrdinalIgnoreCase)) continue;
