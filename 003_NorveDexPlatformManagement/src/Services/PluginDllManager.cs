@@ -147,31 +147,31 @@ namespace NorveDex.Platform.Management.Services
                 if (!CommandExists(catalog, commandId)) return false;
 
                 string overridePath = Path.Combine(root, UserOverrideFileName);
-                Dictionary<string, object> root0 = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, object> overrides = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (File.Exists(overridePath))
                 {
-                    try { root0 = MiniJson.ParseObject(File.ReadAllText(overridePath)); }
+                    try { overrides = MiniJson.ParseObject(File.ReadAllText(overridePath)); }
                     catch
                     {
                         Backup(overridePath);
-                        root0 = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                        overrides = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                     }
                 }
-                if (root0 == null) root0 = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                if (overrides == null) overrides = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
                 object oldVal = null;
                 string existingKey = null;
                 // Matched case-insensitively regardless of the parsed dictionary's comparer.
                 // Removing the old key before adding makes the stored key take the casing of
                 // commandId instead of leaving two entries.
-                foreach (string k in root0.Keys)
+                foreach (string k in overrides.Keys)
                 {
                     if (string.Equals(k, commandId, StringComparison.OrdinalIgnoreCase)) { existingKey = k; break; }
                 }
                 if (existingKey != null)
                 {
-                    oldVal = root0[existingKey];
-                    root0.Remove(existingKey);
+                    oldVal = overrides[existingKey];
+                    overrides.Remove(existingKey);
                 }
 
                 // The audit entry is written only when the command maps to an assembly. Otherwise
@@ -182,15 +182,15 @@ namespace NorveDex.Platform.Management.Services
                 // object.
                 if (value == null)
                 {
-                    bool ok = WriteJsonWithRollback(overridePath, root0);
+                    bool ok = WriteJsonWithRollback(overridePath, overrides);
                     if (ok && affectedAssembly != null) WriteAudit(pluginId, affectedAssembly, "clearOverride", oldVal, null);
                     return ok;
                 }
                 Dictionary<string, object> obj = ToOverrideObject(value);
-                root0[commandId] = obj;
-                bool ok2 = WriteJsonWithRollback(overridePath, root0);
-                if (ok2 && affectedAssembly != null) WriteAudit(pluginId, affectedAssembly, "setOverride", oldVal, obj);
-                return ok2;
+                overrides[commandId] = obj;
+                bool saved = WriteJsonWithRollback(overridePath, overrides);
+                if (saved && affectedAssembly != null) WriteAudit(pluginId, affectedAssembly, "setOverride", oldVal, obj);
+                return saved;
             }
             catch { return false; }
         }
@@ -214,11 +214,11 @@ namespace NorveDex.Platform.Management.Services
                 if (string.IsNullOrEmpty(fileName)) return false;
                 string auditDir = Path.Combine(root, AuditDirName);
                 string path = Path.Combine(auditDir, fileName + ".json");
-                Dictionary<string, object> root0 = ReadAuditFile(path, pluginId);
+                Dictionary<string, object> audit = ReadAuditFile(path, pluginId);
                 // Existing history is kept only when "records" parsed as an array. Any other shape
                 // starts the list afresh. The whole file is rewritten on each append.
-                List<object> records = root0.ContainsKey("records") && root0["records"] is object[]
-                    ? new List<object>((object[])root0["records"])
+                List<object> records = audit.ContainsKey("records") && audit["records"] is object[]
+                    ? new List<object>((object[])audit["records"])
                     : new List<object>();
                 Dictionary<string, object> rec = new Dictionary<string, object>(StringComparer.Ordinal)
                 {
@@ -229,8 +229,8 @@ namespace NorveDex.Platform.Management.Services
                     ["operator"] = Environment.UserName
                 };
                 records.Add(rec);
-                root0["records"] = records.ToArray();
-                return WriteJsonWithRollback(path, root0);
+                audit["records"] = records.ToArray();
+                return WriteJsonWithRollback(path, audit);
             }
             catch { return false; }
         }
@@ -677,9 +677,9 @@ namespace NorveDex.Platform.Management.Services
                 // An absent section is written as an empty object, which replaces the current user
                 // file. The two writes are independent, so if the second fails the first stays
                 // applied while the result is false.
-                bool a = WriteJsonWithRollback(Path.Combine(root, UserEnabledFileName), enabled ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
-                bool b = WriteJsonWithRollback(Path.Combine(root, UserOverrideFileName), overrideObj ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
-                return a && b;
+                bool enabledWritten = WriteJsonWithRollback(Path.Combine(root, UserEnabledFileName), enabled ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
+                bool overrideWritten = WriteJsonWithRollback(Path.Combine(root, UserOverrideFileName), overrideObj ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
+                return enabledWritten && overrideWritten;
             }
             catch { return false; }
         }
