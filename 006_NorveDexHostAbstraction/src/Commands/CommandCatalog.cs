@@ -118,7 +118,7 @@ namespace NorveDex.HostAbstraction.Commands
         /// Missing or null gives null. Other values go through Convert.ToString, so a number 3
         /// becomes "3".
         /// </summary>
-        private static string S(Dictionary<string, object> d, string key)
+        private static string GetString(Dictionary<string, object> d, string key)
         {
             if (!d.TryGetValue(key, out var o) || o == null) return null;
             return Convert.ToString(o);
@@ -128,7 +128,7 @@ namespace NorveDex.HostAbstraction.Commands
         /// Missing, null or unconvertible gives false. Convert.ToBoolean accepts "true"/"false" and
         /// numbers (non-zero is true); "yes" throws and falls back to false.
         /// </summary>
-        private static bool B(Dictionary<string, object> d, string key)
+        private static bool GetBool(Dictionary<string, object> d, string key)
         {
             if (!d.TryGetValue(key, out var o) || o == null) return false;
             try { return Convert.ToBoolean(o); }
@@ -139,7 +139,7 @@ namespace NorveDex.HostAbstraction.Commands
         /// Never returns null: a missing or non-array value gives an empty array, and null elements
         /// are dropped.
         /// </summary>
-        private static string[] A(Dictionary<string, object> d, string key)
+        private static string[] GetStringArray(Dictionary<string, object> d, string key)
         {
             if (!d.TryGetValue(key, out var o) || o == null) return new string[0];
             if (!(o is object[] arr)) return new string[0];
@@ -149,7 +149,7 @@ namespace NorveDex.HostAbstraction.Commands
         // 缺省视为 true
         private static bool EnabledValue(Dictionary<string, object> d)
         {
-            // An unconvertible value also counts as enabled, unlike B, which falls back to false.
+            // An unconvertible value also counts as enabled, unlike GetBool, which falls back to false.
             if (!d.TryGetValue("enabled", out var o) || o == null) return true;
             try { return Convert.ToBoolean(o); }
             catch { return true; }
@@ -159,7 +159,7 @@ namespace NorveDex.HostAbstraction.Commands
         /// Tri-state: null means "not specified", so later merging can keep or fall back to another
         /// value.
         /// </summary>
-        private static bool? NB(Dictionary<string, object> d, string key)
+        private static bool? GetNullableBool(Dictionary<string, object> d, string key)
         {
             if (!d.TryGetValue(key, out var o) || o == null) return null;
             try { return Convert.ToBoolean(o); }
@@ -176,23 +176,23 @@ namespace NorveDex.HostAbstraction.Commands
             var od = o as Dictionary<string, object>;
             if (od == null) return null;
             int? order = null;
-            if (od.TryGetValue("order", out var ro) && ro != null)
+            if (od.TryGetValue("order", out var orderValue) && orderValue != null)
             {
-                try { order = Convert.ToInt32(ro); }
+                try { order = Convert.ToInt32(orderValue); }
                 catch { order = null; }
             }
             return new CommandRibbonOverride
             {
-                Group = S(od, "group"),
-                Label = S(od, "label"),
-                Size = S(od, "size"),
-                Split = B(od, "split"),
+                Group = GetString(od, "group"),
+                Label = GetString(od, "label"),
+                Size = GetString(od, "size"),
+                Split = GetBool(od, "split"),
                 Order = order,
-                Menu = A(od, "menu"),
-                Icon = S(od, "icon"),
-                Tooltip = S(od, "tooltip"),
-                Visible = NB(od, "visible"),
-                Enabled = NB(od, "enabled")
+                Menu = GetStringArray(od, "menu"),
+                Icon = GetString(od, "icon"),
+                Tooltip = GetString(od, "tooltip"),
+                Visible = GetNullableBool(od, "visible"),
+                Enabled = GetNullableBool(od, "enabled")
             };
         }
 
@@ -204,25 +204,25 @@ namespace NorveDex.HostAbstraction.Commands
         {
             var cmd = new CommandItem
             {
-                Id = S(d, "id"),
-                Name = S(d, "name"),
-                Category = S(d, "category"),
-                Icon = S(d, "icon"),
-                Type = S(d, "type"),
-                VbaSource = S(d, "vbaSource"),
-                Status = S(d, "status"),
-                Notes = S(d, "notes"),
-                Ribbon = B(d, "ribbon"),
-                AiExposed = B(d, "aiExposed"),
-                AiDescription = S(d, "aiDescription"),
-                AiParams = S(d, "aiParams"),
-                VbaModules = A(d, "vbaModules"),
-                Depends = A(d, "depends"),
+                Id = GetString(d, "id"),
+                Name = GetString(d, "name"),
+                Category = GetString(d, "category"),
+                Icon = GetString(d, "icon"),
+                Type = GetString(d, "type"),
+                VbaSource = GetString(d, "vbaSource"),
+                Status = GetString(d, "status"),
+                Notes = GetString(d, "notes"),
+                Ribbon = GetBool(d, "ribbon"),
+                AiExposed = GetBool(d, "aiExposed"),
+                AiDescription = GetString(d, "aiDescription"),
+                AiParams = GetString(d, "aiParams"),
+                VbaModules = GetStringArray(d, "vbaModules"),
+                Depends = GetStringArray(d, "depends"),
                 Enabled = EnabledValue(d),
-                Capability = S(d, "capability"),
-                Assembly = S(d, "assembly"),
-                AssemblyExcel = S(d, "assembly.excel"),
-                AssemblyWps = S(d, "assembly.wps"),
+                Capability = GetString(d, "capability"),
+                Assembly = GetString(d, "assembly"),
+                AssemblyExcel = GetString(d, "assembly.excel"),
+                AssemblyWps = GetString(d, "assembly.wps"),
                 RibbonOverride = ParseRibbonOverride(d)
             };
 
@@ -500,16 +500,16 @@ namespace NorveDex.HostAbstraction.Commands
             // and {"split": null} gives false, not the base values.
             return new CommandRibbonOverride
             {
-                Group = rd.ContainsKey("group") ? S(rd, "group") : baseRo?.Group,
-                Label = rd.ContainsKey("label") ? S(rd, "label") : baseRo?.Label,
-                Size = rd.ContainsKey("size") ? S(rd, "size") : baseRo?.Size,
-                Split = rd.ContainsKey("split") ? B(rd, "split") : (baseRo?.Split ?? false),
+                Group = rd.ContainsKey("group") ? GetString(rd, "group") : baseRo?.Group,
+                Label = rd.ContainsKey("label") ? GetString(rd, "label") : baseRo?.Label,
+                Size = rd.ContainsKey("size") ? GetString(rd, "size") : baseRo?.Size,
+                Split = rd.ContainsKey("split") ? GetBool(rd, "split") : (baseRo?.Split ?? false),
                 Order = rd.ContainsKey("order") ? order : baseRo?.Order,
-                Menu = rd.ContainsKey("menu") ? A(rd, "menu") : baseRo?.Menu,
-                Icon = rd.ContainsKey("icon") ? S(rd, "icon") : baseRo?.Icon,
-                Tooltip = rd.ContainsKey("tooltip") ? S(rd, "tooltip") : baseRo?.Tooltip,
-                Visible = rd.ContainsKey("visible") ? NB(rd, "visible") : baseRo?.Visible,
-                Enabled = rd.ContainsKey("enabled") ? NB(rd, "enabled") : baseRo?.Enabled
+                Menu = rd.ContainsKey("menu") ? GetStringArray(rd, "menu") : baseRo?.Menu,
+                Icon = rd.ContainsKey("icon") ? GetString(rd, "icon") : baseRo?.Icon,
+                Tooltip = rd.ContainsKey("tooltip") ? GetString(rd, "tooltip") : baseRo?.Tooltip,
+                Visible = rd.ContainsKey("visible") ? GetNullableBool(rd, "visible") : baseRo?.Visible,
+                Enabled = rd.ContainsKey("enabled") ? GetNullableBool(rd, "enabled") : baseRo?.Enabled
             };
         }
     }
