@@ -85,22 +85,22 @@ namespace NorveDex.HostAbstraction
                 object sel  = ComReflect.Default.GetProp(appObj, "Selection");
                 object cell = ComReflect.Default.GetProp(sel, "Cells", new object[] { 1, 1 });
                 // 防公式被写成常量：含公式时跳过写，避免破坏原始公式
-                object hasF = ComReflect.Default.GetProp(cell, "HasFormula");
+                object hasFormula = ComReflect.Default.GetProp(cell, "HasFormula");
                 // Writing Value2 back to a formula cell would replace the formula with its
                 // computed value, so such cells are skipped.
-                if (hasF != null && Convert.ToBoolean(hasF))
+                if (hasFormula != null && Convert.ToBoolean(hasFormula))
                     return "跳过（单元格含公式，避免公式被写成常量）";
                 string addr = ComReflect.Default.Text(cell, "Address");
-                object v    = ComReflect.Default.GetProp(cell, "Value2");
+                object value = ComReflect.Default.GetProp(cell, "Value2");
                 // Text written back is parsed again by the host, so "001" or "1/2" in a General cell
                 // would turn into a number or a date; text cells are skipped like formula cells.
-                if (v is string)
+                if (value is string)
                     return "跳过（单元格为文本，写回会被宿主重新解析）";
                 // The same value is written back, so the host's write path is exercised without
                 // changing the content.
-                ComReflect.Default.SetProp(cell, "Value2", v); // 原样写回，不改变数据
-                object v2   = ComReflect.Default.GetProp(cell, "Value2");
-                string before = V(v), after = V(v2);
+                ComReflect.Default.SetProp(cell, "Value2", value); // 原样写回，不改变数据
+                object reread = ComReflect.Default.GetProp(cell, "Value2");
+                string before = ValueText(value), after = ValueText(reread);
                 // Both reads are compared as strings, e.g. 1.5 before and 1.5 after gives "1.5 →
                 // 1.5", which counts as unchanged.
                 return "✓ 写入成功 " + addr + "：" + before + " → " + after + (before == after ? "（值未变，通道可用）" : "（值异常变化）");
@@ -116,6 +116,6 @@ namespace NorveDex.HostAbstraction
         /// Null and a null string both print as "(空)", so an empty cell compares equal before and
         /// after.
         /// </summary>
-        private static string V(object v) { return v == null ? "(空)" : (Convert.ToString(v) ?? "(空)"); }
+        private static string ValueText(object v) { return v == null ? "(空)" : (Convert.ToString(v) ?? "(空)"); }
     }
 }
