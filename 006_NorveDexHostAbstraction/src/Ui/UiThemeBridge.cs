@@ -170,12 +170,12 @@ namespace NorveDex.HostAbstraction.Ui
                     // containing them also counts as design time. A failure here counts as
                     // runtime.
                     if (LicenseManager.UsageMode != LicenseUsageMode.Runtime) return true;
-                    string cl = Environment.CommandLine;
-                    if (cl == null) return false;
-                    return cl.IndexOf("devenv", StringComparison.OrdinalIgnoreCase) >= 0
-                        || cl.IndexOf("designer", StringComparison.OrdinalIgnoreCase) >= 0
-                        || cl.IndexOf("xdesproc", StringComparison.OrdinalIgnoreCase) >= 0
-                        || cl.IndexOf("wdguest", StringComparison.OrdinalIgnoreCase) >= 0;
+                    string commandLine = Environment.CommandLine;
+                    if (commandLine == null) return false;
+                    return commandLine.IndexOf("devenv", StringComparison.OrdinalIgnoreCase) >= 0
+                        || commandLine.IndexOf("designer", StringComparison.OrdinalIgnoreCase) >= 0
+                        || commandLine.IndexOf("xdesproc", StringComparison.OrdinalIgnoreCase) >= 0
+                        || commandLine.IndexOf("wdguest", StringComparison.OrdinalIgnoreCase) >= 0;
                 }
                 catch { return false; }
             }
