@@ -26,10 +26,10 @@ namespace NorveDex.AddIn
             {
                 try
                 {
-                    var proc = Process.GetCurrentProcess().ProcessName.ToLowerInvariant();
+                    var processName = Process.GetCurrentProcess().ProcessName.ToLowerInvariant();
                     // Any lower-cased process name containing "et" or "wps" counts as WPS. If the
                     // name cannot be read, IsET reports false.
-                    return proc.Contains("et") || proc.Contains("wps");
+                    return processName.Contains("et") || processName.Contains("wps");
                 }
                 catch
                 {
