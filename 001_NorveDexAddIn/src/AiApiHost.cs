@@ -21,7 +21,7 @@ namespace NorveDex.AddIn
     /// - POST /execute                  — 执行指定命令（需 pluginId + commandId）
     /// - GET  /context                  — 只读获取当前 Excel 工作簿信息
     ///
-    /// 安全策略（Phase 1 — 最小强制机制）：
+    /// 安全策略（最小强制机制）：
     /// 1. 启动时生成随机 Bearer token，存储在 %APPDATA%\NorveDex\config\ai_api_token.txt
     /// 2. 所有端点需 Authorization: Bearer {token}
     /// 3. 请求体大小上限 1MB (Content-Length 检查)
@@ -185,7 +185,7 @@ namespace NorveDex.AddIn
         {
             try
             {
-                // H2: CORS 响应头
+                // CORS 响应头
                 ctx.Response.Headers["Access-Control-Allow-Origin"] = "*";
                 ctx.Response.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
                 ctx.Response.Headers["Access-Control-Allow-Headers"] = "Content-Type, Authorization";
@@ -195,7 +195,7 @@ namespace NorveDex.AddIn
                 // to health, but "/health/" falls through to 404.
                 string path = ctx.Request.Url.AbsolutePath.TrimStart('/').ToLowerInvariant();
 
-                // H2: CORS 预检
+                // CORS 预检
                 if (method == "OPTIONS")
                 {
                     ctx.Response.StatusCode = 204;
@@ -385,11 +385,11 @@ namespace NorveDex.AddIn
                 return;
             }
 
-            // H1 安全门控：仅允许 aiExposed=true 的命令被 AI 执行
+            // 安全门控：仅允许 aiExposed=true 的命令被 AI 执行
             if (!IsCommandAiExposed(pluginId, commandId))
             {
-                string clientIp2 = ctx.Request.RemoteEndPoint?.Address?.ToString() ?? "unknown";
-                AuditLog("DENY", clientIp2, "execute", "forbidden", pluginId + "/" + commandId, null);
+                string deniedClientIp = ctx.Request.RemoteEndPoint?.Address?.ToString() ?? "unknown";
+                AuditLog("DENY", deniedClientIp, "execute", "forbidden", pluginId + "/" + commandId, null);
                 WriteJson(ctx, 403, MkError("forbidden", "Command is not exposed to AI: " + pluginId + "/" + commandId));
                 return;
             }
@@ -404,8 +404,8 @@ namespace NorveDex.AddIn
             catch (Exception ex)
             {
                 _logger.Warning(ex, "[AiApiHost] ExecuteCommand 异常: {Plugin}/{Cmd}", pluginId, commandId);
-                string clientIp3 = ctx.Request.RemoteEndPoint?.Address?.ToString() ?? "unknown";
-                AuditLog("ERROR", clientIp3, "execute", "execution_error", pluginId + "/" + commandId, ex.Message);
+                string failedClientIp = ctx.Request.RemoteEndPoint?.Address?.ToString() ?? "unknown";
+                AuditLog("ERROR", failedClientIp, "execute", "execution_error", pluginId + "/" + commandId, ex.Message);
                 WriteJson(ctx, 500, MkError("execution_error", ex.Message));
                 return;
             }
@@ -489,8 +489,7 @@ namespace NorveDex.AddIn
                             if (selVal != null)
                             {
                                 sb.Append(",\"selectionValue\":");
-                                string jsonVal = ValueToJson(selVal);
-                                sb.Append(jsonVal);
+                                sb.Append(ValueToJson(selVal));
                             }
                         }
                         catch { /* 选区值可能不可读 */ }
@@ -606,15 +605,15 @@ namespace NorveDex.AddIn
                 string tokenPath = Path.Combine(configDir, "ai_api_token.txt");
                 if (File.Exists(tokenPath))
                 {
-                    string t = File.ReadAllText(tokenPath).Trim();
+                    string savedToken = File.ReadAllText(tokenPath).Trim();
                     // A stored token is reused only if it has at least 16 characters after
                     // trimming; otherwise a new one overwrites the file.
-                    if (!string.IsNullOrEmpty(t) && t.Length >= 16)
+                    if (!string.IsNullOrEmpty(savedToken) && savedToken.Length >= 16)
                     {
                         // Only the first 8 characters are logged. That is safe to take, since
                         // reused tokens have at least 16 and new ones have 64.
-                        _logger.Information("[AiApiHost] 使用已有 token: {Prefix}...", t.Substring(0, 8));
-                        return t;
+                        _logger.Information("[AiApiHost] 使用已有 token: {Prefix}...", savedToken.Substring(0, 8));
+                        return savedToken;
                     }
                 }
                 string newToken = GenerateSecureToken();
