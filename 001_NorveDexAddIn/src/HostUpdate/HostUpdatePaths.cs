@@ -7,7 +7,7 @@ using NorveDex.Platform.PluginManagement;
 namespace NorveDex.AddIn.HostUpdate
 {
     /// <summary>
-    /// 宿主自升级（M12）路径常量与探测工具。
+    /// 宿主自升级路径常量与探测工具。
     ///   %APPDATA%\NorveDex\host\
     ///     staging\                                                  — 升级包解压暂存
     ///     pending.json                                              — 升级请求
