@@ -21,10 +21,10 @@ namespace NorveDex.AddIn
         internal const string ComAddInProgId = "NorveDex.Connect";
 
         // ComVisible 输出类 CLSID
-        internal const string RibbonGuid    = "05278342-E294-40E1-A687-2DCF6EFADA77";   // RibbonController 的 CLSID
+        internal const string RibbonGuid    = "05278342-E294-40E1-A687-2DCF6EFADA77";   // RibbonUI 的 CLSID
         internal const string RibbonProgId  = "NorveDex.Ribbon";
 
-        internal const string CtpGuid       = "05278343-0FD5-4359-833B-33723C17A96A";   // CTPHost 的 CLSID
+        internal const string CtpGuid       = "05278343-0FD5-4359-833B-33723C17A96A";   // CTPControls 的 CLSID
         internal const string CtpProgId     = "NorveDex.CTPHost";
 
         // 任务窗格名称

@@ -14,11 +14,11 @@ namespace NorveDex.AddIn
     /// 通过 chrome.webview.postMessage 推送 Token 给宿主，宿主负责保存并通知插件端。
     /// </summary>
     [ComVisible(true)]
-    [ProgId("NorveDex.CTPHost")]
-    [Guid("05278343-0FD5-4359-833B-33723C17A96A")]
+    [ProgId(AppSettings.CtpProgId)]
+    [Guid(AppSettings.CtpGuid)]
     public class CTPControls : UserControl
     {
-        /// <summary>市场地址，从注册表读，读不到 fallback</summary>
+        /// <summary>市场地址，从 HostSettings.json 读，读不到 fallback</summary>
         private string _marketUrl = "https://market.example";
 
         /// <summary>WebView2 还没就绪时暂存的导航地址</summary>
@@ -27,7 +27,7 @@ namespace NorveDex.AddIn
         public CTPControls()
         {
             InitializeComponent();
-            // Hooked before the registry read, so the handler is attached even when that read
+            // Hooked before the settings read, so the handler is attached even when that read
             // throws.
             this.Disposed += CTPControls_Disposed;
             try
@@ -237,8 +237,7 @@ namespace NorveDex.AddIn
                 // Only when logged out is the page asked.
                 if (addin != null && addin.IsLoggedIn)
                 {
-                    string js = BuildInjectJs(addin.CurrentToken, addin.CurrentUsername);
-                    _webView.CoreWebView2.ExecuteScriptAsync(js);
+                    _webView.CoreWebView2.ExecuteScriptAsync(BuildInjectJs(addin.CurrentToken, addin.CurrentUsername));
                     return;
                 }
 
@@ -341,20 +340,20 @@ namespace NorveDex.AddIn
 
                 if (string.IsNullOrEmpty(token)) return;
 
-                AddIn addin2 = AddIn.Current;
-                if (addin2 == null) return;
+                AddIn addinForLogin = AddIn.Current;
+                if (addinForLogin == null) return;
 
                 // sync-token 是被动回读的响应；
                 // 若网页回来的 Token 与插件端不一致，以插件端为准重新写回网页。
-                if (isSyncToken && addin2.IsLoggedIn && !string.Equals(addin2.CurrentToken, token, StringComparison.Ordinal))
+                if (isSyncToken && addinForLogin.IsLoggedIn && !string.Equals(addinForLogin.CurrentToken, token, StringComparison.Ordinal))
                 {
                     Log.Information("页面 Token 与插件端不一致（被动回读），以插件端为准并回写页面");
-                    InjectTokenToPage(addin2.CurrentToken, addin2.CurrentUsername);
+                    InjectTokenToPage(addinForLogin.CurrentToken, addinForLogin.CurrentUsername);
                     return;
                 }
 
                 // 同值重复消息不再重复保存与通知
-                if (string.Equals(addin2.CurrentToken, token, StringComparison.Ordinal))
+                if (string.Equals(addinForLogin.CurrentToken, token, StringComparison.Ordinal))
                 {
                     Log.Information("Token 未变化，跳过重复同步");
                     return;
@@ -366,7 +365,7 @@ namespace NorveDex.AddIn
                 Log.Information("市场网站登录态已同步，Token 已保存, user={User}", username);
 
                 // 通知 AddIn 更新登录态
-                addin2.SetTokenFromMarketplace(token, username);
+                addinForLogin.SetTokenFromMarketplace(token, username);
             }
             catch (Exception ex)
             {

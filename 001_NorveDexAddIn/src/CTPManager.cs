@@ -38,7 +38,7 @@ namespace NorveDex.AddIn
         public void InitCTPFactory()
         {
             Log.Information("InitCTPFactory Guid={Guid} ProgId={ProgId}",
-                "05278343-0FD5-4359-833B-33723C17A96A", "NorveDex.CTPHost");
+                AppSettings.CtpGuid, AppSettings.CtpProgId);
             Log.Information("CTP 工厂就绪（标准 ExcelDna 模式）");
         }
 
@@ -84,12 +84,12 @@ namespace NorveDex.AddIn
                 // A null result and an exception both fall back to the standalone window. That
                 // window is never stored in _ctpDict, so the next call tries to create a pane
                 // again.
-                result = CustomTaskPaneFactory.CreateCustomTaskPane(typeof(CTPControls), "NorveDexCTP");
+                result = CustomTaskPaneFactory.CreateCustomTaskPane(typeof(CTPControls), AppSettings.FirstTaskpaneName);
 
                 if (result == null)
                 {
                     Log.Error("CreateCustomTaskPane 返回 null（宿主 CTP 白名单未配置？ProgId={ProgId}），降级为独立窗体",
-                        "NorveDex.CTPHost");
+                        AppSettings.CtpProgId);
                     ShowMarketWindow(url);
                     return;
                 }
@@ -110,7 +110,7 @@ namespace NorveDex.AddIn
             catch (Exception ex)
             {
                 Log.Error(ex, "CTP 创建失败（常见：宿主未配置 CTP 白名单 ProgId={ProgId}），降级为独立窗体",
-                    "NorveDex.CTPHost");
+                    AppSettings.CtpProgId);
                 // 降级方案：弹出独立窗体承载市场（不依赖 COM CTP 工厂）
                 ShowMarketWindow(url);
                 return;

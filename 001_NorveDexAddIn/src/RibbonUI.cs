@@ -13,8 +13,8 @@ namespace NorveDex.AddIn
     /// Ribbon 菜单入口（WPS 扩展 IRibbonExtensibility 与 Excel ExcelRibbon 共用）。
     /// </summary>
     [ComVisible(true)]
-    [Guid("05278342-E294-40E1-A687-2DCF6EFADA77")]
-    [ProgId("NorveDex.Ribbon")]
+    [Guid(AppSettings.RibbonGuid)]
+    [ProgId(AppSettings.RibbonProgId)]
     public class RibbonUI : ExcelRibbon
     {
         /// <summary>
@@ -304,7 +304,7 @@ namespace NorveDex.AddIn
             Log.Information("ShowCTP");
             // Panes are keyed by the active window's handle, so each host window gets its own
             // pane.
-            var hwnd = GetActivewindowHwnd();
+            var hwnd = GetActiveWindowHwnd();
             CTPManager.Instance.ShowCTP(hwnd);
         }
 
@@ -314,7 +314,7 @@ namespace NorveDex.AddIn
         public void ShowMarketCTP()
         {
             Log.Information("ShowMarketCTP");
-            var hwnd = GetActivewindowHwnd();
+            var hwnd = GetActiveWindowHwnd();
             CTPManager.Instance.ShowCTP(hwnd);
         }
 
@@ -324,11 +324,11 @@ namespace NorveDex.AddIn
         public void DeleteCTP()
         {
             Log.Information("DeleteCTP");
-            var hwnd = GetActivewindowHwnd();
+            var hwnd = GetActiveWindowHwnd();
             CTPManager.Instance.DeleteCTP(hwnd);
         }
 
-        private int GetActivewindowHwnd()
+        private int GetActiveWindowHwnd()
         {
             return WpsCompat.GetActiveWindowHwnd();
         }
@@ -533,8 +533,7 @@ namespace NorveDex.AddIn
                         {
                             // Each click opens a new non-modal form. The inner catch keeps the
                             // error title specific to this action.
-                            PluginManagerForm f = new PluginManagerForm();
-                            f.Show();
+                            new PluginManagerForm().Show();
                         }
                         catch (Exception ex)
                         {
@@ -547,8 +546,7 @@ namespace NorveDex.AddIn
                         Log.Information("→ 外观设置");
                         try
                         {
-                            UiThemeSettingsForm f = new UiThemeSettingsForm();
-                            f.Show();
+                            new UiThemeSettingsForm().Show();
                         }
                         catch (Exception ex)
                         {
