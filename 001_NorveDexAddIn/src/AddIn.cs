@@ -1407,7 +1407,7 @@ namespace NorveDex.AddIn
                 Log.Warning(ex, "投递 UI 回调失败，降级为同步执行");
                 // If posting itself fails, the action runs on the calling thread, which may not be
                 // the UI thread.
-                try { action(); } catch (Exception exx) { Log.Warning(exx, "同步执行 UI 回调失败"); }
+                try { action(); } catch (Exception syncEx) { Log.Warning(syncEx, "同步执行 UI 回调失败"); }
             }
         }
 
@@ -1829,8 +1829,8 @@ namespace NorveDex.AddIn
                     "plugin.manifest.json");
                 if (!File.Exists(manifestPath)) return pluginId;
                 var json = File.ReadAllText(manifestPath);
-                var m = ExtractJsonValueFromText(json, "name");
-                return string.IsNullOrEmpty(m) ? pluginId : m;
+                var name = ExtractJsonValueFromText(json, "name");
+                return string.IsNullOrEmpty(name) ? pluginId : name;
             }
             catch { return pluginId; }
         }

@@ -125,9 +125,9 @@ namespace NorveDex.AddIn
                     var funcAttrObj = FindAttribute(m.GetCustomAttributes(inherit: false), ExcelFunctionFullName);
                     if (funcAttrObj == null) continue;
 
-                    var targetType = m.ReturnType;
+                    var returnType = m.ReturnType;
                     // Void methods are skipped even when marked.
-                    if (targetType == typeof(void)) continue;
+                    if (returnType == typeof(void)) continue;
 
                     // Values are copied field by field. A missing field or a wrong type gives null
                     // or false. SuppressOverwriteError is always forced true, whatever the plugin
