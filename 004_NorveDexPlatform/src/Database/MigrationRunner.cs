@@ -44,7 +44,7 @@ namespace NorveDex.Platform.Database
                 Log.Information("SQLite 连接已打开。");
 
                 // 1. 确保 SchemaVersions 表存在
-                EnsureConnectionAndTable(conn);
+                EnsureSchemaVersionsTable(conn);
 
                 // 2. 查询已应用的版本
                 var appliedVersions = GetAppliedVersions(conn);
@@ -80,7 +80,7 @@ namespace NorveDex.Platform.Database
         /// 确保 SchemaVersions 表存在。
         /// </summary>
         /// <param name="conn">已打开的 SQLite 连接。</param>
-        public static void EnsureConnectionAndTable(SQLiteConnection conn)
+        public static void EnsureSchemaVersionsTable(SQLiteConnection conn)
         {
             // IF NOT EXISTS makes this idempotent on every start; an existing table is left
             // unchanged.
