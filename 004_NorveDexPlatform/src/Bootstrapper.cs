@@ -35,7 +35,7 @@ namespace NorveDex.Platform
         /// </summary>
         public static void Run(params BootstrapperStep[] steps)
         {
-            Run((IEnumerable<BootstrapperStep>)steps, null);
+            Run(steps, null);
         }
 
         public static void Run(IEnumerable<BootstrapperStep> steps)
