@@ -1,4 +1,5 @@
 using System;
+using NorveDex.Platform.Contracts;
 
 namespace NorveDex.Platform.PluginManagement
 {
@@ -8,7 +9,7 @@ namespace NorveDex.Platform.PluginManagement
         /// <summary>若 <paramref name="pluginDomainVersion"/> 与宿主契约版本不一致则抛 InvalidOperationException。</summary>
         public static void EnsurePluginCompatible(string pluginDomainVersion)
         {
-            if (!string.Equals(pluginDomainVersion, "1.0.0", StringComparison.Ordinal))
+            if (!string.Equals(pluginDomainVersion, ContractVersion.Version, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException(
                     $"插件与宿主契约版本不兼容（插件 {pluginDomainVersion ?? "(缺失)"} / 宿主 1.0.0），请升级插件");
