@@ -68,8 +68,7 @@ namespace NorveDex.Platform.Update
                 if (dllItems == null) continue;
                 foreach (string dllObj in dllItems)
                 {
-                    int ok = CheckOne(baseTrim, pluginId, pluginRoot, dllObj, logger);
-                    applied += ok;
+                    applied += CheckOne(baseTrim, pluginId, pluginRoot, dllObj, logger);
                 }
             }
             return applied;
@@ -107,10 +106,10 @@ namespace NorveDex.Platform.Update
             var list = new List<string>();
             foreach (string src in dlls)
             {
-                string n = Path.GetFileName(src);
+                string name = Path.GetFileName(src);
                 // Auth companions are not applied on their own; each is picked up by name together
                 // with its DLL below, so an auth file with no matching DLL stays in pending.
-                if (!n.StartsWith("plugin.auth.", StringComparison.OrdinalIgnoreCase)) list.Add(src);
+                if (!name.StartsWith("plugin.auth.", StringComparison.OrdinalIgnoreCase)) list.Add(src);
             }
             // Returning here before the OLD_File folders are created keeps an empty pending folder
             // from leaving empty backup folders.
@@ -125,7 +124,7 @@ namespace NorveDex.Platform.Update
             string binDir = Path.Combine(pluginRoot, "bin");
             Directory.CreateDirectory(binDir);
 
-            int n2 = 0;
+            int applied = 0;
             foreach (string pendingDll in list)
             {
                 string file = Path.GetFileName(pendingDll);
@@ -145,7 +144,7 @@ namespace NorveDex.Platform.Update
                     // types reach ApplyPendingAll and skip the rest of this plugin.
                     File.Move(pendingDll, Path.Combine(donePendingDir, file));
                     if (File.Exists(pendingAuth)) File.Move(pendingAuth, Path.Combine(donePendingDir, "plugin.auth." + file));
-                    n2++;
+                    applied++;
                     WriteAudit(pluginRoot, "pending-applied", file, "ok", logger);
                     logger.Information("[ButtonDllUpdater] pending 更新已落位: {Root}\\bin\\{File}", pluginRoot, file);
                 }
@@ -155,7 +154,7 @@ namespace NorveDex.Platform.Update
                     WriteAudit(pluginRoot, "pending-applied", file, "io-locked: " + ioex.Message, logger);
                 }
             }
-            return n2;
+            return applied;
         }
 
         /// <summary>微包校验通过 → 替换。bin/ 当前被进程锁定则写 pending 留待下一启动。</summary>
@@ -194,8 +193,8 @@ namespace NorveDex.Platform.Update
             // waits for the next start. A pending copy with any other hash is overwritten.
             if (File.Exists(pendingDll))
             {
-                string pSha = UpdatePackageVerifier.ComputeSha256(pendingDll);
-                if (string.Equals(pSha, sha, StringComparison.OrdinalIgnoreCase)) return 0;
+                string pendingSha = UpdatePackageVerifier.ComputeSha256(pendingDll);
+                if (string.Equals(pendingSha, sha, StringComparison.OrdinalIgnoreCase)) return 0;
             }
 
             // Both segments are escaped, e.g. file "A.dll" requests
