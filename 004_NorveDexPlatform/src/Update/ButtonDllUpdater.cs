@@ -31,7 +31,7 @@ namespace NorveDex.Platform.Update
 
         /// <summary>
         /// 启动时一次性拉取所有插件的 DLL 清单：若服务端指向的 DLL 与容器内不同则
-        /// 拉取微包 → 走 <see cref="UpdatePackageVerifier"/> 验签 → 落位；DLL 已加载则写入 **pending 缓冲**（下次启动 ApplyPending 处理）。
+        /// 拉取微包 → 走 <see cref="PluginAuthenticator"/> 验签 → 落位；DLL 已加载则写入 **pending 缓冲**（下次启动 ApplyPending 处理）。
         /// 任一步失败保留旧版（仅记审计）；返回当次已落位的 DLL 数。
         /// </summary>
         public static int CheckAll(string serverUrl, string pluginBaseDir, ILogger logger)
@@ -355,10 +355,10 @@ namespace NorveDex.Platform.Update
             if (scheme == "https") return true;
             if (scheme == "http")
             {
-                string h = (uri.Host ?? string.Empty).ToLowerInvariant();
+                string host = (uri.Host ?? string.Empty).ToLowerInvariant();
                 // Plain http is allowed only for loopback. Both the bare and the bracketed IPv6
                 // form are accepted.
-                return h == "localhost" || h == "127.0.0.1" || h == "::1" || h == "[::1]";
+                return host == "localhost" || host == "127.0.0.1" || host == "::1" || host == "[::1]";
             }
             return false;
         }
