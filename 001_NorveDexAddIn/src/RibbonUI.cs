@@ -50,7 +50,7 @@ namespace NorveDex.AddIn
                     // first, then images.
                     var xml = uiManager.BuildExcelRibbon(GetPluginBaseDir());
                     xml = RibbonCleaner.StaticizePluginTabs(xml);
-                    xml = RibbonCleaner.ReplaceCustomImagesWithMso(xml);
+                    xml = RibbonCleaner.NormalizeSizesAndLabels(xml);
                     Log.Information("GetCustomUI (Excel) 正式路径, XML 长度={Len}", xml.Length);
                     return xml;
                 }
@@ -69,7 +69,7 @@ namespace NorveDex.AddIn
                 }
 
                 xmlWps = RibbonCleaner.StaticizePluginTabs(xmlWps);
-                xmlWps = RibbonCleaner.ReplaceCustomImagesWithMso(xmlWps);
+                xmlWps = RibbonCleaner.NormalizeSizesAndLabels(xmlWps);
                 Log.Information("GetCustomUI (WPS) 完成, XML 长度={Len}", xmlWps?.Length ?? 0);
                 return xmlWps;
             }

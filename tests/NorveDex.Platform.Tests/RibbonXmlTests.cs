@@ -66,7 +66,7 @@ namespace NorveDex.Platform.Tests
                     Assert.DoesNotContain(doc.Descendants(), e => e.Attribute("tabLabel") != null);
                     Assert.DoesNotContain(doc.Descendants(), e => (string)e.Attribute("tag") == "rx.gone");
 
-                    string cleaned = RibbonCleaner.ReplaceCustomImagesWithMso(RibbonCleaner.StaticizePluginTabs(xml));
+                    string cleaned = RibbonCleaner.NormalizeSizesAndLabels(RibbonCleaner.StaticizePluginTabs(xml));
                     Assert.StartsWith("<?xml", cleaned);
                     XElement cleanTab = XDocument.Parse(cleaned).Descendants().Single(e => (string)e.Attribute("id") == "PluginTab_rx_demo");
                     Assert.DoesNotContain(cleanTab.DescendantsAndSelf(), e => e.Attribute("getLabel") != null || e.Attribute("getVisible") != null);

@@ -12,7 +12,7 @@ namespace NorveDex.Platform.Ribbon
         /// <summary>
         /// 将按钮尺寸统一为 large，移除与 getLabel 并存的静态 label，并补齐 XML 声明。
         /// </summary>
-        public static string ReplaceCustomImagesWithMso(string xml)
+        public static string NormalizeSizesAndLabels(string xml)
         {
             // Null or empty input is returned unchanged.
             if (string.IsNullOrEmpty(xml)) return xml;
