@@ -158,7 +158,7 @@ namespace NorveDex.Platform.Ribbon
                     }
                 }
 
-                // 菜单汇聚（方案 C）：split:true + menu:[] → 钮看父钮 + 下拉看菜单池；
+                // 菜单汇聚：split:true + menu:[] → 钮看父钮 + 下拉看菜单池；
                 //   旧 children 路径保留兼容（menu 未声明且存在 children 时退化为树形 menu items）。
                 var menuItems = RibbonMenuResolver.Resolve(catalog, cmd, resolvedIcon, isCommandEnabled);
                 // Resolved split menu items take precedence. Children are used only when no menu

@@ -6,7 +6,7 @@ using NorveDex.Platform.Contracts;
 namespace NorveDex.Platform.Ribbon
 {
     /// <summary>
-    /// 菜单汇聚（方案 C）：把父钮的 ribbon.split:true 模式下的 menu 引用扁平化为 RibbonButton[]。
+    /// 菜单汇聚：把父钮的 ribbon.split:true 模式下的 menu 引用扁平化为 RibbonButton[]。
     /// </summary>
     internal static class RibbonMenuResolver
     {
