@@ -501,7 +501,7 @@ namespace NorveDex.Platform.Ribbon
                 var groupId = groupIndex <= 1 ? "PluginGroup_" + SanitizeId(pluginId) : "PluginGroup_" + SanitizeId(pluginId) + "_" + groupIndex;
                 var groupEl = new XElement(ns + "group",
                     new XAttribute("id", groupId),
-                    new XAttribute("label", (string?)(g.GroupLabel ?? g.PluginId)),
+                    new XAttribute("label", g.GroupLabel ?? g.PluginId),
                     new XAttribute("tag", pluginId),
                     new XAttribute("getVisible", "GetPluginGroupVisible"));
                 if (groupIndex <= 1)
@@ -642,8 +642,7 @@ namespace NorveDex.Platform.Ribbon
 
         private static string? GetTag(XElement? el)
         {
-            var attr = el?.Attribute("tag");
-            return attr?.Value;
+            return el?.Attribute("tag")?.Value;
         }
     }
 }

@@ -126,8 +126,7 @@ namespace NorveDex.Platform.Theme
 
         public static void ResetToDefault()
         {
-            var d = ThemeSettings.GetDefault();
-            Save(d);
+            Save(ThemeSettings.GetDefault());
         }
 
         private static string CustomConfigPath
