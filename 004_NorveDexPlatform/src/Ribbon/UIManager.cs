@@ -489,7 +489,7 @@ namespace NorveDex.Platform.Ribbon
             {
                 if (g == null || g.Buttons == null || g.Buttons.Length == 0) continue;
                 var pluginId = g.PluginId ?? "";
-                var btnIndex = 0;
+                var buttonCount = 0;
                 // Numbers groups per plugin id, case-insensitively. For example, three groups for
                 // "my.plugin" get ids PluginGroup_my_plugin, PluginGroup_my_plugin_2 and
                 // PluginGroup_my_plugin_3. Only the first one gets the getLabel callback. The
@@ -520,7 +520,7 @@ namespace NorveDex.Platform.Ribbon
                     {
                         continue;
                     }
-                    btnIndex++;
+                    buttonCount++;
                     if (string.Equals(btn.ButtonType, "splitButton", StringComparison.OrdinalIgnoreCase))
                     {
                         var splitEl = new XElement(ns + "splitButton",
@@ -548,9 +548,9 @@ namespace NorveDex.Platform.Ribbon
                         groupEl.Add(BuildButtonElement(ns, g.PluginId, btn));
                     }
                 }
-                // btnIndex counts only the buttons actually emitted. A group whose buttons were
+                // buttonCount counts only the buttons actually emitted. A group whose buttons were
                 // all hidden or disabled is not added.
-                if (btnIndex > 0)
+                if (buttonCount > 0)
                     list.Add(groupEl);
             }
             return list;
@@ -614,11 +614,11 @@ namespace NorveDex.Platform.Ribbon
                 // Entries are keyed by the group id, falling back to the tag. Entries with the
                 // same key collapse to the last one, keeping the first one's position. Elements
                 // with neither an id nor a tag are discarded.
-                var tag = (string?)el.Attribute("id");
-                if (string.IsNullOrEmpty(tag)) tag = GetTag(el);
-                if (string.IsNullOrEmpty(tag)) return;
-                if (!map.ContainsKey(tag)) order.Add(tag);
-                map[tag] = el;
+                var key = (string?)el.Attribute("id");
+                if (string.IsNullOrEmpty(key)) key = GetTag(el);
+                if (string.IsNullOrEmpty(key)) return;
+                if (!map.ContainsKey(key)) order.Add(key);
+                map[key] = el;
             };
 
             if (cached != null)
@@ -635,8 +635,8 @@ namespace NorveDex.Platform.Ribbon
                     addOrUpsert(el);
 
             var result = new List<XElement>(order.Count);
-            foreach (var tag in order)
-                result.Add(map[tag]);
+            foreach (var key in order)
+                result.Add(map[key]);
             return result;
         }
 
