@@ -8,6 +8,9 @@ using NorveDex.Ui.Framework.Ui.Theme;
 
 namespace NorveDex.AddIn
 {
+    /// <summary>对话框类型。</summary>
+    internal enum UiDialogKind { Info, Success, Warning, Error, Question }
+
     /// <summary>统一风格的弹窗外壳（信息/成功/警告/失败），不依赖 Excel 宿主。</summary>
     internal class UiDialog : Form
     {

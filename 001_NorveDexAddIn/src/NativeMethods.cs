@@ -1,13 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using NorveDex.Platform.Theme;
 
 namespace NorveDex.AddIn
 {
-    /// <summary>对话框类型。</summary>
-    internal enum UiDialogKind { Info, Success, Warning, Error, Question }
-
     /// <summary>
     /// Sending WM_NCLBUTTONDOWN with HTCAPTION after ReleaseCapture makes Windows drag the window
     /// as if its caption were grabbed.
