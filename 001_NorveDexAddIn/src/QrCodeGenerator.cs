@@ -69,7 +69,7 @@ namespace NorveDex.AddIn
             PlaceFormatInfo(0);
             PlaceVersionInfo();
             PlaceData(data);
-            ApplyBestMask();
+            ApplyCheckerboardMask();
 
             return RenderBitmap();
         }
@@ -90,14 +90,14 @@ namespace NorveDex.AddIn
             bits.AddRange(IntToBits(0, 4));
             while (bits.Count % 8 != 0) bits.Add(false);
             int totalDataCodewords = GetTotalDataCodewords(_version);
-            int pad = bits.Count / 8;
+            int codewordCount = bits.Count / 8;
             bool alt = false;
-            while (pad < totalDataCodewords)
+            while (codewordCount < totalDataCodewords)
             {
                 // Unused data codewords are filled with alternating 0xEC and 0x11, starting with
                 // 0xEC.
                 bits.AddRange(IntToBits(alt ? 0x11 : 0xEC, 8));
-                pad++;
+                codewordCount++;
                 alt = !alt;
             }
             var codewords = new int[totalDataCodewords];
@@ -145,7 +145,7 @@ namespace NorveDex.AddIn
             }
         }
 
-        private void ApplyBestMask()
+        private void ApplyCheckerboardMask()
         {
             for (int row = 0; row < _size; row++)
             {
