@@ -151,8 +151,7 @@ namespace NorveDex.AddIn
             if (_qrPanel.Visible) return;
             _qrPanel.Visible = true;
             _qrPanel.Height = QrAreaHeight;
-            // 636 is BaseHeight 392 plus QrAreaHeight 244.
-            ClientSize = new Size(440, 636);
+            ClientSize = new Size(440, BaseHeight + QrAreaHeight);
             UiTheme.ApplyRoundedRegion(this, 14);
         }
 
@@ -417,8 +416,7 @@ namespace NorveDex.AddIn
         {
             try
             {
-                var generator = new QrCodeGenerator(content, 200);
-                return generator.Render();
+                return new QrCodeGenerator(content, 200).Render();
             }
             catch (Exception ex)
             {
