@@ -101,8 +101,7 @@ namespace NorveDex.AddIn
             // base handler.
             if (_hasUnsavedChanges)
             {
-                bool result = UiDialog.Confirm(this, "确认", "有未保存的更改，确定要关闭吗？", null, null, "确 定", "取 消");
-                if (!result)
+                if (!UiDialog.Confirm(this, "确认", "有未保存的更改，确定要关闭吗？", null, null, "确 定", "取 消"))
                 {
                     e.Cancel = true;
                     return;
@@ -296,8 +295,7 @@ namespace NorveDex.AddIn
                     // the tree order does not depend on file order.
                     foreach (var cmd in catGroup.OrderBy(c => c.Name))
                     {
-                        string cmdText = cmd.Name;
-                        var cmdNode = new TreeNode(cmdText)
+                        var cmdNode = new TreeNode(cmd.Name)
                         {
                             Tag = cmd,
                             ForeColor = string.Equals(cmd.Status, "disabled", StringComparison.OrdinalIgnoreCase)
@@ -716,8 +714,7 @@ namespace NorveDex.AddIn
                         // and GroupBy keeps source order within each group.
                         foreach (var cmd in catGroup)
                         {
-                            string cmdText = cmd.Name;
-                            var cmdNode = new TreeNode(cmdText)
+                            var cmdNode = new TreeNode(cmd.Name)
                             {
                                 Tag = cmd,
                                 ForeColor = string.Equals(cmd.Status, "disabled", StringComparison.OrdinalIgnoreCase)
@@ -865,8 +862,7 @@ namespace NorveDex.AddIn
         {
             if (_hasUnsavedChanges)
             {
-                bool result = UiDialog.Confirm(this, "确认", "有未保存的更改，确定要重新加载吗？", null, null, "确 定", "取 消");
-                if (!result) return;
+                if (!UiDialog.Confirm(this, "确认", "有未保存的更改，确定要重新加载吗？", null, null, "确 定", "取 消")) return;
             }
             // Reloading throws away every in-memory edit, so the dirty flag is cleared only after
             // the rescan.

@@ -161,14 +161,13 @@ namespace NorveDex.AddIn
                     btn.FlatAppearance.BorderSize = 1;
                 }
 
-                var cmdRef = cmd;
                 // The item inside _commands is changed in place, so the outer panel sees the new
                 // Ribbon value when the event fires. The event fires before the layout is rebuilt
                 // from the same list.
                 btn.Click += (s, ev) =>
                 {
                     // 本地预览：直接切换状态（保存由外层统一处理）
-                    cmdRef.Ribbon = !cmdRef.Ribbon;
+                    cmd.Ribbon = !cmd.Ribbon;
                     RibbonToggled?.Invoke(this, EventArgs.Empty);
                     UpdatePreview(CurrentPluginId, _commands);
                 };

@@ -405,9 +405,7 @@ namespace NorveDex.AddIn
                     Size = new Size(120, 26),
                     Location = new Point(150, rowY)
                 };
-                // Binds each button's handler to its own item.
-                var captured = item;
-                btn.Click += (s, e) => OnGroupColorClick(captured);
+                btn.Click += (s, e) => OnGroupColorClick(item);
                 item.Button = btn;
                 curBox.Controls.Add(lbl);
                 curBox.Controls.Add(btn);
@@ -444,8 +442,7 @@ namespace NorveDex.AddIn
 
         private static int GetDefaultArgb(string field)
         {
-            var d = ThemeSettings.GetDefault();
-            return GetFieldValue(d, field);
+            return GetFieldValue(ThemeSettings.GetDefault(), field);
         }
 
         private void SyncColorButtons()
