@@ -339,15 +339,15 @@ namespace NorveDex.AddIn
 
         private static string BuildPeriodText(PermissionQueryItem item)
         {
-            string lvlName = LicenseDocument.LevelDurationText(item.Level);
+            string durationText = LicenseDocument.LevelDurationText(item.Level);
             // A lifetime level with no end date gets the long-term wording. A lifetime level with
             // an end date falls through to the normal range. An empty start shows "—" and an empty
             // end shows 永久.
             if (string.Equals(item.Level, "lifetime", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(item.EndDate))
-                return lvlName + " · 长期有效";
+                return durationText + " · 长期有效";
             string s = string.IsNullOrEmpty(item.StartDate) ? "—" : item.StartDate;
             string e = string.IsNullOrEmpty(item.EndDate) ? "永久" : item.EndDate;
-            return lvlName + " · " + s + " ~ " + e;
+            return durationText + " · " + s + " ~ " + e;
         }
 
         private static Panel BuildEmptyCard()

@@ -21,7 +21,7 @@ namespace NorveDex.AddIn
         private static PluginManageForm _open;
 
         private readonly string _marketUrl;
-        private readonly Func<string> _token;
+        private readonly Func<string> _getToken;
         private readonly string _pluginBaseDir;
         private readonly Action _onUnauthorized;
         private bool _busy;
@@ -36,10 +36,10 @@ namespace NorveDex.AddIn
             public bool Loaded;
         }
 
-        public PluginManageForm(string marketUrl, Func<string> token, string pluginBaseDir, Action onUnauthorized)
+        public PluginManageForm(string marketUrl, Func<string> getToken, string pluginBaseDir, Action onUnauthorized)
         {
             _marketUrl = marketUrl;
-            _token = token;
+            _getToken = getToken;
             _pluginBaseDir = pluginBaseDir;
             _onUnauthorized = onUnauthorized;
 
@@ -83,7 +83,7 @@ namespace NorveDex.AddIn
 
         private MarketplaceManager NewManager()
         {
-            var mm = new MarketplaceManager(_marketUrl, _token != null ? _token() : null);
+            var mm = new MarketplaceManager(_marketUrl, _getToken != null ? _getToken() : null);
             mm.Unauthorized += () => _onUnauthorized?.Invoke();
             return mm;
         }
