@@ -38,22 +38,22 @@ namespace NorveDex.AddIn
         /// <summary>重新列出本机数据目录中可导出的文件、插件与 Schema 版本。</summary>
         internal void RefreshPreview()
         {
-            var p = DataPackPreviewService.Preview(_dataRoot, null);
+            var preview = DataPackPreviewService.Preview(_dataRoot, null);
             var sb = new StringBuilder();
             sb.Append("数据目录：").Append(_dataRoot).AppendLine();
-            if (p.Error != null)
+            if (preview.Error != null)
             {
-                sb.AppendLine().Append(p.Error);
+                sb.AppendLine().Append(preview.Error);
                 _btnExport.Enabled = false;
             }
             else
             {
-                sb.Append("文件（").Append(p.FileCount).Append("，共 ")
-                  .Append((p.TotalBytes / 1024.0).ToString("0.#")).Append(" KB）：").AppendLine();
-                foreach (var f in p.Files) sb.Append("  ").Append(f).AppendLine();
-                sb.Append("涉及插件：").Append(p.Plugins.Count == 0 ? "（无）" : string.Join(", ", p.Plugins)).AppendLine();
+                sb.Append("文件（").Append(preview.FileCount).Append("，共 ")
+                  .Append((preview.TotalBytes / 1024.0).ToString("0.#")).Append(" KB）：").AppendLine();
+                foreach (var f in preview.Files) sb.Append("  ").Append(f).AppendLine();
+                sb.Append("涉及插件：").Append(preview.Plugins.Count == 0 ? "（无）" : string.Join(", ", preview.Plugins)).AppendLine();
                 sb.AppendLine("各库 Schema 版本：");
-                foreach (var kv in p.SchemaVersions) sb.Append("  ").Append(kv.Key).Append(" → ").Append(kv.Value).AppendLine();
+                foreach (var kv in preview.SchemaVersions) sb.Append("  ").Append(kv.Key).Append(" → ").Append(kv.Value).AppendLine();
                 _btnExport.Enabled = true;
             }
             _txtPreview.Text = sb.ToString();

@@ -353,7 +353,7 @@ namespace NorveDex.AddIn
         private static Panel BuildEmptyCard()
         {
             CardPanel card = new CardPanel { Height = 96, AccentColor = Color.FromArgb(0xCB, 0xD5, 0xE1) };
-            Label l1 = new Label
+            Label titleLb = new Label
             {
                 Text      = "暂无已购插件",
                 Font      = new Font("微软雅黑", 10.5f, FontStyle.Bold),
@@ -362,7 +362,7 @@ namespace NorveDex.AddIn
                 Location  = new Point(24, 24),
                 BackColor = Color.Transparent,
             };
-            Label l2 = new Label
+            Label hintLb = new Label
             {
                 Text      = "登录后即可同步已购插件授权；免费/试用插件无需授权。",
                 Font      = new Font("微软雅黑", 9f),
@@ -371,8 +371,8 @@ namespace NorveDex.AddIn
                 Location  = new Point(24, 52),
                 BackColor = Color.Transparent,
             };
-            card.Controls.Add(l1);
-            card.Controls.Add(l2);
+            card.Controls.Add(titleLb);
+            card.Controls.Add(hintLb);
             return card;
         }
 
