@@ -937,7 +937,7 @@ namespace NorveDex.AddIn
                 Location = new Point(608, 6),
                 Cursor = System.Windows.Forms.Cursors.Hand,
             };
-            // Export buttons continue the fixed layout: each button starts at the previous X plus
+            // Toolbar buttons follow a fixed layout: each button starts at the previous X plus
             // width plus 8, giving 8, 106, 204, 282, 360, 438, 526. The export button sits at 526
             // + 70 + 12 = 608.
             btnExport.Click += (_, __) =>
