@@ -339,21 +339,21 @@ namespace NorveDex.AddIn
 
         private static string BuildPeriodText(PermissionQueryItem item)
         {
-            string lvlName = LicenseDocument.LevelDurationText(item.Level);
+            string durationText = LicenseDocument.LevelDurationText(item.Level);
             // A lifetime level with no end date gets the long-term wording. A lifetime level with
             // an end date falls through to the normal range. An empty start shows "—" and an empty
             // end shows 永久.
             if (string.Equals(item.Level, "lifetime", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(item.EndDate))
-                return lvlName + " · 长期有效";
+                return durationText + " · 长期有效";
             string s = string.IsNullOrEmpty(item.StartDate) ? "—" : item.StartDate;
             string e = string.IsNullOrEmpty(item.EndDate) ? "永久" : item.EndDate;
-            return lvlName + " · " + s + " ~ " + e;
+            return durationText + " · " + s + " ~ " + e;
         }
 
         private static Panel BuildEmptyCard()
         {
             CardPanel card = new CardPanel { Height = 96, AccentColor = Color.FromArgb(0xCB, 0xD5, 0xE1) };
-            Label l1 = new Label
+            Label titleLb = new Label
             {
                 Text      = "暂无已购插件",
                 Font      = new Font("微软雅黑", 10.5f, FontStyle.Bold),
@@ -362,7 +362,7 @@ namespace NorveDex.AddIn
                 Location  = new Point(24, 24),
                 BackColor = Color.Transparent,
             };
-            Label l2 = new Label
+            Label hintLb = new Label
             {
                 Text      = "登录后即可同步已购插件授权；免费/试用插件无需授权。",
                 Font      = new Font("微软雅黑", 9f),
@@ -371,8 +371,8 @@ namespace NorveDex.AddIn
                 Location  = new Point(24, 52),
                 BackColor = Color.Transparent,
             };
-            card.Controls.Add(l1);
-            card.Controls.Add(l2);
+            card.Controls.Add(titleLb);
+            card.Controls.Add(hintLb);
             return card;
         }
 
