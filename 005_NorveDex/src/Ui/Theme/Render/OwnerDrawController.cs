@@ -86,7 +86,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
             var cb = ctl as ComboBox;
             if (cb != null) return cb.Items;
             var lb = ctl as ListBox;
-            return lb == null ? (IList)null : lb.Items;
+            return lb == null ? null : lb.Items;
         }
 
         private static void DrawRow(DrawItemEventArgs e, string text, int index)
