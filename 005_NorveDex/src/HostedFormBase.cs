@@ -206,7 +206,7 @@ namespace NorveDex.Ui.Framework
         }
         #endregion
 
-        #region 设计器线路
+        #region 程序集解析
         /// <summary>
         /// Runs once per AppDomain before first use of the class. The resolver stays registered for
         /// the AppDomain's lifetime.

@@ -130,7 +130,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             }
         }
 
-        private static void ApplicationOwnThemeForm(Control root, ThemeSettings s)
+        private static void ApplyFormBackground(Control root, ThemeSettings s)
         {
             Form form = root as Form;
             if (form == null) return;

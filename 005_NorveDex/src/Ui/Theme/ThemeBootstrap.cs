@@ -304,10 +304,10 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             // Null or empty JSON keeps the current theme.
             if (string.IsNullOrEmpty(json)) return;
 
-            ThemeSettings d;
+            ThemeSettings pulled;
             try
             {
-                d = ThemeSettings.FromJson(json);
+                pulled = ThemeSettings.FromJson(json);
             }
             catch
             {
@@ -315,20 +315,20 @@ namespace NorveDex.Ui.Framework.Ui.Theme
             }
 
             // 主题未变则跳过，避免定时器每次 pull 都全量 ApplyTo + Refresh
-            if (d == null || d.IsDefault()) return;
+            if (pulled == null || pulled.IsDefault()) return;
             // Pulled default themes were already discarded above, so polling never switches back
             // to the default theme.
-            if (SameTheme(GlobalTheme.Current, d))
+            if (SameTheme(GlobalTheme.Current, pulled))
             {
-                ThemeDiag.Trace("PullOnce", "unchanged name=" + d.Name + " skip");
+                ThemeDiag.Trace("PullOnce", "unchanged name=" + pulled.Name + " skip");
                 return;
             }
 
-            ThemeDiag.Trace("PullOnce", "ok name=" + d.Name + " isDefault=" + d.IsDefault() + " jsonLen=" + json.Length);
+            ThemeDiag.Trace("PullOnce", "ok name=" + pulled.Name + " isDefault=" + pulled.IsDefault() + " jsonLen=" + json.Length);
             // The theme is set before reapplying so that rendering code reading Current sees the
             // new theme.
-            GlobalTheme.SetCurrent(d);
-            ReapplyAllForced(d);
+            GlobalTheme.SetCurrent(pulled);
+            ReapplyAllForced(pulled);
         }
 
         // 把控件句柄标记为「已应用」，OnIdle 不再对其重复应用主题。
