@@ -89,7 +89,7 @@ namespace NorveDex.Ui.Tests
             Assert.Same(StandardRenderers.ListBoxRenderer, ThemeRendererRegistry.Get(new ListBox()));
             Assert.Same(StandardRenderers.StatusStrip, ThemeRendererRegistry.Get(new StatusStrip()));
             Assert.Same(StandardRenderers.TabPage, ThemeRendererRegistry.Get(new TabPage()));
-            Assert.Same(GenericRenderer.Instance, ThemeRendererRegistry.Get(new LinkLabel()));
+            Assert.Same(DirectPaintScheduler.Instance, ThemeRendererRegistry.Get(new LinkLabel()));
 
             ThemeRendererRegistry.Register(ControlKind.Unknown, StandardRenderers.Button);
             Assert.Null(ThemeRendererRegistry.TryGet(ControlKind.Unknown));

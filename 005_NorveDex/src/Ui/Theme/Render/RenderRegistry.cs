@@ -105,14 +105,14 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
         }
 
         /// <summary>
-        /// Never returns null. A null control or an unregistered kind gets the GenericRenderer
+        /// Never returns null. A null control or an unregistered kind gets the DirectPaintScheduler
         /// singleton, whose Apply does nothing.
         /// </summary>
         public static IThemeRenderer Get(Control c)
         {
-            if (c == null) return GenericRenderer.Instance;
+            if (c == null) return DirectPaintScheduler.Instance;
             var r = TryGet(ControlKindFactory.KindOf(c));
-            return r ?? GenericRenderer.Instance;
+            return r ?? DirectPaintScheduler.Instance;
         }
 
         /// <summary>
@@ -160,11 +160,11 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
     /// Fallback renderer. It accepts every control, but its Apply does nothing. Generic recoloring
     /// goes through the static ApplyGeneric instead.
     /// </summary>
-    public sealed class GenericRenderer : IThemeRenderer
+    public sealed class DirectPaintScheduler : IThemeRenderer
     {
-        private GenericRenderer() { }
+        private DirectPaintScheduler() { }
 
-        public static readonly GenericRenderer Instance = new GenericRenderer();
+        public static readonly DirectPaintScheduler Instance = new DirectPaintScheduler();
 
         public ControlKind Kind { get { return ControlKind.Unknown; } }
         public bool CanHandle(Control c) { return true; }

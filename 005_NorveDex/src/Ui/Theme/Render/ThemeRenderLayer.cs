@@ -7,7 +7,7 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
 {
     /// <summary>
     /// 主题渲染层对外主入口（静态类）。
-    /// 对控件树分派 GenericRenderer、ThemeRendererRegistry 中的渲染器以及 GlobalTheme.CustomControlHook。
+    /// 对控件树分派 DirectPaintScheduler、ThemeRendererRegistry 中的渲染器以及 GlobalTheme.CustomControlHook。
     /// </summary>
     public static class ThemeRenderLayer
     {
@@ -48,9 +48,9 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
                 g.Clear(windowBack);
                 return;
             }
-            // Controls that GenericRenderer does not report as user-paint containers get
+            // Controls that the scheduler does not report as user-paint containers get
             // ControlBack; the rest get WindowBack.
-            if (!GenericRenderer.IsUserPaintContainer(control))
+            if (!DirectPaintScheduler.IsUserPaintContainer(control))
             {
                 g.Clear(ThemePalette.ControlBack(settings));
                 return;
@@ -100,14 +100,14 @@ namespace NorveDex.Ui.Framework.Ui.Theme.Render
         }
 
         /// <summary>
-        /// 单个控件应用：GenericRenderer 通用处理 + 渲染器注册表分派 + 业务端扩展钩子。
+        /// 单个控件应用：DirectPaintScheduler 通用处理 + 渲染器注册表分派 + 业务端扩展钩子。
         /// </summary>
         private static void ApplyControl(Control c, ThemeSettings s, bool force)
         {
             if (c == null) return;
             // Each stage has its own try, so a failure in one still lets the renderer and the hook
             // run. The hook runs last and can override both.
-            try { GenericRenderer.ApplyGeneric(c, s, force); }
+            try { DirectPaintScheduler.ApplyGeneric(c, s, force); }
             catch { }
             // 渲染器分派
             ThemeRenderContext ctx = new ThemeRenderContext(s, force);
