@@ -274,7 +274,7 @@ namespace NorveDex.AddIn
             // UDF 快照/注销通道
             _loadManager.UdfSnapshotProvider = () => _host.GetRegisteredUdfs();
             _loadManager.UdfRemover = items => _host.RemoveUdfs(items);
-            Log.Information("UDF 快照/注销通道已注入（WBS-08 8.3）");
+            Log.Information("UDF 快照/注销通道已注入");
 
             // 子包全部加载完成后，把 UDF 定义注册到宿主
             _loadManager.PluginsLoaded += RegisterPluginUdfs;
@@ -310,7 +310,7 @@ namespace NorveDex.AddIn
             _host.SetManagementFormProvider(
                 (pluginId, jsonPath) => _managementFormHost.Open(pluginId, jsonPath),
                 pluginId => _managementFormHost.Close(pluginId));
-            Log.Information("管理窗体提供者已注入（子包 C/D）");
+            Log.Information("管理窗体提供者已注入");
 
             // 数据库迁移器
             _loadManager.DataMigrator = MigrationRunner.MigrateToLatest;

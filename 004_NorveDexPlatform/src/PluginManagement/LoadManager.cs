@@ -568,7 +568,7 @@ namespace NorveDex.Platform.PluginManagement
 
             if (task.Wait(timeoutMs)) return;
 
-            _logger.Warning("[LoadManager] {Label} 超过 {TimeoutMs}ms 未完成，可能存在卸载挂起（WBS-08 8.1.4 告警）。", label, timeoutMs);
+            _logger.Warning("[LoadManager] {Label} 超过 {TimeoutMs}ms 未完成，可能存在卸载挂起。", label, timeoutMs);
         }
 
         private void UnregisterPluginUdfs(string name)
@@ -586,11 +586,11 @@ namespace NorveDex.Platform.PluginManagement
             try
             {
                 UdfRemover?.Invoke(entries);
-                _logger.Information("[LoadManager] 已注销插件 {Name} 的 {Count} 个 UDF 记录（WBS-08 8.3）。", name, entries.Count);
+                _logger.Information("[LoadManager] 已注销插件 {Name} 的 {Count} 个 UDF 记录。", name, entries.Count);
             }
             catch (Exception ex)
             {
-                _logger.Warning(ex, "[LoadManager] 注销插件 {Name} UDF 失败（8.3 兜底：重载后重登记覆盖）。", name);
+                _logger.Warning(ex, "[LoadManager] 注销插件 {Name} UDF 失败（兜底：重载后重登记覆盖）。", name);
             }
         }
 
@@ -769,7 +769,7 @@ namespace NorveDex.Platform.PluginManagement
             }
             catch (Exception ex)
             {
-                _logger.Warning(ex, "[LoadManager] 读取宿主 UDF 快照计数失败（8.3.2 按 0 处理）。");
+                _logger.Warning(ex, "[LoadManager] 读取宿主 UDF 快照计数失败（按 0 处理）。");
                 return 0;
             }
         }
@@ -791,11 +791,11 @@ namespace NorveDex.Platform.PluginManagement
                 {
                     _pluginUdfs[pluginName] = added;
                 }
-                _logger.Information("[LoadManager] 插件 {Name} 登记 {Count} 个 UDF（8.3.2 归属记录）。", pluginName, added.Count);
+                _logger.Information("[LoadManager] 插件 {Name} 登记 {Count} 个 UDF（归属记录）。", pluginName, added.Count);
             }
             catch (Exception ex)
             {
-                _logger.Warning(ex, "[LoadManager] 记录插件 {Name} UDF 归属失败（8.3.2）。", pluginName);
+                _logger.Warning(ex, "[LoadManager] 记录插件 {Name} UDF 归属失败。", pluginName);
             }
         }
 
