@@ -101,7 +101,8 @@ namespace NorveDex.AddIn
                 return;
             }
             Form form = FindForm();
-            if (form == null) return;
+            // Only Win32NT has user32; elsewhere the press leaves the window where it is.
+            if (form == null || Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             // Hands the press to the window as a caption press, so the system drags the window.
             NativeMethods.ReleaseCapture();
             NativeMethods.SendMessage(form.Handle, NativeMethods.WM_NCLBUTTONDOWN, (IntPtr)NativeMethods.HTCAPTION, IntPtr.Zero);

@@ -259,6 +259,21 @@ namespace NorveDex.AddIn.Tests
         }
 
         [Fact]
+        public void LoginHeaderPressAwayFromTheCloseLeavesTheFormOpen()
+        {
+            Sta(() =>
+            {
+                using (var form = new LoginForm("http://127.0.0.1:9"))
+                {
+                    form.Show();
+                    var press = typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                    press.Invoke(Get<GradientHeader>(form, "_header"), new object[] { new MouseEventArgs(MouseButtons.Left, 1, 30, 30, 0) });
+                    Assert.True(form.Visible);
+                }
+            }, null);
+        }
+
+        [Fact]
         public void UiDialogConfirmIsReleasedOnceAnswered()
         {
             Form shown = null;
